@@ -1,0 +1,21 @@
+namespace TelviVia.Experience.UITheme;
+
+public enum HudMotionCue
+{
+    Show,
+    Hide,
+    Intro,
+    Select,
+    Damage,
+    ScanWave,
+    NodeAppear,
+    Warning,
+    Advance,
+    Escalate,
+    SmallHit,
+    CriticalHit,
+    HealFromCritical,
+    GetItem,
+    BlinkOn,
+    BlinkOff
+}

@@ -1,0 +1,23 @@
+/*
+ * Scan line phases: a barcode can be absent, swapping or owned, and text can be absent, decoding,
+ * scrambling or settled.
+ */
+using UnityEngine;
+using TelviVia.Experience.UITheme.Barcode;
+
+namespace TelviVia.Experience.UITheme
+{
+    internal enum HudScanBarcodePhase
+    {
+        None,
+        Swap,
+        Own
+    }
+    internal enum HudScanTextPhase
+    {
+        None,
+        Decode,
+        Scramble,
+        Settled
+    }
+}

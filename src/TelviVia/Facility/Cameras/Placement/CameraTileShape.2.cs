@@ -1,0 +1,8 @@
+namespace TelviVia.Facility.Cameras.Placement;
+
+internal enum CameraTileShape
+{
+    Room,
+    LongStraightHallway,
+    LShapedHallway
+}
