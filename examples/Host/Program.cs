@@ -1,3 +1,81 @@
 // The start: does the host's part (BepInEx's chainloader inside the game) in a stand-in host.
-// CorePlugin is not in the build yet; until it is, this only says so.
-System.Console.WriteLine("TelleTec: CorePlugin is not in the build yet (see README).");
+// It creates the plug-in's GameObject so that CorePlugin.Awake runs, then calls the game's methods
+// in a round's order so that the plug-in's patches and modules run. Like another plug-in, it
+// subscribes to the core's round events and offers quota rewards through the core's public API,
+// and prints what comes back; the plug-in's own log goes to the console.
+using System;
+using TelleTec;
+using TelleTec.Diagnostics;
+using TelleTec.Lifecycle;
+using TelleTec.Modules.Quota;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+var network = new GameObject("NetworkManager").AddComponent<Unity.Netcode.NetworkManager>();
+network.StartHost();
+new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+StartOfRound round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+var terminalObject = new GameObject("Terminal");
+Terminal terminal = terminalObject.AddComponent<Terminal>();
+terminalObject.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
+terminal.groupCredits = 60;
+EntranceTeleport entrance = new GameObject("EntranceTeleport").AddComponent<EntranceTeleport>();
+new GameObject("RoundManager").AddComponent<RoundManager>();
+GameNetworkManager.Instance.isHostingGame = true;
+
+// The ship: an elevator, its inner room (a trigger) and a floor on the game's floor layer, and
+// one item the quota's next-landing reward can spawn.
+round.elevatorTransform = new GameObject("Elevator").transform;
+var room = new GameObject("ShipInnerRoom").AddComponent<BoxCollider>();
+room.isTrigger = true;
+room.size = new Vector3(4f, 3f, 4f);
+round.shipInnerRoomBounds = room;
+var floor = new GameObject("ShipFloor") { layer = 11 };
+floor.transform.position = new Vector3(0f, -1.5f, 0f);
+floor.AddComponent<BoxCollider>().size = new Vector3(4f, 0.2f, 4f);
+var flashlight = ScriptableObject.CreateInstance<Item>();
+flashlight.itemName = "Flashlight";
+flashlight.spawnPrefab = new GameObject("FlashlightPrefab");
+flashlight.spawnPrefab.AddComponent<GrabbableObject>().itemProperties = flashlight;
+flashlight.spawnPrefab.AddComponent<Unity.Netcode.NetworkObject>();
+round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+round.allItemsList.itemsList.Add(flashlight);
+
+new GameObject("TelleTec").AddComponent<CorePlugin>();
+SceneManager.LoadScene("SampleSceneRelay");
+
+foreach (RoundEvent moment in Enum.GetValues<RoundEvent>())
+{
+    RoundEvents.Subscribe(moment, "example.host", 0, "print", () => Console.WriteLine($"host: round event {moment}"));
+}
+
+void Offer(string kind, string action, double amount, string target = "")
+{
+    QuotaRewardResult result = QuotaRewardBroker.Offer(new QuotaRewardGrant(kind, action, 1, amount, false, target));
+    Console.WriteLine($"host: offer {kind} '{action}' {amount} -> {result}; terminal credits {terminal.groupCredits}");
+}
+
+round.Start();
+Console.WriteLine($"host: log gate first 'demo' in round {LogGate.Once("demo", LogScope.Round)}, again {LogGate.Once("demo", LogScope.Round)}");
+round.SetShipReadyToLand();
+Console.WriteLine($"host: log gate 'demo' after ship-ready-to-land {LogGate.Once("demo", LogScope.Round)}");
+round.shipHasLanded = true;
+round.inShipPhase = false;
+Offer("credits", "milestone-1", 150);
+Offer("credits", "milestone-1", 150);
+Offer("next_landing_item", "milestone-2", 2, "Flashlight");
+Console.WriteLine($"host: {UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Length - 1} item(s) in the ship");
+round.ShipLeave();
+round.EndOfGame(0, 1, 0);
+round.SetShipReadyToLand();
+round.shipHasLanded = true;
+round.inShipPhase = false;
+round.ShipLeaveAutomatically();
+round.EndOfGame(0, 1, 0);
+round.ResetShip();
+Offer("credits", "milestone-1", 150);
+terminal.SetItemSales();
+entrance.StartOpeningEntrance();
+entrance.TeleportPlayer();
+GameNetworkManager.Instance.ResetSavedGameValues();
+GameNetworkManager.Instance.Disconnect();

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 
@@ -47,6 +48,7 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
+        public IEnumerable<BepInDependency> Dependencies { get; internal set; }
     }
 
     /// <summary>A plug-in: on creation it is entered into the chainloader's list under its attribute, as the chainloader does.</summary>
@@ -55,7 +57,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location, Dependencies = GetType().GetCustomAttributes<BepInDependency>().ToArray() };
             if (metadata != null)
             {
                 Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;

@@ -10,6 +10,12 @@ public partial class StartOfRound : NetworkBehaviour
     public static StartOfRound Instance { get; set; }
 
     public PlayerControllerB localPlayerController;
+    public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
+    public AllItemsList allItemsList;
+    public Transform elevatorTransform;
+    public Collider shipInnerRoomBounds;
+    public bool shipLeftAutomatically;
+    public bool allPlayersDead;
     public bool shipHasLanded;
     public bool inShipPhase = true;
     public bool shipIsLeaving;
@@ -27,6 +33,7 @@ public partial class StartOfRound : NetworkBehaviour
     {
         inShipPhase = true;
         shipHasLanded = false;
+        shipLeftAutomatically = false;
     }
 
     public void ShipLeave()
@@ -36,6 +43,7 @@ public partial class StartOfRound : NetworkBehaviour
 
     public void ShipLeaveAutomatically(bool leavingOnMidnight = false)
     {
+        shipLeftAutomatically = true;
         ShipLeave();
     }
 
@@ -60,6 +68,10 @@ public partial class GameNetworkManager : MonoBehaviour
     public static GameNetworkManager Instance { get; set; }
 
     public PlayerControllerB localPlayerController;
+    public bool isDisconnecting;
+    public bool isHostingGame;
+    public string disconnectionReasonMessage;
+    public string currentSaveFileName = "LCSaveFile1";
 
     private void Awake()
     {
@@ -68,6 +80,9 @@ public partial class GameNetworkManager : MonoBehaviour
 
     public void Disconnect()
     {
+        isDisconnecting = true;
+        NetworkManager.Singleton?.Shutdown();
+        isDisconnecting = false;
     }
 
     public void ResetSavedGameValues()
@@ -80,6 +95,14 @@ public partial class Terminal : NetworkBehaviour
     public int groupCredits;
     public int[] itemSalesPercentages = new int[0];
     public Item[] buyableItemsList = new Item[0];
+    public BuyableVehicle[] buyableVehicles = new BuyableVehicle[0];
+    public int numberOfItemsInDropship;
+
+    public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)
+    {
+        groupCredits = newGroupCredits;
+        numberOfItemsInDropship = numItemsInShip;
+    }
 
     public void SetItemSales()
     {
@@ -106,12 +129,78 @@ public partial class Item : ScriptableObject
     public GameObject spawnPrefab;
     public bool isScrap;
     public int creditsWorth;
+    public int minValue;
+    public int maxValue;
+    public float verticalOffset;
+    public Vector3 restingRotation;
+}
+
+public partial class AllItemsList : ScriptableObject
+{
+    public List<Item> itemsList = new List<Item>();
+}
+
+public partial class BuyableVehicle
+{
+    public string vehicleDisplayName;
+    public int creditsWorth;
+}
+
+public partial class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance { get; set; }
+
+    public float scrapValueMultiplier = 1f;
+    public SelectableLevel currentLevel;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
+    {
+        currentLevel = newLevel;
+    }
+}
+
+public partial class SelectableLevel : ScriptableObject
+{
+    public string PlanetName;
+    public int levelID;
+    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+}
+
+public partial class SpawnableEnemyWithRarity
+{
+    public EnemyType enemyType;
+    public int rarity;
+}
+
+public partial class EnemyType : ScriptableObject
+{
+    public string enemyName;
 }
 
 public partial class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public int scrapValue;
+    public bool isInElevator;
+    public bool isInShipRoom;
+    public bool isInFactory = true;
+    public bool scrapPersistedThroughRounds;
+    public Vector3 startFallingPosition;
+    public Vector3 targetFloorPosition;
+    public float fallTime;
+    public bool hasHitGround;
+    public bool reachedFloorTarget;
+    public Transform radarIcon;
+
+    public void SetScrapValue(int setValueTo)
+    {
+        scrapValue = setValueTo;
+    }
 }
 
 namespace GameNetcodeStuff
@@ -122,5 +211,13 @@ namespace GameNetcodeStuff
         public ulong playerClientId;
         public bool isPlayerDead;
         public bool isInsideFactory;
+        public ulong actualClientId;
+        public Camera gameplayCamera;
+        public QuickMenuManager quickMenuManager;
     }
+}
+
+public partial class QuickMenuManager : MonoBehaviour
+{
+    public GameObject menuContainer;
 }

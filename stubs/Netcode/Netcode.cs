@@ -102,6 +102,22 @@ namespace Unity.Netcode
             CustomMessagingManager = null;
         }
 
+        public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
+
+        /// <summary>The host drops one client: the client is shut down with the reason.</summary>
+        public void DisconnectClient(ulong clientId, string reason)
+        {
+            NetworkManager peer = _peers.FirstOrDefault(p => p.LocalClientId == clientId);
+            DisconnectReason = reason;
+            if (peer != null)
+            {
+                peer.DisconnectReason = reason;
+                peer.Shutdown();
+            }
+        }
+
+        public string DisconnectReason { get; private set; }
+
         internal IEnumerable<NetworkManager> Session()
         {
             NetworkManager server = _server ?? this;
@@ -255,6 +271,12 @@ namespace Unity.Netcode
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
+        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
+    }
+
+    public partial class NetworkSpawnManager
+    {
+        public Dictionary<ulong, NetworkObject> SpawnedObjects { get; } = new Dictionary<ulong, NetworkObject>();
     }
 
     public partial class NetworkObject : MonoBehaviour
@@ -268,11 +290,13 @@ namespace Unity.Netcode
         {
             NetworkObjectId = _nextId++;
             IsSpawned = true;
+            NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Add(NetworkObjectId, this);
         }
 
         public void Despawn(bool destroy = true)
         {
             IsSpawned = false;
+            NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
             if (destroy)
             {
                 Destroy(gameObject);

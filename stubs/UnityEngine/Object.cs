@@ -132,7 +132,15 @@ namespace UnityEngine
                 {
                     if (!(c is Transform))
                     {
-                        copy.AddComponent(c.GetType());
+                        Component added = copy.AddComponent(c.GetType());
+                        // The component's own fields are copied, as Unity copies serialized fields.
+                        for (Type t = c.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+                        {
+                            foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                            {
+                                field.SetValue(added, field.GetValue(c));
+                            }
+                        }
                     }
                 }
 
@@ -141,6 +149,27 @@ namespace UnityEngine
 
             var clone = (T)original.MemberwiseClone();
             return clone;
+        }
+
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        {
+            T copy = Instantiate(original);
+            (copy is GameObject go ? go.transform : (copy as Component)?.transform)?.SetParent(parent, worldPositionStays);
+            return copy;
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            T copy = Instantiate(original);
+            Transform placed = copy is GameObject go ? go.transform : (copy as Component)?.transform;
+            if (placed != null)
+            {
+                placed.SetParent(parent, false);
+                placed.position = position;
+                placed.rotation = rotation;
+            }
+
+            return copy;
         }
     }
 

@@ -71,7 +71,7 @@ namespace TelleTec.Diagnostics
                 // The version comparison runs before the receipts. If it throws, the warning below
                 // is logged and the receipts still print.
                 PackageFloors.ReportOlder(CorePlugin.Log, PackageFloors.Table, InstalledPluginVersion,
-                    PackageFloors.LoadedAssemblyVersion, "1.0.18");
+                    PackageFloors.LoadedAssemblyVersion, CorePlugin.PluginVersion);
             }
             catch (Exception ex)
             {

@@ -32,6 +32,7 @@ namespace TelleTec.Modules
         public const string BatterySabotage = "zenririx.shipsystems.battery_sabotage";
         public const string ExternalMonitorTakeover = "zenririx.shipsystems.monitor_takeover";
         public const string ShipUpgradeState = "zenririx.shipsystems.upgrade_state";
+        public const string ShipFuelRouting = "zenririx.shipsystems.fuel_routing";
         public const string ShipPresentation = "zenririx.shipsystems.presentation";
         public const string ShipLayout = "zenririx.shipsystems.layout";
         public const string SalesCapacity = "zenririx.sales.capacity";

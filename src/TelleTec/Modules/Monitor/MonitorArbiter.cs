@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using TelleTec.Lifecycle;
 using TelleTec.Modules.Layout;
 
 namespace TelleTec.Modules.Monitor
@@ -29,6 +30,7 @@ namespace TelleTec.Modules.Monitor
 
         private static float _clock;
         private static bool _layoutSubscribed;
+        private static bool _roundEventsSubscribed;
 
         /// <summary>
         /// Registers the binding for one surface, idempotently, and reconciles the surface:
@@ -181,7 +183,7 @@ namespace TelleTec.Modules.Monitor
                         state.Holders.Add(lease);
                         plan = PlanReconcile(request.SurfaceId, state, request.OwnerId + " acquired");
 
-                        outcome = lease.IsWinner ? MonitorLeaseOutcome.Acquired : MonitorLeaseOutcome.Deferred;
+                        outcome = lease.IsWinner ? MonitorLeaseOutcome.Granted : MonitorLeaseOutcome.Deferred;
                         if (outcome == MonitorLeaseOutcome.Deferred)
                         {
                             refusal = new MonitorLeaseRefusal(
@@ -614,6 +616,26 @@ namespace TelleTec.Modules.Monitor
             ShipLayoutNotifications.Subscribe(OnShipLayoutChanged, LayoutSubscriptionOrder);
         }
 
+        /// <summary>
+        /// Releases every lease when the round ends and when the session disconnects, so no
+        /// module keeps a monitor into the next round. Subscribes at most once.
+        /// </summary>
+        public static void SubscribeToRoundEvents()
+        {
+            lock (Gate)
+            {
+                if (_roundEventsSubscribed)
+                {
+                    return;
+                }
+
+                _roundEventsSubscribed = true;
+            }
+
+            RoundEvents.Subscribe(RoundEvent.EndOfGame, CorePlugin.PluginGuid, 0, "MonitorArbiter.ReleaseAllLeases", () => ReleaseAllLeases("round ended"));
+            RoundEvents.Subscribe(RoundEvent.Disconnected, CorePlugin.PluginGuid, 0, "MonitorArbiter.ReleaseAllLeases", () => ReleaseAllLeases("disconnected"));
+        }
+
         private static void OnShipLayoutChanged(ShipLayoutChange change)
         {
             if (!change.Affects(ShipLayoutChangeScope.MonitorWall))
@@ -1004,6 +1026,7 @@ namespace TelleTec.Modules.Monitor
                 Refusals.Clear();
                 _clock = 0f;
                 _layoutSubscribed = false;
+                _roundEventsSubscribed = false;
             }
         }
 

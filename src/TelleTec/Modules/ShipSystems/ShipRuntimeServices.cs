@@ -467,5 +467,33 @@ namespace TelleTec.Modules.ShipSystems
                 QuotaPresentationChanged,
                 handler => handler(active));
         }
+
+        /// <summary>
+        /// Invokes each subscriber separately, so one that throws does not stop the ones after it;
+        /// a fault is reported once per event name.
+        /// </summary>
+        private static void RaiseSafely<THandler>(string eventName, THandler handlers, Action<THandler> invoke)
+            where THandler : Delegate
+        {
+            if (handlers == null)
+            {
+                return;
+            }
+
+            foreach (var subscriber in handlers.GetInvocationList())
+            {
+                try
+                {
+                    invoke((THandler)subscriber);
+                }
+                catch (Exception ex)
+                {
+                    ModuleDiagnostics.WarnOnce(
+                        "shipsystems.presentation." + eventName,
+                        "[ShipSystems] " + eventName + " subscriber failed: "
+                            + ex.GetType().Name + ": " + ex.Message);
+                }
+            }
+        }
     }
 }

@@ -213,6 +213,57 @@ namespace TelviVia.Experience.Fonts
             }
         }
 
+        /// <summary>
+        /// The material of the HUD's 3270 distance-field font, whose underlay is the HUD look;
+        /// null when no such font is loaded.
+        /// </summary>
+        internal static Material HudClockMaterial()
+        {
+            return TryGetHud3270Sdf(out TMP_FontAsset font) ? font.material : null;
+        }
+
+        /// <summary>
+        /// A copy of <paramref name="source"/> carrying the underlay of <paramref name="look"/>,
+        /// shared by every caller that acquires it for the same source until each releases it.
+        /// With no source or no look, the source itself is returned and nothing is held.
+        /// </summary>
+        internal static Material AcquireUnderlaid(Material source, Material look)
+        {
+            if (source == null || look == null) return source;
+            if (!Underlaid.TryGetValue(source, out UnderlaidCopy held) || held.Material == null)
+            {
+                var copy = new Material(source) { name = source.name + " (HUD underlay)" };
+                CarryHudUnderlay(copy, look);
+                held = new UnderlaidCopy { Source = source, Material = copy };
+                Underlaid[source] = held;
+            }
+
+            held.Users++;
+            return held.Material;
+        }
+
+        /// <summary>Releases one hold on an underlaid copy; the last release destroys it.</summary>
+        internal static void ReleaseUnderlaid(Material material)
+        {
+            foreach (UnderlaidCopy held in Underlaid.Values)
+            {
+                if (!ReferenceEquals(held.Material, material)) continue;
+                if (--held.Users > 0) return;
+                Underlaid.Remove(held.Source);
+                if (material != null) UnityEngine.Object.Destroy(material);
+                return;
+            }
+        }
+
+        private sealed class UnderlaidCopy
+        {
+            internal Material Source;
+            internal Material Material;
+            internal int Users;
+        }
+
+        private static readonly Dictionary<Material, UnderlaidCopy> Underlaid = new Dictionary<Material, UnderlaidCopy>();
+
         private static void Scan()
         {
             TMP_FontAsset[] all = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();

@@ -1,20 +1,11 @@
 /*
- * Scanner vocabulary: node roles, a test for whether a hit has priority, and a pin host asked
+ * Scanner vocabulary: a test for whether a hit has priority, and a pin host asked
  * about a node's life, view and screen state. The host also records a node as on screen or
  * assigned. The host is contravariant in T, so a host for a base node type also serves a derived
  * one.
  */
 namespace TelviVia.Experience.Scan
 {
-    public enum ScanNodeRole
-    {
-        Pickup,
-        Fixture,
-        SmallFixture,
-        Enemy,
-        GiantEnemy
-    }
-
     internal interface IScanHitPriority<T>
     {
         bool IsPriority(T hit);

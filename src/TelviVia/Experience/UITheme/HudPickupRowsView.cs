@@ -2,7 +2,6 @@
  * The rows view posts pickup items by read-only reference and can clear them. It takes a lane
  * object and reads its anchors through out parameters.
  */
-using TelviVia.Experience.UITheme.Barcode;
 using UnityEngine;
 
 namespace TelviVia.Experience.UITheme

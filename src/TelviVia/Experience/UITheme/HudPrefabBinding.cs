@@ -25,7 +25,7 @@ internal sealed class HudPrefabBinding
     internal List<string>? Failures { get; private set; }
     internal List<string>? Absent { get; private set; }
 
-    internal T Require<T>(string path) where T : Component
+    internal T Require<T>(string path = "") where T : Component
     {
         var component = Find<T>(path);
         if (component != null)

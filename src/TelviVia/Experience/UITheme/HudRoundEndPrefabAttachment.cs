@@ -642,6 +642,14 @@ internal sealed class HudRoundEndPrefabAttachment : HudPrefabAttachment, IHudRou
 
     // ---- Animation, driven by the game's hooks ----
 
+    /// <summary>
+    /// Called on each flush of the card. BeginReveal starts a reveal at once, so no reveal is ever
+    /// left pending here and there is nothing to sync.
+    /// </summary>
+    internal void SyncRevealing()
+    {
+    }
+
     /// <summary>Entry of the reveal: dim everything the animation will bring in.</summary>
     public void BeginReveal()
     {

@@ -134,7 +134,7 @@ namespace TelviVia.Experience.UITheme
             // The scrap-lost cut also requires a vanilla-owned report, or a row count that is
             // handed back to the stock report.
             bool cutScrapLost = ScrapLost(theme)
-                && (HudSurfaceOwnership.OwnerOf(HudSurface.RoundReport).Kind == HudSurfaceOwnerKind.Vanilla
+                && (HudSurfaceOwnership.OwnerOf(HudSurface.RoundReport).Kind == HudSurfaceOwnerKind.Stock
                     || HudRoundEndVanillaSource.HandsToStock(_rows));
 
             // Both cuts at once restore the whole picture. The vanilla theme alone keeps the upper

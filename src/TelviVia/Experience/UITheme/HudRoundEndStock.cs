@@ -2,10 +2,13 @@ using System.Collections.Generic;
 namespace TelviVia.Experience.UITheme;
 
 public sealed class HudRoundEndStock {
-    public HudRoundEndStock(IReadOnlyList<string> groups, IReadOnlyList<string> graphics, IReadOnlyList<string> keepDrawn) {
+    public HudRoundEndStock(IReadOnlyList<string> groups, IReadOnlyList<string> graphics, IReadOnlyList<string> keepDrawn) : this(groups, graphics, keepDrawn, null) { }
+
+    public HudRoundEndStock(IReadOnlyList<string> groups, IReadOnlyList<string> graphics, IReadOnlyList<string> keepDrawn, IReadOnlyList<string> childGroupsOf) {
         Groups = Copy(groups);
         Graphics = Copy(graphics);
         KeepDrawn = Copy(keepDrawn);
+        ChildGroupsOf = Copy(childGroupsOf);
     }
 
     public IReadOnlyList<string> Groups { get; }
@@ -13,6 +16,9 @@ public sealed class HudRoundEndStock {
     public IReadOnlyList<string> Graphics { get; }
 
     public IReadOnlyList<string> KeepDrawn { get; }
+
+    /// <summary>Child group names shown under their parent group instead of hiding with Groups.</summary>
+    public IReadOnlyList<string> ChildGroupsOf { get; }
 
     private static IReadOnlyList<string> Copy(IReadOnlyList<string> paths) {
         var copy = new List<string>(paths != null ? paths.Count : 0);

@@ -3,7 +3,6 @@
  * scrambling or settled.
  */
 using UnityEngine;
-using TelviVia.Experience.UITheme.Barcode;
 
 namespace TelviVia.Experience.UITheme
 {

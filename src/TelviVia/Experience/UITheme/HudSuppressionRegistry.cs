@@ -10,7 +10,7 @@
  */
 using System.Collections.Generic;
 using TelleTec;
-using TelleTec.CoreDiagnostics;
+using static TelleTec.CoreDiagnostics;
 using TelleTec.Modules.Hud;
 using UnityEngine;
 

@@ -5,7 +5,6 @@
  * receives the current time.
  */
 using UnityEngine;
-using TelviVia.Experience.UITheme.Barcode;
 
 namespace TelviVia.Experience.UITheme
 {

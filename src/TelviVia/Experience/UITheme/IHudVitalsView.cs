@@ -2,7 +2,6 @@
  * Vitals view contract: health in whole points, sprint and damage fills, weight text, battery fill
  * with percentage text, a utility icon, microphone state and cue playback.
  */
-using TelviVia.Experience.UITheme.Barcode;
 using UnityEngine;
 
 namespace TelviVia.Experience.UITheme

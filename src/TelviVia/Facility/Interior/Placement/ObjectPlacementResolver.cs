@@ -1,5 +1,5 @@
 /*
- * Declares shared placement, lifecycle, monitor, quota, route, sales, security and ship contracts
+ * Declares shared placement, monitor, quota, route, sales, security and ship contracts
  * as enums, flag sets, ordering constants, delegates and interfaces, with no behaviour of its own.
  * Modules depend on these names and numbers rather than on each other's classes. Enum member
  * values and constant strings are the shared vocabulary, so renumbering or renaming changes what
@@ -146,72 +146,6 @@ namespace TelleTec.Diagnostics
     }
 }
 
-namespace TelleTec.Lifecycle
-{
-    /// <summary>
-    /// Ticker priorities. Lower values run first.
-    /// </summary>
-    public static class ModuleTickOrder
-    {
-        /// <summary>
-        /// Lower values run first, so ModuleHandshake at 50 ticks before QuotaProgression at 100,
-        /// which ticks before ShipSystems at 300. Because the values are spaced apart, a new
-        /// priority can sit between two existing ones without renumbering them.
-        /// </summary>
-        public const int ModuleHandshake = 50;
-        public const int QuotaProgression = 100;
-        public const int ShipSystems = 300;
-        public const int GameplayUiVisibility = 400;
-        /// <summary>
-        /// At 500, BundyForcedCriticalBackstop is the largest tick value here, so it runs after the
-        /// other listed priorities.
-        /// </summary>
-        public const int BundyForcedCriticalBackstop = 500;
-    }
-
-    /// <summary>
-    /// Teardown priorities. Lower values run first.
-    /// </summary>
-    public static class ModuleTeardownOrder
-    {
-        /// <summary>
-        /// ShipSystems tears down first at 100. Terminal follows at 200 and ThemeObservers at 300.
-        /// </summary>
-        public const int ShipSystems = 100;
-        public const int Terminal = 200;
-        public const int ThemeObservers = 300;
-        public const int VanillaUiThemePolish = 400;
-        /// <summary>Vanilla-backed ship surfaces, including map, power, and CCTV.</summary>
-        public const int GameplayHudSurfaces = 450;
-        /// <summary>
-        /// GameplayHudMotion at 500 tears down after GameplayHudSurfaces at 450 and before
-        /// GameplayUiVisibility at 600, which is last of these.
-        /// </summary>
-        public const int GameplayHudMotion = 500;
-        public const int GameplayUiVisibility = 600;
-    }
-}
-
-namespace TelleTec.Lifecycle
-{
-    /// <summary>
-    /// Members carry implicit values 0 through 8 in the order listed, and Disconnecting is the
-    /// default.
-    /// </summary>
-    public enum RoundEvent
-    {
-        Disconnecting,
-        Disconnected,
-        ShipLeft,
-        ShipLeftAutomatically,
-        ShipReadyToLand,
-        SessionStarted,
-        RunReset,
-        SavedValuesReset,
-        EndOfGame,
-    }
-}
-
 namespace TelleTec
 {
     /// <summary>
@@ -338,15 +272,6 @@ namespace TelleTec.Modules.Monitor
         Banner = 5,
         Ambient = 6,
     }
-    /// <summary>
-    /// Unknown is 0 and is therefore the value of an unset field.
-    /// </summary>
-    public enum MonitorSurfaceBacking
-    {
-        Unknown,
-        Vanilla,
-        GeneralImprovements,
-    }
 }
 
 namespace TelleTec.Modules.Net
@@ -363,35 +288,6 @@ namespace TelleTec.Modules.Net
         RemoteMissingModule,
         LocalMissingModule,
         ProtocolMismatch,
-    }
-}
-
-namespace TelleTec.Modules.Objectives
-{
-    /// <summary>
-    /// A level index and a level id are both plain ints, so passing one to the method meant for the
-    /// other still compiles. Each kind of key has its own lookup and lock method.
-    /// </summary>
-    public interface IMoonAssignmentDirectory
-    {
-        void RefreshAssignments(string reason);
-        bool TryGetByLevelIndex(int levelIndex, out MoonAssignmentPresentation presentation);
-        bool TryGetByLevelId(int levelId, out MoonAssignmentPresentation presentation);
-        bool LockByLevelIndex(int levelIndex, string reason);
-        bool LockByLevelId(int levelId, string reason);
-    }
-}
-
-namespace TelleTec.Modules.Objectives
-{
-    /// <summary>
-    /// Stable identity for a placed objective cue.
-    /// </summary>
-    public interface ISpatialObjectiveMarker
-    {
-        string Key { get; }
-        object Target { get; }
-        bool IsArea { get; }
     }
 }
 

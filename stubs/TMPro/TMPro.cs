@@ -1,0 +1,80 @@
+// Stand-in for TextMeshPro: font assets and text components that hold the text and style the
+// plug-in sets. Nothing is rendered.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum AtlasPopulationMode
+    {
+        Static,
+        Dynamic,
+    }
+
+    public partial struct FaceInfo
+    {
+        public string familyName { get; set; }
+    }
+
+    public partial class TMP_Character
+    {
+        public uint unicode;
+    }
+
+    public partial class TMP_FontAsset : ScriptableObject
+    {
+        public FaceInfo faceInfo { get; set; }
+        public AtlasPopulationMode atlasPopulationMode { get; set; }
+        public int atlasRenderMode { get; set; }
+        public Material material { get; set; }
+        public List<TMP_Character> characterTable { get; set; } = new List<TMP_Character>();
+        public Texture2D[] atlasTextures { get; set; } = new Texture2D[0];
+        public Texture2D atlasTexture => atlasTextures.Length > 0 ? atlasTextures[0] : null;
+
+        // A dynamic font adds what it is asked for; a static one reports the characters it lacks.
+        public bool HasCharacters(string text, out uint[] missingCharacters, bool searchFallbacks = false, bool tryAddCharacter = false)
+        {
+            var missing = new List<uint>();
+            foreach (char c in text ?? string.Empty)
+            {
+                if (characterTable.Any(ch => ch.unicode == c))
+                {
+                    continue;
+                }
+
+                if (tryAddCharacter && atlasPopulationMode == AtlasPopulationMode.Dynamic)
+                {
+                    characterTable.Add(new TMP_Character { unicode = c });
+                    continue;
+                }
+
+                missing.Add(c);
+            }
+
+            missingCharacters = missing.ToArray();
+            return missing.Count == 0;
+        }
+    }
+
+    public abstract partial class TMP_Text : Graphic
+    {
+        public string text { get; set; } = string.Empty;
+        public bool richText { get; set; } = true;
+        public bool overrideColorTags { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public TMP_FontAsset font { get; set; }
+        public Material fontSharedMaterial { get; set; }
+
+        public void SetCharArray(char[] sourceText, int start, int length) => text = new string(sourceText, start, length);
+
+        public void UpdateMeshPadding()
+        {
+        }
+    }
+
+    public partial class TextMeshProUGUI : TMP_Text
+    {
+    }
+}
