@@ -16,6 +16,7 @@ public partial class StartOfRound : NetworkBehaviour
     public Collider shipInnerRoomBounds;
     public bool shipLeftAutomatically;
     public bool allPlayersDead;
+    public bool localPlayerUsingController;
     public bool shipHasLanded;
     public bool inShipPhase = true;
     public bool shipIsLeaving;
@@ -169,6 +170,14 @@ public partial class SelectableLevel : ScriptableObject
     public string PlanetName;
     public int levelID;
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+    public bool spawnEnemiesAndScrap = true;
+    public IntWithRarity[] dungeonFlowTypes = new IntWithRarity[0];
+}
+
+public partial class IntWithRarity
+{
+    public int id;
+    public int rarity;
 }
 
 public partial class SpawnableEnemyWithRarity
