@@ -7,6 +7,7 @@ using System;
 using TelleTec;
 using TelleTec.Diagnostics;
 using TelleTec.Lifecycle;
+using TelleTec.Modules.Net;
 using TelleTec.Modules.Quota;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -77,5 +78,27 @@ Offer("credits", "milestone-1", 150);
 terminal.SetItemSales();
 entrance.StartOpeningEntrance();
 entrance.TeleportPlayer();
+
+// The module handshake: a suite member publishes its module on the host; a client whose copy of it
+// is an older revision connects and announces its manifest; the host's verdict comes back.
+ModuleHandshakeService.Publish("zenririx.example", 2, "2.0.0");
+Time.Advance(1f / 60f);
+var client = new GameObject("ClientNetworkManager").AddComponent<Unity.Netcode.NetworkManager>();
+client.StartClient(network);
+client.CustomMessagingManager.RegisterNamedMessageHandler(ModuleHandshakeMessages.VerdictMessage, (sender, reader) =>
+{
+    reader.ReadValueSafe(out int length);
+    var bytes = new byte[length];
+    reader.ReadBytesSafe(ref bytes, length);
+    ModuleHandshakeEnvelope.TryDecode(System.Text.Encoding.UTF8.GetString(bytes), out int code, out _, out string text, out _);
+    Console.WriteLine($"host: client got verdict {(code == ModuleHandshakeEnvelope.CodeReject ? "reject" : "ok")}: {text}");
+});
+byte[] manifest = System.Text.Encoding.UTF8.GetBytes(ModuleManifest.Create(new[] { new ModuleManifestEntry("zenririx.example", 1, "1.0.0") }).Encode());
+var announce = new Unity.Netcode.FastBufferWriter(4 + manifest.Length, Unity.Collections.Allocator.Temp);
+announce.WriteValueSafe(manifest.Length);
+announce.WriteBytesSafe(manifest);
+client.CustomMessagingManager.SendNamedMessage(ModuleHandshakeMessages.AnnounceMessage, Unity.Netcode.NetworkManager.ServerClientId, announce);
+Console.WriteLine($"host: client still connected {client.IsConnectedClient}");
+
 GameNetworkManager.Instance.ResetSavedGameValues();
 GameNetworkManager.Instance.Disconnect();

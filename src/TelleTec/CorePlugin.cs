@@ -71,6 +71,8 @@ namespace TelleTec
         /// </summary>
         private static bool _serializationCanaryReported;
 
+        private static CorePluginHost _host;
+
         private void Awake()
         {
             // Instance and Log are set first because the sinks wired below call Log when they
@@ -87,6 +89,8 @@ namespace TelleTec
             // Each module owner gets its sink from WarningSinkFor, so ModuleTickRegistry warnings
             // land under that owner's log source.
             ModuleTickRegistry.SinkForOwner = WarningSinkFor;
+            // The host object ticks the module registry each frame; one per process.
+            if (_host == null) (_host = CorePluginHost.Create(PluginName + ".Host")).Activate(null, Log);
             // Probed as an ordinary BepInEx plugin-info read, never by reflecting into another assembly.
             HudSurfaceOwnership.PluginLoadedProbe = ownerId => { foreach (string key in Chainloader.PluginInfos.Keys) if (string.Equals(key, ownerId, StringComparison.OrdinalIgnoreCase)) return true; return false; };
             TerminalSalesCapacity.Initialize();

@@ -12,7 +12,7 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
     }
 
-    /// <summary>Time moves only when the host advances it (there is no frame loop).</summary>
+    /// <summary>Time moves only when the host advances it, one frame per Advance.</summary>
     public static partial class Time
     {
         public static float time { get; set; }
@@ -32,6 +32,17 @@ namespace UnityEngine
             deltaTime = seconds * timeScale;
             unscaledDeltaTime = seconds;
             frameCount++;
+            // The engine's frame: Update, then LateUpdate, on every active and enabled behaviour.
+            foreach (string message in new[] { "Update", "LateUpdate" })
+            {
+                foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
+                {
+                    if (behaviour.isActiveAndEnabled)
+                    {
+                        behaviour.Invoke(message);
+                    }
+                }
+            }
         }
     }
 

@@ -6,6 +6,7 @@ using TelleTec.Compat;
 using TelleTec.Diagnostics;
 using TelleTec.Lifecycle;
 using TelleTec.Modules.Monitor;
+using TelleTec.Modules.Net;
 using TelleTec.Modules.Quota;
 using Unity.Netcode;
 using UnityEngine;
@@ -16,12 +17,14 @@ namespace TelleTec.Tests
     /// <summary>One stand-in game scene, as examples/Host lays it out, shared by the core's tests.</summary>
     public sealed class CoreScene
     {
+        public readonly NetworkManager Network;
         public readonly StartOfRound Round;
         public readonly Terminal Terminal;
 
         public CoreScene()
         {
-            new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+            Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            Network.StartHost();
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().isHostingGame = true;
             new GameObject("RoundManager").AddComponent<RoundManager>();
             Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
@@ -194,6 +197,34 @@ namespace TelleTec.Tests
             level.Enemies[0].rarity = 5;
             RoundManager.Instance.LoadNewLevel(2, level);
             Assert.True(Type05SpawnListGuard.ActiveOnLoadedLevel);
+        }
+
+        [Fact]
+        public void Handshake_HostRejectsAClientWithAnOlderModuleRevision_AndKeepsAMatchingOne()
+        {
+            ModuleHandshakeService.ResetForTests();
+            ModuleTickRegistry.ResetForTests();
+            ModuleHandshakeService.Publish("zenririx.test", 2, "2.0.0");
+            Time.Advance(1f / 60f);
+
+            Assert.True(Announce(2).IsConnectedClient);
+            NetworkManager older = Announce(1);
+
+            Assert.False(older.IsConnectedClient);
+            Assert.Contains(Logger.Lines, l => l.Contains("Rejecting client " + older.LocalClientId) && l.Contains("protocol r2") && l.Contains("r1"));
+        }
+
+        private NetworkManager Announce(int revision)
+        {
+            var client = new GameObject("Client").AddComponent<NetworkManager>();
+            client.StartClient(_scene.Network);
+            byte[] manifest = System.Text.Encoding.UTF8.GetBytes(
+                ModuleManifest.Create(new[] { new ModuleManifestEntry("zenririx.test", revision, revision + ".0.0") }).Encode());
+            var writer = new FastBufferWriter(4 + manifest.Length, Unity.Collections.Allocator.Temp);
+            writer.WriteValueSafe(manifest.Length);
+            writer.WriteBytesSafe(manifest);
+            client.CustomMessagingManager.SendNamedMessage(ModuleHandshakeMessages.AnnounceMessage, NetworkManager.ServerClientId, writer);
+            return client;
         }
 
         private sealed class TestSurface : IMonitorSurfaceBinding
