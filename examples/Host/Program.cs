@@ -66,6 +66,24 @@ Offer("credits", "milestone-1", 150);
 Offer("credits", "milestone-1", 150);
 Offer("next_landing_item", "milestone-2", 2, "Flashlight");
 Console.WriteLine($"host: {UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Length - 1} item(s) in the ship");
+
+// A scan with two scan elements and four nodes ahead: three items, then a creature farthest away.
+var hud = new GameObject("HUDManager").AddComponent<HUDManager>();
+hud.scanElements = new[] { new GameObject("Scan0").AddComponent<RectTransform>(), new GameObject("Scan1").AddComponent<RectTransform>() };
+var player = new GameObject("Player").AddComponent<GameNetcodeStuff.PlayerControllerB>();
+player.gameplayCamera = new GameObject("PlayerEye").AddComponent<Camera>();
+player.gameplayCamera.transform.position = new Vector3(0f, 50f, 0f);
+for (int i = 0; i < 4; i++)
+{
+    var node = new GameObject(i == 3 ? "Creature" : "Item" + i) { layer = 22 };
+    node.transform.position = new Vector3(0f, 50f, 5f + 5f * i);
+    node.AddComponent<BoxCollider>();
+    node.AddComponent<ScanNodeProperties>().nodeType = i == 3 ? 1 : 2;
+}
+
+hud.AssignNewNodes(player);
+Console.WriteLine($"host: scan shows {string.Join(", ", hud.nodesOnScreen.ConvertAll(n => n.name))}");
+
 round.ShipLeave();
 round.EndOfGame(0, 1, 0);
 round.SetShipReadyToLand();

@@ -214,6 +214,32 @@ namespace TelleTec.Tests
             Assert.Contains(Logger.Lines, l => l.Contains("Rejecting client " + older.LocalClientId) && l.Contains("protocol r2") && l.Contains("r1"));
         }
 
+        [Fact]
+        public void ScanPass_PutsCreatureNodesFirst_WhenHitsOutnumberTheScanElements()
+        {
+            var hud = new GameObject("HUD").AddComponent<HUDManager>();
+            hud.scanElements = new[] { new GameObject("Scan0").AddComponent<RectTransform>(), new GameObject("Scan1").AddComponent<RectTransform>() };
+            var player = new GameObject("Player").AddComponent<GameNetcodeStuff.PlayerControllerB>();
+            player.gameplayCamera = new GameObject("Eye").AddComponent<Camera>();
+            player.gameplayCamera.transform.position = new Vector3(0f, 50f, 0f);
+            ScanNodeProperties enemy = null;
+            for (int i = 0; i < 4; i++)
+            {
+                var node = new GameObject("Node" + i) { layer = 22 };
+                node.transform.position = new Vector3(0f, 50f, 5f + 5f * i);
+                node.AddComponent<BoxCollider>();
+                var properties = node.AddComponent<ScanNodeProperties>();
+                properties.nodeType = i == 3 ? 1 : 2;
+                enemy = properties;
+            }
+
+            hud.AssignNewNodes(player);
+
+            Assert.Equal(2, hud.nodesOnScreen.Count);
+            Assert.Same(enemy, hud.nodesOnScreen[0]);
+            Assert.Equal("Node0", hud.nodesOnScreen[1].name);
+        }
+
         private NetworkManager Announce(int revision)
         {
             var client = new GameObject("Client").AddComponent<NetworkManager>();
