@@ -93,7 +93,10 @@ round.ShipLeaveAutomatically();
 round.EndOfGame(0, 1, 0);
 round.ResetShip();
 Offer("credits", "milestone-1", 150);
+terminal.buyableItemsList = new[] { flashlight, flashlight, flashlight };
+terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Cruiser" } };
 terminal.SetItemSales();
+Console.WriteLine($"host: terminal sale slots {terminal.itemSalesPercentages.Length}");
 entrance.StartOpeningEntrance();
 entrance.TeleportPlayer();
 

@@ -105,8 +105,13 @@ public partial class Terminal : NetworkBehaviour
         numberOfItemsInDropship = numItemsInShip;
     }
 
+    // Every buyable item starts at full price (100 percent); the array must hold one per item.
     public void SetItemSales()
     {
+        for (int i = 0; i < buyableItemsList.Length; i++)
+        {
+            itemSalesPercentages[i] = 100;
+        }
     }
 }
 

@@ -240,6 +240,40 @@ namespace TelleTec.Tests
             Assert.Equal("Node0", hud.nodesOnScreen[1].name);
         }
 
+        [Fact]
+        public void SetItemSales_GrowsTheSalesArrayToEveryItemAndVehicleFirst()
+        {
+            var item = ScriptableObject.CreateInstance<Item>();
+            _scene.Terminal.buyableItemsList = new[] { item, item, item };
+            _scene.Terminal.buyableVehicles = new[] { new BuyableVehicle() };
+            _scene.Terminal.itemSalesPercentages = new[] { 80 };
+
+            _scene.Terminal.SetItemSales();
+
+            Assert.Equal(4, _scene.Terminal.itemSalesPercentages.Length);
+            Assert.Equal(100, _scene.Terminal.itemSalesPercentages[2]);
+        }
+
+        [Fact]
+        public void ModuleTickWarnings_GoToTheOwningPluginsLogSource()
+        {
+            ModuleTickRegistry.ResetForTests();
+            new GameObject("TelleTec").AddComponent<CorePlugin>();
+            new GameObject("OtherPlugin").AddComponent<OtherPlugin>();
+            ModuleTickRegistry.RegisterTick("test.other", 0, "faulty", () => throw new InvalidOperationException("tick fault"));
+            ModuleTickRegistry.RegisterTick(CorePlugin.PluginGuid, 1, "core faulty", () => throw new InvalidOperationException("core fault"));
+
+            ModuleTickRegistry.Tick();
+
+            Assert.Contains(Logger.Lines, l => l.Contains("Other Plugin]") && l.Contains("tick fault"));
+            Assert.Contains(Logger.Lines, l => l.Contains("TelleTec]") && l.Contains("core fault"));
+        }
+
+        [BepInEx.BepInPlugin("test.other", "Other Plugin", "1.0.0")]
+        private sealed class OtherPlugin : BepInEx.BaseUnityPlugin
+        {
+        }
+
         private NetworkManager Announce(int revision)
         {
             var client = new GameObject("Client").AddComponent<NetworkManager>();
