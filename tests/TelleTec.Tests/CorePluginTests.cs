@@ -15,8 +15,15 @@ using Xunit;
 namespace TelleTec.Tests
 {
     /// <summary>One stand-in game scene, as examples/Host lays it out, shared by the core's tests.</summary>
+    [CollectionDefinition(CoreScene.Collection)]
+    public sealed class CoreSceneCollection : ICollectionFixture<CoreScene>
+    {
+    }
+
     public sealed class CoreScene
     {
+        public const string Collection = "core scene";
+
         public readonly NetworkManager Network;
         public readonly StartOfRound Round;
         public readonly Terminal Terminal;
@@ -49,7 +56,8 @@ namespace TelleTec.Tests
         }
     }
 
-    public class CorePluginTests : IClassFixture<CoreScene>
+    [Collection(CoreScene.Collection)]
+    public class CorePluginTests
     {
         private readonly CoreScene _scene;
 

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Logging;
+using TelleTec.Modules;
+using TelleTec.Modules.Bundy;
+using TelleTec.Modules.Environment;
+using TelleTec.Modules.Layout;
+using TelleTec.Modules.Monitor;
+using TelleTec.Modules.Possession;
+using TelleTec.Moons;
+using TelleTec.Players;
+using TelleTec.Saves;
+using UnityEngine;
+using Xunit;
+
+namespace TelleTec.Tests
+{
+    [Collection(CoreScene.Collection)]
+    public class ModulesTests
+    {
+        public ModulesTests(CoreScene scene)
+        {
+            new GameObject("TelleTec").AddComponent<CorePlugin>();
+        }
+
+        [Fact]
+        public void MonitorWallLayoutChange_ReappliesTheWinningLease()
+        {
+            MonitorArbiter.ResetForTests();
+            MonitorArbiter.SubscribeToShipLayout();
+            var surface = new CountingSurface();
+            MonitorArbiter.RegisterSurface("layout.monitor", surface);
+            MonitorArbiter.Acquire(new MonitorLeaseRequest("layout.owner", "layout.monitor", MonitorPriority.Banner), out _);
+            int applied = surface.Applied;
+
+            Assert.True(ShipLayoutNotifications.Publish(new ShipLayoutChange("wall rebuilt", ShipLayoutChangeScope.Props)));
+            Assert.Equal(applied, surface.Applied);
+            Assert.True(ShipLayoutNotifications.Publish(new ShipLayoutChange("wall rebuilt", ShipLayoutChangeScope.MonitorWall)));
+            Assert.True(surface.Applied > applied);
+            Assert.False(ShipLayoutNotifications.Publish(new ShipLayoutChange("nothing", ShipLayoutChangeScope.None)));
+        }
+
+        [Fact]
+        public void EnvironmentalNoise_ReachesTheRegisteredListener_AndDropsBlankKinds()
+        {
+            var listener = new NoiseListener();
+            Assert.False(EnvironmentalNoise.Report(EnvironmentalNoiseKinds.ShipHorn, 1f, 2f, 3f) && !EnvironmentalNoise.HasListener);
+            ModuleCapabilityRegistry.Register(ModuleCapabilities.EnvironmentalNoise, listener);
+
+            Assert.True(EnvironmentalNoise.Report(" Ship_Horn ", 1f, 2f, 3f));
+            Assert.False(EnvironmentalNoise.Report("  ", 1f, 2f, 3f));
+
+            Assert.Equal(new[] { "ship_horn" }, listener.Kinds);
+            ModuleCapabilityRegistry.Unregister(ModuleCapabilities.EnvironmentalNoise, listener);
+        }
+
+        [Fact]
+        public void MoonExclusion_ExcludesCompanyMoonsByName_AndSpecialMoonsOnlyWhenAsked()
+        {
+            SelectableLevel Level(string name, bool spawns)
+            {
+                var level = ScriptableObject.CreateInstance<SelectableLevel>();
+                level.PlanetName = name;
+                level.spawnEnemiesAndScrap = spawns;
+                level.dungeonFlowTypes = new[] { new IntWithRarity { id = 0, rarity = 100 } };
+                return level;
+            }
+
+            Assert.True(MoonExclusionRule.IsExcluded(Level("71 Gordion", true), false));
+            Assert.False(MoonExclusionRule.IsExcluded(Level("41 Experimentation", true), true));
+            Assert.False(MoonExclusionRule.IsExcluded(Level("Quiet Moon", false), false));
+            Assert.True(MoonExclusionRule.IsExcluded(Level("Quiet Moon", false), true));
+            Assert.False(MoonExclusionRule.IsExcluded(null, true));
+        }
+
+        [Fact]
+        public void SaveFiles_RoundTripInTheCurrentSave_AndFallBackToTheDefault()
+        {
+            GameNetworkManager.Instance.currentSaveFileName = "LCSaveFile2";
+            string save = SaveFiles.CurrentSaveName();
+
+            Assert.True(SaveFiles.TrySave("zenririx.quota", 3, save, out _));
+            Assert.True(SaveFiles.TryLoad("zenririx.quota", save, 0, out int value, out _));
+            Assert.Equal(3, value);
+            Assert.True(SaveFiles.TryLoad("zenririx.absent", save, 7, out int absent, out _));
+            Assert.Equal(7, absent);
+            Assert.False(SaveFiles.TryLoad("zenririx.quota", save, "x", out string wrongType, out Exception error));
+            Assert.Equal("x", wrongType);
+            Assert.NotNull(error);
+        }
+
+        [Fact]
+        public void PlayerLookup_FindsAPlayerByClientIdAndSlot()
+        {
+            var first = new GameObject("P0").AddComponent<GameNetcodeStuff.PlayerControllerB>();
+            var second = new GameObject("P1").AddComponent<GameNetcodeStuff.PlayerControllerB>();
+            second.actualClientId = 5;
+            StartOfRound.Instance.allPlayerScripts = new[] { first, second };
+
+            Assert.Same(second, PlayerLookup.ByActualClientId(5));
+            Assert.Null(PlayerLookup.ByActualClientId(9));
+            Assert.Same(first, PlayerLookup.BySlot(0));
+            Assert.Null(PlayerLookup.BySlot(2));
+        }
+
+        [Fact]
+        public void PossessionRegistry_RoutesToTheEnemyTypesDriver_AndRefusesOneWithoutATick()
+        {
+            ExternalPossessionRegistry.ResetForTests();
+            var ticks = new List<float>();
+            Assert.ThrowsAny<ArgumentException>(() => new ExternalPossessionDriverDescriptor("Spider", "Spider", null));
+            Assert.True(ExternalPossessionRegistry.Register(new ExternalPossessionDriverDescriptor(
+                "Spider", "Bunker Spider",
+                (enemy, id, client, x, y, yaw, pitch, flags, aux, lethal, now, dt) => ticks.Add(x),
+                canPossess: enemy => (string)enemy == "calm")));
+
+            Assert.True(ExternalPossessionRegistry.CanPossessEnemy("Spider", "calm"));
+            Assert.False(ExternalPossessionRegistry.CanPossessEnemy("Spider", "angry"));
+            ExternalPossessionRegistry.InvokePossessionTick("Spider", "calm", 1, 2, 0.5f, 0f, 0f, 0f, 0, 0, false, 1f, 0.1f);
+            ExternalPossessionRegistry.InvokePossessionTick("Hoarder", "calm", 1, 2, 0.7f, 0f, 0f, 0f, 0, 0, false, 1f, 0.1f);
+            Assert.Equal(new[] { 0.5f }, ticks);
+        }
+
+        [Fact]
+        public void BundySummons_AnswerFalseWithoutAProvider_AndIsolateOneThatThrows()
+        {
+            BundySummonRegistry.Register(null);
+            Assert.False(BundySummonRegistry.IsBundyActiveOnMoon());
+
+            var provider = new ThrowingBundy();
+            BundySummonRegistry.Register(provider);
+            Assert.False(BundySummonRegistry.IsBundyActiveOnMoon());
+            BundySummonRegistry.Unregister(new ThrowingBundy());
+            Assert.Same(provider, BundySummonRegistry.Provider);
+            BundySummonRegistry.Unregister(provider);
+            Assert.Null(BundySummonRegistry.Provider);
+        }
+
+        private sealed class CountingSurface : IMonitorSurfaceBinding
+        {
+            public int Applied;
+            public object CaptureSnapshot() => "stock";
+            public void RestoreSnapshot(object snapshot) { }
+            public void Apply(MonitorLease lease) => Applied++;
+            public bool IsAvailable => true;
+            public MonitorSurfaceInfo Info => new MonitorSurfaceInfo("layout.monitor", MonitorSurfaceBacking.OwnedTexture);
+        }
+
+        private sealed class NoiseListener : IEnvironmentalNoiseService
+        {
+            public readonly List<string> Kinds = new List<string>();
+            public bool Report(EnvironmentalNoiseEvent noise)
+            {
+                Kinds.Add(noise.NoiseKind);
+                return true;
+            }
+        }
+
+        private sealed class ThrowingBundy : IBundySummonProvider
+        {
+            public bool IsBundyActiveOnMoon() => throw new InvalidOperationException("no moon");
+            public bool TryResolvePortalSpotNear(Vector3 origin, GameNetcodeStuff.PlayerControllerB activator, out BundyPortalSpot spot) => throw new InvalidOperationException();
+            public bool TrySummonBundyAtPortal(BundyPortalSpot spot, GameNetcodeStuff.PlayerControllerB huntedTarget) => throw new InvalidOperationException();
+        }
+    }
+}
