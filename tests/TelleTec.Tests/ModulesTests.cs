@@ -7,6 +7,8 @@ using TelleTec.Modules.Environment;
 using TelleTec.Modules.Layout;
 using TelleTec.Modules.Monitor;
 using TelleTec.Modules.Possession;
+using TelleTec.Modules.Security;
+using TelleTec.Modules.ShipSystems;
 using TelleTec.Moons;
 using TelleTec.Players;
 using TelleTec.Saves;
@@ -134,6 +136,50 @@ namespace TelleTec.Tests
             Assert.Same(provider, BundySummonRegistry.Provider);
             BundySummonRegistry.Unregister(provider);
             Assert.Null(BundySummonRegistry.Provider);
+        }
+
+        [Fact]
+        public void SecurityLine_ReplacesItsOwnRow_WithoutStackingOrBlankRows()
+        {
+            string once = FacilitySecurityText.WithStatus("Moon: Rend\nWeather: Snow", FacilitySecurityText.Active);
+            string twice = FacilitySecurityText.WithStatus(once, FacilitySecurityText.Inactive);
+
+            Assert.Equal("Moon: Rend\nWeather: Snow\nFACILITY SECURITY: INACTIVE", twice);
+            Assert.Equal("Moon: Rend\r\nWeather: Snow", FacilitySecurityText.WithoutStatus("Moon: Rend\r\nFACILITY SECURITY: ACTIVE\r\nWeather: Snow"));
+            Assert.Equal("Moon: Rend", FacilitySecurityText.WithStatus(once.Replace("\nWeather: Snow", ""), ""));
+            Assert.Equal("FACILITY SECURITY: ACTIVE (soon)", FacilitySecurityText.WithoutStatus("FACILITY SECURITY: ACTIVE (soon)"));
+        }
+
+        [Fact]
+        public void QuotaPresentation_NotifiesEachChangeOnce_PastAThrowingSubscriber()
+        {
+            ShipPresentationScopes.ResetForTests();
+            var seen = new List<bool>();
+            Action<bool> throws = _ => throw new InvalidOperationException("subscriber fault");
+            Action<bool> records = active => seen.Add(active);
+            ShipPresentationScopes.QuotaPresentationChanged += throws;
+            ShipPresentationScopes.QuotaPresentationChanged += records;
+
+            ShipPresentationScopes.SetQuotaPresentation(true, 3);
+            ShipPresentationScopes.SetQuotaPresentation(true, 4);
+            ShipPresentationScopes.SetQuotaPresentation(false, 0);
+
+            Assert.Equal(new[] { true, false }, seen);
+            Assert.Equal(0, ShipPresentationScopes.QuotaPresentationQuota);
+            ShipPresentationScopes.QuotaPresentationChanged -= throws;
+            ShipPresentationScopes.QuotaPresentationChanged -= records;
+        }
+
+        [Fact]
+        public void BindingLabel_NamesTheBoundKey_AndSaysUnboundForNoAction()
+        {
+            var use = new UnityEngine.InputSystem.InputAction("Use");
+            use.bindings.Add(new UnityEngine.InputSystem.InputBinding { path = "<Mouse>/leftButton", groups = "KeyboardAndMouse" });
+            UnityEngine.InputSystem.InputSystem.actions = ScriptableObject.CreateInstance<UnityEngine.InputSystem.InputActionAsset>();
+            UnityEngine.InputSystem.InputSystem.actions.Actions.Add(use);
+
+            Assert.Equal("Left Mouse", TelleTec.Bindings.BindingLabel.Of(TelleTec.Bindings.BindingLabel.Vanilla("use")));
+            Assert.Equal(TelleTec.Bindings.BindingLabel.Unbound, TelleTec.Bindings.BindingLabel.Of(TelleTec.Bindings.BindingLabel.Vanilla("Jump")));
         }
 
         private sealed class CountingSurface : IMonitorSurfaceBinding
