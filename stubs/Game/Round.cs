@@ -17,6 +17,7 @@ public partial class StartOfRound : NetworkBehaviour
     public bool shipLeftAutomatically;
     public bool allPlayersDead;
     public bool localPlayerUsingController;
+    public ManualCameraRenderer mapScreen;
     public bool shipHasLanded;
     public bool inShipPhase = true;
     public bool shipIsLeaving;
@@ -158,6 +159,7 @@ public partial class RoundManager : NetworkBehaviour
 
     public float scrapValueMultiplier = 1f;
     public SelectableLevel currentLevel;
+    public List<Animator> allPoweredLightsAnimators = new List<Animator>();
 
     private void Awake()
     {
@@ -234,4 +236,10 @@ namespace GameNetcodeStuff
 public partial class QuickMenuManager : MonoBehaviour
 {
     public GameObject menuContainer;
+}
+
+public partial class ManualCameraRenderer : NetworkBehaviour
+{
+    public MeshRenderer mesh;
+    public int materialIndex;
 }

@@ -44,6 +44,7 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => _bools[id] = value;
         public bool GetBool(int id) => _bools.TryGetValue(id, out bool value) && value;
+        public bool GetBool(string name) => GetBool(StringToHash(name));
         public void Play(int stateNameHash, int layer, float normalizedTime) => _state = stateNameHash;
         public void Play(string stateName, int layer, float normalizedTime) => _state = StringToHash(stateName);
         public bool HasState(int layerIndex, int stateID) => States.Contains(stateID);

@@ -111,3 +111,12 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>Marks a static method the engine runs once when the game loads.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed partial class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    {
+    }
+}

@@ -114,9 +114,9 @@ internal sealed class GeneralImprovementsMonitorLease
             case SurfaceSet.WholeWall:
                 return GeneralImprovementsMonitors.EnumerateAllSurfaces();
             case SurfaceSet.AnnouncementMirrored:
-                return GeneralImprovementsMonitors.EnumerateAnnouncementSurfaces(mirrored: true);
+                return GeneralImprovementsMonitors.EnumerateAnnouncementSurfaces(mirror: true);
             default:
-                return GeneralImprovementsMonitors.EnumerateAnnouncementSurfaces(mirrored: false);
+                return GeneralImprovementsMonitors.EnumerateAnnouncementSurfaces(mirror: false);
         }
     }
 

@@ -1,19 +1,11 @@
 /*
- * Tells whether a node of any hierarchy lies under an object named MonitorWall, through a struct
- * interface that lets callers wrap their own node type.
+ * Tells whether a node of any hierarchy lies under an object named MonitorWall, through the struct
+ * interface IMonitorWallNode that lets callers wrap their own node type.
  */
 using System;
 
 namespace TelviVia.Core.Compat
 {
-    internal interface IMonitorWallNode<TNode>
-        where TNode : struct, IMonitorWallNode<TNode>
-    {
-        bool Exists { get; }
-        string Name { get; }
-        TNode Parent { get; }
-    }
-
     internal static class MonitorWallHierarchy
     {
         internal const string WallName = "MonitorWall";

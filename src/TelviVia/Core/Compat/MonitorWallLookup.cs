@@ -40,8 +40,8 @@ namespace TelviVia.Core.Compat
         /// </summary>
         internal static GameObject FindScreenObject(MonitorWallScreen screen)
         {
-            // Panel maps to Cube.001 and every other enum value maps to SingleScreen.
-            return GameObject.Find(screen == MonitorWallScreen.Panel ? WallScenePath + "/Cube.001" : WallScenePath + "/SingleScreen");
+            // Cube001 maps to Cube.001 and every other enum value maps to SingleScreen.
+            return GameObject.Find(screen == MonitorWallScreen.Cube001 ? WallScenePath + "/Cube.001" : WallScenePath + "/SingleScreen");
         }
 
         internal static MeshRenderer FindScreenRenderer(MonitorWallScreen screen)
@@ -61,7 +61,7 @@ namespace TelviVia.Core.Compat
             // With no StartOfRound instance or no elevator transform this yields null and never
             // throws.
             Transform screenTransform = StartOfRound.Instance != null && StartOfRound.Instance.elevatorTransform != null
-                ? StartOfRound.Instance.elevatorTransform.Find(screen == MonitorWallScreen.Panel ? WallShipPath + "/Cube.001" : WallShipPath + "/SingleScreen")
+                ? StartOfRound.Instance.elevatorTransform.Find(screen == MonitorWallScreen.Cube001 ? WallShipPath + "/Cube.001" : WallShipPath + "/SingleScreen")
                 : null;
             return screenTransform != null ? screenTransform.GetComponent<MeshRenderer>() : null;
         }
