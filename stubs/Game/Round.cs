@@ -243,3 +243,22 @@ public partial class ManualCameraRenderer : NetworkBehaviour
     public MeshRenderer mesh;
     public int materialIndex;
 }
+
+public partial class EnemyAI : NetworkBehaviour
+{
+    public EnemyType enemyType;
+    public bool isEnemyDead;
+}
+
+public partial class TimeOfDay : MonoBehaviour
+{
+    public static TimeOfDay Instance { get; set; }
+
+    public float normalizedTimeOfDay;
+    public int numberOfHours = 18;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+}

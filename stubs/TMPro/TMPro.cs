@@ -13,6 +13,21 @@ namespace TMPro
         Dynamic,
     }
 
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257,
+        Top = 258,
+        Left = 513,
+        Center = 514,
+        Right = 516,
+        MidlineLeft = 8705,
+        Midline = 8706,
+    }
+
+    public partial class TMP_SpriteAsset : ScriptableObject
+    {
+    }
+
     public partial struct FaceInfo
     {
         public string familyName { get; set; }
@@ -66,6 +81,18 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
         public TMP_FontAsset font { get; set; }
         public Material fontSharedMaterial { get; set; }
+        public TMP_SpriteAsset spriteAsset { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public bool enableWordWrapping { get; set; } = true;
+        public bool enableAutoSizing { get; set; }
+        public float fontSizeMin { get; set; }
+        public float fontSizeMax { get; set; }
+        public Vector4 margin { get; set; }
+        public RectTransform rectTransform => GetComponent<RectTransform>();
+
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
+        {
+        }
 
         public void SetCharArray(char[] sourceText, int start, int length) => text = new string(sourceText, start, length);
 

@@ -59,8 +59,8 @@ namespace UnityEngine
 
     public partial class Texture : Object
     {
-        public int width { get; set; }
-        public int height { get; set; }
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
     }
 
     public partial class Texture2D : Texture

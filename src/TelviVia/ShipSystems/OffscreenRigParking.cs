@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TelviVia.ShipSystems.Rendering;
 
 namespace TelviVia.ShipSystems
 {

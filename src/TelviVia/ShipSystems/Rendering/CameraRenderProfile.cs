@@ -491,6 +491,27 @@ namespace TelviVia.ShipSystems.Rendering
             data.customRenderingSettings = true;
         }
 
+        /// <summary>
+        /// Undoes EnsureCustomRendering once nothing needs it: no role and no field still held by
+        /// a profile or a lease. The camera's own frame settings, mask and custom flag come back.
+        /// </summary>
+        private static void RelaxCustomRendering(CameraState state)
+        {
+            if (!state.CustomHeld || state.Role != CameraRenderRole.None || state.Fields.Count > 0)
+            {
+                return;
+            }
+            state.CustomHeld = false;
+            HDAdditionalCameraData data = state.Data;
+            if (state.OriginalCustomRendering || data == null)
+            {
+                return;
+            }
+            data.renderingPathCustomFrameSettings = state.SavedSettings;
+            data.renderingPathCustomFrameSettingsOverrideMask = state.SavedMask;
+            data.customRenderingSettings = false;
+        }
+
         private static void SetProfileField(
             CameraState state,
             FrameSettingsField field,
