@@ -230,6 +230,8 @@ namespace GameNetcodeStuff
         public ulong actualClientId;
         public Camera gameplayCamera;
         public QuickMenuManager quickMenuManager;
+        public Sprite grabItemIcon;
+        public bool isPlayerControlled;
     }
 }
 
@@ -248,6 +250,17 @@ public partial class EnemyAI : NetworkBehaviour
 {
     public EnemyType enemyType;
     public bool isEnemyDead;
+    public bool isOutside;
+    public bool isInsidePlayerShip;
+    public bool moveTowardsDestination;
+    public Vector3 destination;
+
+    public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false)
+    {
+        destination = position;
+        moveTowardsDestination = true;
+        return true;
+    }
 }
 
 public partial class TimeOfDay : MonoBehaviour
@@ -260,5 +273,52 @@ public partial class TimeOfDay : MonoBehaviour
     private void Awake()
     {
         Instance = this;
+    }
+}
+
+[System.Serializable]
+public partial class InteractEvent
+{
+    private readonly List<System.Action<PlayerControllerB>> _listeners = new List<System.Action<PlayerControllerB>>();
+
+    public void AddListener(System.Action<PlayerControllerB> call) => _listeners.Add(call);
+    public void RemoveListener(System.Action<PlayerControllerB> call) => _listeners.Remove(call);
+    public void Invoke(PlayerControllerB player) => _listeners.ForEach(listener => listener(player));
+}
+
+[System.Serializable]
+public partial class InteractEventFloat
+{
+}
+
+/// <summary>The game's interactable trigger: a press runs onInteract while interactable.</summary>
+public partial class InteractTrigger : MonoBehaviour
+{
+    public bool interactable = true;
+    public string hoverTip;
+    public string disabledHoverTip;
+    public Sprite hoverIcon;
+    public Sprite disabledHoverIcon;
+    public bool oneHandedItemAllowed;
+    public bool twoHandedItemAllowed;
+    public bool holdInteraction;
+    public float timeToHold;
+    public float timeToHoldSpeedMultiplier;
+    public bool interactCooldown;
+    public float cooldownTime;
+    public bool disableTriggerMesh;
+    public InteractEvent onInteract;
+    public InteractEvent onInteractEarly;
+    public InteractEvent onInteractEarlyOtherClients;
+    public InteractEvent onStopInteract;
+    public InteractEvent onCancelAnimation;
+    public InteractEventFloat holdingInteractEvent;
+
+    public void Interact(Transform playerTransform)
+    {
+        if (interactable)
+        {
+            onInteract?.Invoke(playerTransform.GetComponent<PlayerControllerB>());
+        }
     }
 }

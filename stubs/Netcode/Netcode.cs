@@ -272,6 +272,7 @@ namespace Unity.Netcode
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
+        public bool IsOwner => IsServer;
     }
 
     public partial class NetworkSpawnManager

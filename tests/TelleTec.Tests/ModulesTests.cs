@@ -210,3 +210,55 @@ namespace TelleTec.Tests
         }
     }
 }
+
+namespace TelleTec.Tests
+{
+    using GameNetcodeStuff;
+    using TelviVia.Facility.Stash;
+
+    [Collection(CoreScene.Collection)]
+    public class StashKeypadTests
+    {
+        [Fact]
+        public void KeypadButton_ForwardsPressesOnlyWhileTheClientTakesThem()
+        {
+            var client = new KeypadClient();
+            var keypad = new GameObject("Keypad").AddComponent<CompanyStashKeypadInteractor>();
+            keypad.Client = client;
+            var buttonObject = new GameObject("Button7");
+            buttonObject.AddComponent<BoxCollider>();
+            var button = buttonObject.AddComponent<CompanyStashKeypadButton>();
+            button.Owner = keypad;
+            button.Button = 7;
+            button.ConfigureTrigger();
+            var trigger = buttonObject.GetComponent<InteractTrigger>();
+            var player = new GameObject("Presser").AddComponent<PlayerControllerB>();
+
+            trigger.Interact(player.transform);
+            Assert.Equal(new[] { 7 }, client.Pressed);
+            Assert.Equal("Enter 7", trigger.hoverTip);
+
+            client.Locked = true;
+            button.RefreshState();
+            trigger.Interact(player.transform);
+            Assert.Equal(new[] { 7 }, client.Pressed);
+            Assert.Equal("[ Keypad unavailable ]", trigger.disabledHoverTip);
+        }
+
+        private sealed class KeypadClient : ICompanyStashKeypadClient
+        {
+            public readonly List<int> Pressed = new List<int>();
+            public bool Locked;
+            public bool IsKeypadInteractable() => !Locked;
+            public bool HasLocalKeypadInput => true;
+            public string GetKeypadButtonTip(int button) => "Enter " + button;
+            public string GetKeypadDisabledTip() => string.Empty;
+            public void PressKeypadButtonLocally(int button, PlayerControllerB player) => Pressed.Add(button);
+            public string GetKeypadLockedDisplayText() => string.Empty;
+            public CompanyStashKeypadDisplayState GetKeypadLockedDisplayState() => CompanyStashKeypadDisplayState.Normal;
+            public bool AllowsFallbackDisplayText => true;
+            public bool AllowsFallbackButtonVisuals => true;
+            public string MissingButtonVisualsWarning => string.Empty;
+        }
+    }
+}
