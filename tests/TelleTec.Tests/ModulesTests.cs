@@ -262,3 +262,23 @@ namespace TelleTec.Tests
         }
     }
 }
+
+namespace TelleTec.Tests
+{
+    using TelviVia.Core;
+
+    public class ZENRIRIXJsonTests
+    {
+        [Fact]
+        public void ParseThenWrite_KeepsKeyOrderAndValues_AndRejectsNonObjectsAndBrokenText()
+        {
+            ZENRIRIXJsonObject root = ZENRIRIXJson.Parse("{ \"b\": [1, 2.5, true, null], \"a\": { \"name\": \"Rend \\\"7\\\"\" } }");
+
+            Assert.Equal("{\"b\":[1,2.5,true,null],\"a\":{\"name\":\"Rend \\\"7\\\"\"}}", ZENRIRIXJson.Write(root, prettyPrint: false));
+            Assert.Equal("{\n    \"b\": [\n        1,\n        2.5,\n        true,\n        null\n    ],\n    \"a\": {\n        \"name\": \"Rend \\\"7\\\"\"\n    }\n}", ZENRIRIXJson.Write(root));
+            Assert.False(ZENRIRIXJson.TryParse("[1, 2]", out _, out string notObject));
+            Assert.Equal("document root is not a JSON object", notObject);
+            Assert.Null(ZENRIRIXJson.Parse("{ \"a\": "));
+        }
+    }
+}
