@@ -61,10 +61,32 @@ namespace UnityEngine
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public enum TextureFormat
+    {
+        RGBA32 = 4,
     }
 
     public partial class Texture2D : Texture
     {
+        private Color[] _pixels = new Color[0];
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            this.width = width;
+            this.height = height;
+            _pixels = new Color[width * height];
+        }
+
+        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
+
+        // Uploads the pixels to the graphics card in Unity; there is none here.
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+        }
     }
 
     public partial class Sprite : Object

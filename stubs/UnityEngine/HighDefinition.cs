@@ -2,6 +2,21 @@
 // their override mask, held as bits. Nothing is rendered.
 namespace UnityEngine.Rendering
 {
+    public enum BlendMode
+    {
+        Zero = 0,
+        One = 1,
+        SrcAlpha = 5,
+        OneMinusSrcAlpha = 10,
+    }
+
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2,
+    }
+
     public enum ShadowCastingMode
     {
         Off,

@@ -282,3 +282,37 @@ namespace TelleTec.Tests
         }
     }
 }
+
+namespace TelleTec.Tests
+{
+    using System.IO;
+    using TelviVia.Facility.Shared;
+
+    [Collection(CoreScene.Collection)]
+    public class FacilityAudioTests
+    {
+        [Fact]
+        public void AudioRequest_LoadsTheFileBesideThePlugin_ThenAnswersFromTheCache()
+        {
+            new GameObject("TelleTec").AddComponent<CorePlugin>();
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(FacilityAudioTests).Assembly.Location), "Audio");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "test-alarm.ogg"), new byte[] { 1, 2, 3 });
+            var owner = new GameObject("AudioOwner").AddComponent<OwnerBehaviour>();
+            var clips = new List<AudioClip>();
+
+            FacilityAudioClipLoader.Request(owner, "test-alarm.ogg", clips.Add);
+            FacilityAudioClipLoader.Request(owner, "test-alarm.ogg", clips.Add);
+            FacilityAudioClipLoader.Request(owner, "test-missing.ogg", clips.Add);
+
+            Assert.Equal(2, clips.Count);
+            Assert.Equal("ZENRIRIX_test-alarm", clips[0].name);
+            Assert.Same(clips[0], clips[1]);
+            Assert.Contains(Logger.Lines, l => l.Contains("Missing facility audio 'test-missing.ogg'"));
+        }
+
+        private sealed class OwnerBehaviour : MonoBehaviour
+        {
+        }
+    }
+}

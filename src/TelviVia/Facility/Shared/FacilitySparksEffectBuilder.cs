@@ -115,7 +115,7 @@ internal static class FacilitySparksEffectBuilder
             _sparksMaterial = FacilitySmokeEffectBuilder.CreateParticleMaterial(
                 "ZENRIRIX_FacilitySparks",
                 new Color(1f, 0.9f, 0.65f, 1f),
-                isAdditive: true);
+                additive: true);
         }
 
         return _sparksMaterial;
