@@ -97,8 +97,12 @@ terminal.buyableItemsList = new[] { flashlight, flashlight, flashlight };
 terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Cruiser" } };
 terminal.SetItemSales();
 Console.WriteLine($"host: terminal sale slots {terminal.itemSalesPercentages.Length}");
+entrance.isEntranceToBuilding = true;
+entrance.entrancePoint = new GameObject("FacilityInside").transform;
+GameNetworkManager.Instance.localPlayerController = player;
 entrance.StartOpeningEntrance();
 entrance.TeleportPlayer();
+Console.WriteLine($"host: player inside the facility {player.isInsideFactory}");
 
 // The module handshake: a suite member publishes its module on the host; a client whose copy of it
 // is an older revision connects and announces its manifest; the host's verdict comes back.

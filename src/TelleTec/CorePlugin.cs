@@ -73,6 +73,8 @@ namespace TelleTec
 
         private static CorePluginHost _host;
 
+        private static HarmonyLib.Harmony _containment;
+
         private void Awake()
         {
             // Instance and Log are set first because the sinks wired below call Log when they
@@ -94,6 +96,13 @@ namespace TelleTec
             // Probed as an ordinary BepInEx plugin-info read, never by reflecting into another assembly.
             HudSurfaceOwnership.PluginLoadedProbe = ownerId => { foreach (string key in Chainloader.PluginInfos.Keys) if (string.Equals(key, ownerId, StringComparison.OrdinalIgnoreCase)) return true; return false; };
             TerminalSalesCapacity.Initialize();
+            // The containment-breach patches keep entrances shut while the facility lockdown is on.
+            if (_containment == null)
+            {
+                _containment = new HarmonyLib.Harmony(PluginGuid + ".containment");
+                _containment.PatchAll(typeof(TelviVia.Contracts.ContainmentBreach.ContainmentExitBlockPatch));
+                _containment.PatchAll(typeof(TelviVia.Contracts.ContainmentBreach.ContainmentEntranceOpenBlockPatch));
+            }
             MonitorArbiter.SubscribeToShipLayout();
             MonitorArbiter.SubscribeToRoundEvents();
             RoundEventPatches.Install();

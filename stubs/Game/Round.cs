@@ -120,9 +120,17 @@ public partial class EntranceTeleport : NetworkBehaviour
 {
     public bool isEntranceToBuilding;
     public int entranceId;
+    public Transform entrancePoint;
 
+    /// <summary>Moves the local player to the entrance point (the other side of the door).</summary>
     public void TeleportPlayer()
     {
+        PlayerControllerB player = GameNetworkManager.Instance?.localPlayerController;
+        if (player != null && entrancePoint != null)
+        {
+            player.transform.position = entrancePoint.position;
+            player.isInsideFactory = isEntranceToBuilding;
+        }
     }
 
     public void StartOpeningEntrance()

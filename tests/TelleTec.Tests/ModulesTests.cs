@@ -316,3 +316,34 @@ namespace TelleTec.Tests
         }
     }
 }
+
+namespace TelleTec.Tests
+{
+    using GameNetcodeStuff;
+    using TelviVia.Facility.Lockdown;
+
+    [Collection(CoreScene.Collection)]
+    public class ContainmentTests
+    {
+        [Fact]
+        public void Lockdown_BlocksEntranceTeleports_UntilItEnds()
+        {
+            new GameObject("TelleTec").AddComponent<CorePlugin>();
+            var player = new GameObject("Walker").AddComponent<PlayerControllerB>();
+            GameNetworkManager.Instance.localPlayerController = player;
+            var entrance = new GameObject("MainEntrance").AddComponent<EntranceTeleport>();
+            entrance.isEntranceToBuilding = true;
+            entrance.entrancePoint = new GameObject("Inside").transform;
+            entrance.entrancePoint.position = new Vector3(0f, -200f, 0f);
+
+            LockdownGates.Active = true;
+            entrance.TeleportPlayer();
+            Assert.False(player.isInsideFactory);
+
+            LockdownGates.Active = false;
+            entrance.TeleportPlayer();
+            Assert.True(player.isInsideFactory);
+            Assert.Equal(-200f, player.transform.position.y);
+        }
+    }
+}
