@@ -20,6 +20,10 @@ public partial class HUDManager : MonoBehaviour
     public EndOfGameStatUIElements statsUIElements;
     public Animator endgameStatsAnimator;
     public Animator playersFiredAnimator;
+    public Animator gameOverAnimator;
+    public TextMeshProUGUI chatText;
+    public TMP_InputField chatTextField;
+    public Image PTTIcon;
     public PlayerLevel[] playerLevels = new PlayerLevel[0];
     public int localPlayerLevel;
     public int localPlayerXP;

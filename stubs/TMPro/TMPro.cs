@@ -90,8 +90,23 @@ namespace TMPro
         public Vector4 margin { get; set; }
         public RectTransform rectTransform => GetComponent<RectTransform>();
 
+        public int maxVisibleCharacters { get; set; } = 99999;
+        public TMP_TextInfo textInfo { get; private set; }
+
+        // Measured as a monospaced line: half the font size per character, one row per line.
+        public float preferredWidth => GetPreferredValues(text).x;
+
+        public Vector2 GetPreferredValues(string value)
+        {
+            string[] lines = (value ?? string.Empty).Split('\n');
+            int longest = 0;
+            foreach (string line in lines) longest = System.Math.Max(longest, line.Length);
+            return new Vector2(longest * fontSize * 0.5f, lines.Length * fontSize);
+        }
+
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
+            textInfo = new TMP_TextInfo { lineCount = (text ?? string.Empty).Split('\n').Length };
         }
 
         public void SetCharArray(char[] sourceText, int start, int length) => text = new string(sourceText, start, length);
@@ -99,6 +114,17 @@ namespace TMPro
         public void UpdateMeshPadding()
         {
         }
+    }
+
+    public partial class TMP_TextInfo
+    {
+        public int lineCount;
+    }
+
+    public partial class TMP_InputField : UnityEngine.EventSystems.UIBehaviour
+    {
+        public RectTransform textViewport { get; set; }
+        public TMP_Text textComponent { get; set; }
     }
 
     public partial class TextMeshProUGUI : TMP_Text

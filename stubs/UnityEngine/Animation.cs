@@ -32,6 +32,7 @@ namespace UnityEngine
         private int _state;
 
         public bool keepAnimatorStateOnDisable { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
         public HashSet<int> States { get; } = new HashSet<int>();
 
@@ -51,6 +52,16 @@ namespace UnityEngine
         public bool IsInTransition(int layerIndex) => false;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { shortNameHash = _state };
         public void Update(float deltaTime) => _triggers.Clear();
+    }
+
+    public partial class AnimationClip : Object
+    {
+        public float length { get; set; }
+    }
+
+    public partial class RuntimeAnimatorController : Object
+    {
+        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
     }
 
     public partial class AudioClip : Object

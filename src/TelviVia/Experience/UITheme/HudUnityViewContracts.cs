@@ -14,18 +14,6 @@ public interface IHudVitalsView
     float Play(HudMotionCue cue);
 }
 
-public interface IHudScanView
-{
-    void SetNodeCount(int active);
-    void SetNode(int index, in HudScanNode node);
-    void SetNodeClass(int index, int nodeClass);
-    void PlayNodeAppear(int index);
-    void HideNode(int index);
-    void SetTotal(string text, bool visible);
-    void PlayShow();
-    void PlayHide();
-}
-
 public interface IHudControlTipsView
 {
     void SetLine(int index, string text, float alpha, bool active);
