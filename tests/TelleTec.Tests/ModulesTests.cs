@@ -347,3 +347,62 @@ namespace TelleTec.Tests
         }
     }
 }
+
+namespace TelleTec.Tests
+{
+    using TelviVia.Experience.UITheme;
+
+    [Collection(CoreScene.Collection)]
+    public class RoundEndRankTests
+    {
+        [Fact]
+        public void LevelUpDuringTheRoundEnd_IsRecordedForTheReport_AndClearedWhenTheShipLeaves()
+        {
+            new GameObject("TelleTec").AddComponent<CorePlugin>();
+            var hud = new GameObject("RankHud").AddComponent<HUDManager>();
+            hud.playerLevels = new[]
+            {
+                new PlayerLevel { levelName = "Intern", XPMin = 0, XPMax = 50 },
+                new PlayerLevel { levelName = "Part-timer", XPMin = 50, XPMax = 100 },
+                new PlayerLevel { levelName = "Employee", XPMin = 100, XPMax = 200 },
+            };
+            hud.localPlayerXP = 40;
+
+            hud.SetPlayerLevelSmoothly(25);
+            HudRoundEndRank.Read("Part-timer", out int gain, out int tier, out string next, out int remaining, out bool promoted);
+            Assert.Equal((25, 1, "Employee", 35, true), (gain, tier, next, remaining, promoted));
+
+            StartOfRound.Instance.ShipLeave();
+            HudRoundEndRank.Read("Part-timer", out gain, out tier, out next, out remaining, out promoted);
+            Assert.Equal((0, -1, null, -1, false), (gain, tier, next, remaining, promoted));
+
+            hud.SetPlayerLevel(false, false, false);
+            HudRoundEndRank.Read("Intern", out gain, out tier, out _, out _, out promoted);
+            Assert.Equal((0, 0, false), (gain, tier, promoted));
+        }
+    }
+
+    public class HudDecodeTests
+    {
+        [Fact]
+        public void DecodeLine_ScramblesUntilItsLockStep_ThenSettlesToTheEscapedSource()
+        {
+            var text = new GameObject("DecodeText").AddComponent<TMPro.TextMeshProUGUI>();
+            var target = new HudDecodeText(text);
+            var line = new HudDecodeLine(64);
+            line.Begin("SCRAP<40", 1f);
+
+            Assert.True(line.Decode(0, 2, 8, 7, false, 1f));
+            target.Write(line);
+            string early = text.text;
+            Assert.True(line.Settle());
+            target.Write(line);
+            int version = line.Version;
+
+            Assert.DoesNotContain("SCRAP", early);
+            Assert.Contains("SCRAP<noparse><</noparse>40", text.text);
+            Assert.False(line.Settle());
+            Assert.Equal(version, line.Version);
+        }
+    }
+}
