@@ -158,7 +158,7 @@ internal sealed class HudDeathSequence
         {
             _lines[line] = new HudDecodeLine(HudDeathLog.LineCapacity);
         }
-        _texts[(int)HudDeathText.Cause] = new HudDecodeLine(HudDeathLog.CauseCap);
+        _texts[(int)HudDeathText.CauseWord] = new HudDecodeLine(HudDeathLog.CauseCap);
         _texts[(int)HudDeathText.Where] = new HudDecodeLine(HudDeathLog.WhereCapacity);
         _texts[(int)HudDeathText.TagName] = new HudDecodeLine(HudDeathLog.TagCap);
         _texts[(int)HudDeathText.Headline] = new HudDecodeLine(Headline.Length);
@@ -177,7 +177,7 @@ internal sealed class HudDeathSequence
         Array.Clear(_lineApplied, 0, _lineApplied.Length);
         // The texts are loaded now but decode from their own start steps; the where line alone
         // uses the dim alpha.
-        _texts[(int)HudDeathText.Cause].Begin(log.CauseWord, 1f);
+        _texts[(int)HudDeathText.CauseWord].Begin(log.CauseWord, 1f);
         _texts[(int)HudDeathText.Where].Begin(log.Where, _dim);
         _texts[(int)HudDeathText.TagName].Begin(log.TagName, TagNameAlpha);
         _texts[(int)HudDeathText.Headline].Begin(Headline, 1f);

@@ -129,9 +129,9 @@ namespace TelviVia.Experience.UITheme
                 // A lane's timings come from its card 0's controller and apply to all three cards
                 // in that lane.
                 AnimationClip[] clips = ClipsOf(_animators[lane * CardCount]);
-                _showSeconds[lane] = ClipSeconds(clips, "Show", ShowFallbackSeconds);
-                _hideSeconds[lane] = ClipSeconds(clips, "Hide", HideFallbackSeconds);
-                _warningSeconds[lane] = ClipSeconds(clips, "Warning", WarningFallbackSeconds);
+                _showSeconds[lane] = ClipSeconds(clips, "Show", HudNotificationPrefabRenderer.ShowFallbackSeconds);
+                _hideSeconds[lane] = ClipSeconds(clips, "Hide", HudNotificationPrefabRenderer.HideFallbackSeconds);
+                _warningSeconds[lane] = ClipSeconds(clips, "Warning", HudNotificationPrefabRenderer.WarningFallbackSeconds);
             }
         }
 
