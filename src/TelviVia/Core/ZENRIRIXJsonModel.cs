@@ -24,24 +24,12 @@ namespace TelviVia.Core
 
         internal override void WriteTo(StringBuilder builder, bool prettyPrint, int depth)
         {
-            builder.Append('{');
-            for (int i = 0; i < _members.Count; i++)
+            ZENRIRIXJsonContainer.Write(builder, prettyPrint, depth, '{', '}', _members.Count, i =>
             {
-                if (i > 0) builder.Append(',');
-                if (prettyPrint) builder.Append('\n');
-                ZENRIRIXJson.AppendIndent(builder, prettyPrint, depth + 1);
                 ZENRIRIXJson.WriteEscapedString(builder, _members[i].Key);
                 builder.Append(prettyPrint ? ": " : ":");
                 _members[i].Value.WriteTo(builder, prettyPrint, depth + 1);
-            }
-
-            if (prettyPrint && _members.Count > 0)
-            {
-                builder.Append('\n');
-                ZENRIRIXJson.AppendIndent(builder, prettyPrint, depth);
-            }
-
-            builder.Append('}');
+            });
         }
     }
 
@@ -53,22 +41,35 @@ namespace TelviVia.Core
 
         internal override void WriteTo(StringBuilder builder, bool prettyPrint, int depth)
         {
-            builder.Append('[');
-            for (int i = 0; i < _items.Count; i++)
+            ZENRIRIXJsonContainer.Write(builder, prettyPrint, depth, '[', ']', _items.Count,
+                i => _items[i].WriteTo(builder, prettyPrint, depth + 1));
+        }
+    }
+
+    /// <summary>
+    /// Writes an object's or array's items between its brackets: comma-separated, and with pretty
+    /// printing each on its own line one level in, the closing bracket back at the container's level.
+    /// </summary>
+    internal static class ZENRIRIXJsonContainer
+    {
+        internal static void Write(StringBuilder builder, bool prettyPrint, int depth, char open, char close, int count, Action<int> writeItem)
+        {
+            builder.Append(open);
+            for (int i = 0; i < count; i++)
             {
                 if (i > 0) builder.Append(',');
                 if (prettyPrint) builder.Append('\n');
                 ZENRIRIXJson.AppendIndent(builder, prettyPrint, depth + 1);
-                _items[i].WriteTo(builder, prettyPrint, depth + 1);
+                writeItem(i);
             }
 
-            if (prettyPrint && _items.Count > 0)
+            if (prettyPrint && count > 0)
             {
                 builder.Append('\n');
                 ZENRIRIXJson.AppendIndent(builder, prettyPrint, depth);
             }
 
-            builder.Append(']');
+            builder.Append(close);
         }
     }
 
