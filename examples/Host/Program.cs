@@ -4,6 +4,7 @@
 // subscribes to the core's round events and offers quota rewards through the core's public API,
 // and prints what comes back; the plug-in's own log goes to the console.
 using System;
+using System.Linq;
 using TelleTec;
 using TelleTec.Diagnostics;
 using TelleTec.Lifecycle;
@@ -86,6 +87,36 @@ Console.WriteLine($"host: scan shows {string.Join(", ", hud.nodesOnScreen.Conver
 
 round.ShipLeave();
 round.EndOfGame(0, 1, 0);
+
+// The game fills its end-of-round screen: two crew rows with their state icons and notes, and the
+// quota counters. A theme reads that screen through the core's round-end source, as a theme
+// plug-in does, and gets the report rows its card lays out.
+var stats = hud.statsUIElements = new EndOfGameStatUIElements { aliveIcon = new Sprite(), deceasedIcon = new Sprite() };
+TMPro.TextMeshProUGUI Label(string text)
+{
+    var label = new GameObject("Label").AddComponent<TMPro.TextMeshProUGUI>();
+    label.text = text;
+    return label;
+}
+stats.playerNamesText = new[] { Label("Host"), Label(""), Label("Crewmate") };
+stats.playerNotesText = new[] { Label("Notes: \n* Most profitable\n"), Label(""), Label("Cause of Death:\n* Unknown\n") };
+stats.playerStates = new UnityEngine.UI.Image[3];
+for (int i = 0; i < 3; i++)
+{
+    stats.playerStates[i] = new GameObject("State" + i).AddComponent<UnityEngine.UI.Image>();
+    stats.playerStates[i].sprite = i == 2 ? stats.deceasedIcon : stats.aliveIcon;
+}
+stats.quotaNumerator = Label("150");
+stats.quotaDenominator = Label("130");
+stats.gradeLetter = Label("B");
+hud.FillEndGameStats();
+var report = new TelviVia.Experience.UITheme.HudRoundEndVanillaSource();
+report.ReadReport(hud);
+foreach (var row in report.Current.Rows.Take(report.Current.RowCount))
+{
+    Console.WriteLine($"host: report row {row.Name} ({row.StateName}): {string.Join(" | ", row.NoteLines.Select(line => line.Text))}");
+}
+Console.WriteLine($"host: report grade {report.Current.EffectiveGrade}, {string.Join(", ", report.Current.FooterCells.Select(cell => cell.Label + " " + cell.Value))}");
 round.SetShipReadyToLand();
 round.shipHasLanded = true;
 round.inShipPhase = false;

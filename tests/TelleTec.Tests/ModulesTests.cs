@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Logging;
 using TelleTec.Modules;
 using TelleTec.Modules.Bundy;
@@ -379,6 +380,30 @@ namespace TelleTec.Tests
             hud.SetPlayerLevel(false, false, false);
             HudRoundEndRank.Read("Intern", out gain, out tier, out _, out _, out promoted);
             Assert.Equal((0, 0, false), (gain, tier, promoted));
+        }
+
+        [Fact]
+        public void ReportRows_PackPastBlankSlots_WithTheirStateAndNotesWithoutHeadings()
+        {
+            TMPro.TextMeshProUGUI Label(string text)
+            {
+                var label = new GameObject("ReportLabel").AddComponent<TMPro.TextMeshProUGUI>();
+                label.text = text;
+                return label;
+            }
+            var hud = new GameObject("ReportHud").AddComponent<HUDManager>();
+            var stats = hud.statsUIElements = new EndOfGameStatUIElements { deceasedIcon = new Sprite() };
+            stats.playerNamesText = new[] { Label(" "), Label("Crewmate") };
+            stats.playerNotesText = new[] { Label(""), Label("Cause of Death:\n* Unknown\n> Drowned\n") };
+            stats.playerStates = new[] { new GameObject("A").AddComponent<UnityEngine.UI.Image>(), new GameObject("B").AddComponent<UnityEngine.UI.Image>() };
+            stats.playerStates[1].sprite = stats.deceasedIcon;
+
+            var report = new HudRoundEndVanillaSource();
+            report.ReadReport(hud);
+
+            HudRoundEndRow row = Assert.Single(report.Current.Rows.Take(report.Current.RowCount));
+            Assert.Equal((1, "Crewmate", HudRoundEndState.StateDead), (row.Slot, row.Name, row.StateName));
+            Assert.Equal(new[] { "Unknown", "Drowned" }, row.NoteLines.Select(line => line.Text));
         }
     }
 
