@@ -21,6 +21,7 @@ public partial class StartOfRound : NetworkBehaviour
     public bool shipHasLanded;
     public bool inShipPhase = true;
     public bool shipIsLeaving;
+    public int collidersAndRoomMaskAndDefault = ~0;
 
     private void Awake()
     {
@@ -168,10 +169,27 @@ public partial class RoundManager : NetworkBehaviour
     public float scrapValueMultiplier = 1f;
     public SelectableLevel currentLevel;
     public List<Animator> allPoweredLightsAnimators = new List<Animator>();
+    public DunGen.RuntimeDungeon dungeonGenerator;
+    public DungeonFlowType[] dungeonFlowTypes = new DungeonFlowType[0];
+    public MineshaftElevatorController currentMineshaftElevator;
 
     private void Awake()
     {
         Instance = this;
+    }
+
+    /// <summary>Where the facility's main entrance (id 0) stands, inside or outside, at its door or where it lets players out.</summary>
+    public static Vector3 FindMainEntrancePosition(bool atEntrancePoint, bool outside)
+    {
+        foreach (EntranceTeleport entrance in FindObjectsOfType<EntranceTeleport>())
+        {
+            if (entrance.entranceId == 0 && entrance.isEntranceToBuilding == outside)
+            {
+                return atEntrancePoint && entrance.entrancePoint != null ? entrance.entrancePoint.position : entrance.transform.position;
+            }
+        }
+
+        return Vector3.zero;
     }
 
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
@@ -329,4 +347,28 @@ public partial class InteractTrigger : MonoBehaviour
             onInteract?.Invoke(playerTransform.GetComponent<PlayerControllerB>());
         }
     }
+}
+
+public partial class AdjacentRoomCullingModified : MonoBehaviour
+{
+    public Dictionary<DunGen.Tile, List<Renderer>> tileRenderers = new Dictionary<DunGen.Tile, List<Renderer>>();
+}
+
+public partial class DungeonFlowType
+{
+    public DunGen.Graph.DungeonFlow dungeonFlow;
+}
+
+public partial class MineshaftElevatorController : MonoBehaviour
+{
+    public Transform elevatorTopPoint;
+    public Transform elevatorBottomPoint;
+}
+
+public partial class TerminalAccessibleObject : MonoBehaviour
+{
+}
+
+public partial class DoorLock : MonoBehaviour
+{
 }

@@ -16,6 +16,31 @@ namespace Unity.Collections
         TempJob = 3,
         Persistent = 4,
     }
+
+    public enum NativeArrayOptions
+    {
+        UninitializedMemory,
+        ClearMemory,
+    }
+
+    public partial struct NativeArray<T> where T : struct
+    {
+        private readonly T[] _items;
+
+        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
+        {
+            _items = new T[length];
+        }
+
+        public bool IsCreated => _items != null;
+        public int Length => _items?.Length ?? 0;
+
+        public T this[int index]
+        {
+            get => _items[index];
+            set => _items[index] = value;
+        }
+    }
 }
 
 namespace Unity.Netcode

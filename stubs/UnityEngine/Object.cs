@@ -115,6 +115,9 @@ namespace UnityEngine
             }
         }
 
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
+            FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
+
         public static Object[] FindObjectsOfType(Type type)
         {
             lock (Live)
@@ -321,6 +324,18 @@ namespace UnityEngine
         }
 
         public bool CompareTag(string value) => tag == value;
+    }
+
+    public enum FindObjectsInactive
+    {
+        Exclude,
+        Include,
+    }
+
+    public enum FindObjectsSortMode
+    {
+        None,
+        InstanceID,
     }
 
     public partial class Component : Object

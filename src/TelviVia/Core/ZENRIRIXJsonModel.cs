@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using UnityEngine;
 
 namespace TelviVia.Core
 {
@@ -20,6 +21,59 @@ namespace TelviVia.Core
             int index = _members.FindIndex(member => member.Key == key);
             if (index >= 0) _members[index] = new KeyValuePair<string, ZENRIRIXJsonValue>(key, value);
             else _members.Add(new KeyValuePair<string, ZENRIRIXJsonValue>(key, value));
+        }
+
+        internal ZENRIRIXJsonValue Get(string key) => _members.Find(member => member.Key == key).Value;
+
+        // Typed reads give the fallback when the key is missing or holds another kind of value.
+        internal string GetString(string key, string fallback) => Get(key) is ZENRIRIXJsonString text ? text.Value : fallback;
+        internal double GetNumber(string key, double fallback) => Get(key) is ZENRIRIXJsonNumber number ? number.Value : fallback;
+        internal int GetInt(string key, int fallback) => (int)GetNumber(key, fallback);
+        internal float GetFloat(string key, float fallback) => (float)GetNumber(key, fallback);
+        internal bool GetBool(string key, bool fallback) => Get(key) is ZENRIRIXJsonBool flag ? flag.Value : fallback;
+        internal ZENRIRIXJsonArray GetArray(string key) => Get(key) as ZENRIRIXJsonArray;
+
+        /// <summary>A vector is written as an object with x, y and z; missing parts read as zero.</summary>
+        internal Vector3 GetVector3(string key) => Get(key) is ZENRIRIXJsonObject v
+            ? new Vector3(v.GetFloat("x", 0f), v.GetFloat("y", 0f), v.GetFloat("z", 0f))
+            : Vector3.zero;
+
+        /// <summary>The array's strings, skipping its other values; empty when the key is missing.</summary>
+        internal List<string> GetStringList(string key)
+        {
+            var list = new List<string>();
+            ZENRIRIXJsonArray array = GetArray(key);
+            for (int i = 0; array != null && i < array.Count; i++)
+                if (array[i] is ZENRIRIXJsonString text) list.Add(text.Value);
+            return list;
+        }
+
+        internal void SetString(string key, string value) => Set(key, value == null ? new ZENRIRIXJsonNull() : new ZENRIRIXJsonString(value));
+        internal void SetInt(string key, int value) => Set(key, new ZENRIRIXJsonNumber(value));
+        internal void SetFloat(string key, float value) => Set(key, new ZENRIRIXJsonNumber(value));
+        internal void SetBool(string key, bool value) => Set(key, new ZENRIRIXJsonBool(value));
+
+        internal void SetVector3(string key, Vector3 value)
+        {
+            var v = new ZENRIRIXJsonObject();
+            v.SetFloat("x", value.x);
+            v.SetFloat("y", value.y);
+            v.SetFloat("z", value.z);
+            Set(key, v);
+        }
+
+        internal ZENRIRIXJsonArray SetArray(string key)
+        {
+            var array = new ZENRIRIXJsonArray();
+            Set(key, array);
+            return array;
+        }
+
+        internal void SetStringList(string key, IEnumerable<string> values)
+        {
+            ZENRIRIXJsonArray array = SetArray(key);
+            foreach (string value in values ?? Array.Empty<string>())
+                array.Add(new ZENRIRIXJsonString(value));
         }
 
         internal override void WriteTo(StringBuilder builder, bool prettyPrint, int depth)
@@ -38,6 +92,19 @@ namespace TelviVia.Core
         private readonly List<ZENRIRIXJsonValue> _items = new List<ZENRIRIXJsonValue>();
 
         internal void Add(ZENRIRIXJsonValue value) => _items.Add(value);
+
+        internal int Count => _items.Count;
+
+        internal ZENRIRIXJsonValue this[int index] => _items[index];
+
+        internal ZENRIRIXJsonObject GetObject(int index) => _items[index] as ZENRIRIXJsonObject;
+
+        internal ZENRIRIXJsonObject AddObject()
+        {
+            var item = new ZENRIRIXJsonObject();
+            Add(item);
+            return item;
+        }
 
         internal override void WriteTo(StringBuilder builder, bool prettyPrint, int depth)
         {

@@ -413,7 +413,7 @@ namespace TelviVia.Facility.Interior
                     priorReachable,
                     recomputeEvaluated,
                     recomputeReachable,
-                    3) == InteriorEntranceAnchorPolicy.ValidatedRecompute.RestoreSuspendedVeto)
+                    3) == InteriorEntranceAnchorPolicy.ValidatedRecomputeOutcome.AcceptValidated)
             {
                 // The policy can choose restore for a round that was never suppressed. Then the
                 // fresh validated verdicts simply stand and nothing is logged.
@@ -1085,7 +1085,7 @@ namespace TelviVia.Facility.Interior
                 tilesEvaluated,
                 tilesReachable,
                 3);
-            if (step == InteriorEntranceAnchorPolicy.EntranceRecoveryStep.KeepVeto)
+            if (step == InteriorEntranceAnchorPolicy.EntranceRecoveryStep.None)
             {
                 return step;
             }
@@ -1115,7 +1115,7 @@ namespace TelviVia.Facility.Interior
                     return step;
                 }
 
-                if (step == InteriorEntranceAnchorPolicy.EntranceRecoveryStep.KeepVeto)
+                if (step == InteriorEntranceAnchorPolicy.EntranceRecoveryStep.None)
                 {
                     CoreDiagnostics.Log?.LogInfo(
                         $"[ZENRIRIX.InteriorAnchor] REACHABILITY_ANCHOR_REFRESH context={context} outcome=unchanged anchors={refreshed.Count} tilesEvaluated={tilesEvaluated} tilesReachable={tilesReachable}. The validated facility entrances re-resolved to themselves, so the reachability veto stays on for this scan.");
@@ -1898,9 +1898,9 @@ namespace TelviVia.Facility.Interior
                 }
             }
 
-            // Compares tiers by enum order: every tier from TransitFirst upward is a transit
+            // Compares tiers by enum order: every tier from TransitStrict upward is a transit
             // fallback.
-            if (best.Verdict.Tier >= InteriorCandidateTier.TransitFirst)
+            if (best.Verdict.Tier >= InteriorCandidateTier.TransitStrict)
             {
                 CoreDiagnostics.Log?.LogWarning($"[MoonContracts] Interior injection for {profile} fell back to a transit tile '{best.Tile.name}' ({best.Metrics.RoomVerdict}): {roomCount} room tile(s) in the dungeon, none passed the hard gates.");
             }

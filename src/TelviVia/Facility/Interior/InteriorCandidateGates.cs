@@ -320,7 +320,7 @@ namespace TelviVia.Facility.Interior
             // non-room never reaches a room tier, however well it does on the gates.
             InteriorCandidateTier tier = passedRoom
                 ? (passedExploration ? InteriorCandidateTier.RoomStrict : InteriorCandidateTier.RoomRelaxed)
-                : (passedExploration ? InteriorCandidateTier.ConnectorStrict : InteriorCandidateTier.ConnectorRelaxed);
+                : (passedExploration ? InteriorCandidateTier.TransitStrict : InteriorCandidateTier.TransitRelaxed);
 
             string roomReason = passedRoom ? "room" : $"not a room ({m.RoomVerdict})";
             // A passing reason names the path kind; a failing one names only the first failed gate

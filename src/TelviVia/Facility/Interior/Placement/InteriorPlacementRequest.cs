@@ -50,6 +50,8 @@ public sealed class InteriorPlacementRequest
     public bool PreferImportantRoom { get; set; }
     public bool RequireImportantRoomWhenReviewed { get; set; }
     public bool EntranceReachabilityOnly { get; set; }
+    public bool HardDisallowHallway { get; set; }
+    public bool RequireArchitecturalBacking { get; set; }
     public float MinTileAreaSquareMeters { get; set; }
     public bool JudgeTileByFloor { get; set; }
     public int VariantIndex { get; set; }

@@ -15,6 +15,50 @@ using TelleTec;
 using TelleTec.Diagnostics;
 using TelleTec.Interop;
 
+public readonly struct InteriorPlacementReviewHint
+{
+    public readonly bool HasAnyReview;
+    public readonly bool ImportantRoom;
+    public readonly bool MainframeCandidate;
+    public readonly bool CompanyStashCandidate;
+    public readonly float ObjectiveScore;
+    public readonly float CameraScoreBonus;
+    public readonly int PositiveCount;
+    public readonly int HardRejectCount;
+    public readonly int SkyboxRejectCount;
+    public readonly int FurnitureRejectCount;
+    public readonly int MainframeRejectCount;
+    public readonly int CompanyStashRejectCount;
+
+    internal InteriorPlacementReviewHint(
+        bool hasAnyReview,
+        bool importantRoom,
+        bool mainframeCandidate,
+        bool companyStashCandidate,
+        float objectiveScore,
+        float cameraScoreBonus,
+        int positiveCount,
+        int hardRejectCount,
+        int skyboxRejectCount,
+        int furnitureRejectCount,
+        int mainframeRejectCount,
+        int companyStashRejectCount)
+    {
+        HasAnyReview = hasAnyReview;
+        ImportantRoom = importantRoom;
+        MainframeCandidate = mainframeCandidate;
+        CompanyStashCandidate = companyStashCandidate;
+        ObjectiveScore = objectiveScore;
+        CameraScoreBonus = cameraScoreBonus;
+        PositiveCount = positiveCount;
+        HardRejectCount = hardRejectCount;
+        SkyboxRejectCount = skyboxRejectCount;
+        FurnitureRejectCount = furnitureRejectCount;
+        MainframeRejectCount = mainframeRejectCount;
+        CompanyStashRejectCount = companyStashRejectCount;
+    }
+}
+
 internal static class InteriorPlacementReviewHints
 {
     // Reflection against LethalCCTV, resolved on first use. Review tooling must never be a

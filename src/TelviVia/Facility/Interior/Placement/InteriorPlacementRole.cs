@@ -15,6 +15,7 @@ namespace TelviVia.Facility.Interior.Placement
         GenericCeilingFixture,
         BreachRoomProp,
         LargeFloorFixtureBackToWall,
-        FreeStandingFloorProp
+        FreeStandingFloorProp,
+        RoomCenterProp
     }
 }

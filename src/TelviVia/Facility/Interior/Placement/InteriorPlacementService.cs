@@ -1025,13 +1025,13 @@ namespace TelviVia.Facility.Interior.Placement
                 {
                     // Room classification is always strict here, even on relaxed tiers; the alcove
                     // rung is exempt.
-                    if (!TileRoomClassifierRuntime.IsRoom(tile, strict: true))
+                    if (!TileRoomClassifierRuntime.IsRoom(tile, strictShape: true))
                     {
                         rejects.Record("tile", tier, "tile-not-room");
                         if (DetailedRejectLogging)
                         {
                             LogDetailedReject(
-                                $"[ZENRIRIX.InteriorPlacement] PLAN_REJECT role={request.Role} tile='{tile.name}' source=tile tier={tier} reasons=tile-not-room:{TileRoomClassifierRuntime.Classify(tile, strict: true)}");
+                                $"[ZENRIRIX.InteriorPlacement] PLAN_REJECT role={request.Role} tile='{tile.name}' source=tile tier={tier} reasons=tile-not-room:{TileRoomClassifierRuntime.Classify(tile, strictShape: true)}");
                         }
 
                         return false;
@@ -1050,7 +1050,7 @@ namespace TelviVia.Facility.Interior.Placement
                 // A tile that cannot be reached from an entrance cannot be serviced.
                 var entranceOrigins =
                     InteriorEntranceAnchorPolicy.OriginsFor(request.EntranceReachabilityOnly);
-                bool entranceReachable = entranceOrigins == EntranceReachabilityOrigins.AnchorPathOnly
+                bool entranceReachable = entranceOrigins == InteriorEntranceAnchorPolicy.ReachabilityOrigins.EntrancesOnly
                     ? InteriorAnchorService.IsTileReachableFromEntrance(tile, entrances)
                     : InteriorAnchorService.IsTileReachableWithoutLift(tile, entrances);
                 if (!entranceReachable)

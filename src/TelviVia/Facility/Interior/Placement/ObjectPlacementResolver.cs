@@ -25,7 +25,8 @@ namespace TelviVia.Facility.Interior.Placement
         Stair,
         Catwalk,
         Connector,
-        Entrance
+        Entrance,
+        LargeOpenRoom
     }
 
     /// <summary>
@@ -87,7 +88,8 @@ namespace TelviVia.Facility.Interior.Placement
         /// PlayerRoute is bit 23, value 8388608. The int backing holds single bits through bit 30;
         /// a flag at 1 &lt;&lt; 31 would be negative.
         /// </summary>
-        PlayerRoute = 1 << 23
+        PlayerRoute = 1 << 23,
+        ControlVisibility = 1 << 24
     }
 
     /// <summary>

@@ -480,7 +480,7 @@ namespace TelviVia.Facility.Interior.Placement
         {
             // Policy derived from EntranceReachabilityOnly.
             var origins = InteriorEntranceAnchorPolicy.OriginsFor(request.EntranceReachabilityOnly);
-            return origins != InteriorEntranceAnchorPolicy.RouteOrigins.MainEntrance
+            return origins != InteriorEntranceAnchorPolicy.ReachabilityOrigins.EntrancesOnly
                 ? InteriorAnchorService.HasEntranceOrLiftRoute(interactionPoint, entrances, out routeDistance)
                 : InteriorAnchorService.TryGetEntrancePathDistance(interactionPoint, out routeDistance, entrances);
         }
