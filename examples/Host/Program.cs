@@ -158,3 +158,56 @@ Console.WriteLine($"host: client still connected {client.IsConnectedClient}");
 
 GameNetworkManager.Instance.ResetSavedGameValues();
 GameNetworkManager.Instance.Disconnect();
+
+// The facility interior: the host's generator lays out a small dungeon of three tiles (an entrance
+// hall, a corridor and a storage room, each with a floor and four walls, joined by doorways), and a
+// suite member asks the core's interior placement for a wall spot for a safe, as another plug-in does.
+var dungeon = new GameObject("Dungeon").AddComponent<DunGen.Dungeon>();
+DunGen.Tile Room(string name, float x, float length)
+{
+    var tile = new GameObject(name).AddComponent<DunGen.Tile>();
+    tile.transform.position = new Vector3(x, -100f, 0f);
+    tile.Bounds = new Bounds(new Vector3(x, -98.5f, 0f), new Vector3(length, 3f, 8f));
+    tile.Placement.Position = tile.transform.position;
+    tile.Dungeon = dungeon;
+    void Slab(Vector3 center, Vector3 size)
+    {
+        var slab = new GameObject(name + "Slab").AddComponent<BoxCollider>();
+        slab.transform.position = center;
+        slab.size = size;
+    }
+    Slab(new Vector3(x, -100.1f, 0f), new Vector3(length, 0.2f, 8.4f));
+    Slab(new Vector3(x, -98.5f, 4.1f), new Vector3(length, 3f, 0.2f));
+    Slab(new Vector3(x, -98.5f, -4.1f), new Vector3(length, 3f, 0.2f));
+    dungeon.AllTiles.Add(tile);
+    return tile;
+}
+DunGen.Tile hall = Room("EntranceHall", 0f, 8f), corridor = Room("Corridor", 8f, 8f), storage = Room("StorageRoom", 16f, 8f);
+void Join(DunGen.Tile a, DunGen.Tile b)
+{
+    var from = new GameObject(a.name + "Door").AddComponent<DunGen.Doorway>();
+    var to = new GameObject(b.name + "Door").AddComponent<DunGen.Doorway>();
+    from.transform.position = to.transform.position = (a.Bounds.center + b.Bounds.center) * 0.5f + Vector3.down * 1.5f;
+    (from.Tile, to.Tile, from.ConnectedDoorway, to.ConnectedDoorway) = (a, b, to, from);
+    a.UsedDoorways.Add(from);
+    b.UsedDoorways.Add(to);
+}
+Join(hall, corridor);
+Join(corridor, storage);
+var inside = new GameObject("MainEntranceInside").AddComponent<EntranceTeleport>();
+inside.transform.position = new Vector3(-3f, -100f, 0f);
+RoundManager.Instance.dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<DunGen.RuntimeDungeon>();
+RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon = dungeon;
+var safe = new TelviVia.Facility.Interior.Placement.InteriorPlacementRequest
+{
+    Role = TelviVia.Facility.Interior.Placement.InteriorPlacementRole.VaultWallOrFloorSafe,
+    Footprint = TelviVia.Facility.Interior.Placement.FixtureFootprint.Vault(0.05f),
+    MinEntranceDistance = 6f,
+    DebugLabel = "example-safe",
+};
+bool placed = TelviVia.Facility.Interior.Placement.InteriorPlacementService.TryBuildPlan(safe, out var plan);
+Console.WriteLine(placed
+    ? $"host: safe placed in {plan.Pose.TileName} at {plan.Pose.Position} facing {plan.Pose.Forward} ({plan.FallbackTier})"
+    : "host: safe not placed");
+RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon = new GameObject("EmptyDungeon").AddComponent<DunGen.Dungeon>();
+Console.WriteLine($"host: safe placed in an empty dungeon {TelviVia.Facility.Interior.Placement.InteriorPlacementService.TryBuildPlan(safe, out _)}");
