@@ -8,7 +8,8 @@ namespace TelleTec.Tests
 {
     // A dungeon of three tiles in a row, laid out as the host's generator would: an entrance hall,
     // a corridor and a storage room, each with a floor and two long walls, joined by doorways; the
-    // facility's main entrance stands inside the hall.
+    // facility's main entrance stands inside the hall. The round (StartOfRound) holds the layer mask
+    // that floor probes use.
     public sealed class InteriorScene
     {
         public readonly Dungeon Dungeon;
@@ -17,6 +18,7 @@ namespace TelleTec.Tests
         public InteriorScene()
         {
             new GameObject("RoundManager").AddComponent<RoundManager>();
+            StartOfRound.Instance ??= new GameObject("StartOfRound").AddComponent<StartOfRound>();
             Dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();
             EntranceOnly = new GameObject("EntranceOnlyDungeon").AddComponent<Dungeon>();
             Tile hall = Room(Dungeon, "EntranceHall", 0f), corridor = Room(Dungeon, "Corridor", 8f), storage = Room(Dungeon, "StorageRoom", 16f);
