@@ -7,7 +7,9 @@ using TelleTec.Modules.Bundy;
 using TelleTec.Modules.Environment;
 using TelleTec.Modules.Layout;
 using TelleTec.Modules.Monitor;
+using TelleTec.Modules.Objectives;
 using TelleTec.Modules.Possession;
+using TelleTec.Modules.Routes;
 using TelleTec.Modules.Security;
 using TelleTec.Modules.ShipSystems;
 using TelleTec.Moons;
@@ -191,6 +193,92 @@ namespace TelleTec.Tests
             public void Apply(MonitorLease lease) => Applied++;
             public bool IsAvailable => true;
             public MonitorSurfaceInfo Info => new MonitorSurfaceInfo("layout.monitor", MonitorSurfaceBacking.OwnedTexture);
+        }
+
+        [Fact]
+        public void FinaleRoutes_AnswerAsNoFinale_WithoutAPolicyOrWhenItThrows_AndForwardOtherwise()
+        {
+            Assert.True(FinaleRoutes.IsRouteVisibleInCatalogue(3, null));
+            Assert.False(FinaleRoutes.ShouldBlockRouteAttempt(3));
+            Assert.False(FinaleRoutes.TryGetForcedRoute(out int route, out string constellation));
+            Assert.Equal((-1, ""), (route, constellation));
+
+            var policy = new FinalePolicy { ForcedRoute = 7 };
+            ModuleCapabilityRegistry.Register("zenririx.quota.finale_routes", policy);
+            Assert.True(FinaleRoutes.TryGetForcedRoute(out route, out constellation));
+            Assert.Equal((7, "Rend"), (route, constellation));
+            Assert.True(FinaleRoutes.ShouldBlockRouteAttempt(2));
+            Assert.Equal("", FinaleRoutes.GetRouteDenialText(2));
+            policy.ForcedRoute = -1;
+            Assert.False(FinaleRoutes.TryGetForcedRoute(out route, out _));
+            policy.Throws = true;
+            Assert.True(FinaleRoutes.IsRouteVisibleInCatalogue(3, null));
+            Assert.False(FinaleRoutes.IsFinaleActive);
+            ModuleCapabilityRegistry.Unregister("zenririx.quota.finale_routes", policy);
+        }
+
+        [Fact]
+        public void Objectives_ComeFromTheRegisteredDirectory_SignalsAskedByNormalisedId_FaultsGiveNothing()
+        {
+            var directory = new Objectives();
+            Assert.Empty(ObjectiveDirectory.GetActiveObjectives());
+            ModuleCapabilityRegistry.Register("zenririx.objectives", directory);
+            ModuleCapabilityRegistry.Register("zenririx.escalations", directory);
+
+            ObjectiveDescriptor objective = Assert.Single(ObjectiveDirectory.GetActiveObjectives());
+            Assert.Equal(("Collect samples", false, ObjectiveKinds.Tally), (objective.Text, objective.IsComplete, ObjectiveKinds.Project(false, objective.Total)));
+            Assert.Equal(4, ObjectiveDirectory.GetObjectiveRevision());
+            Assert.True(ObjectiveDirectory.HasEscalationSignal(" Alarm_On "));
+            Assert.False(ObjectiveDirectory.HasEscalationSignal("  "));
+            directory.Throws = true;
+            Assert.Empty(ObjectiveDirectory.GetActiveObjectives());
+            Assert.False(ObjectiveDirectory.GetActiveEscalation().IsActive);
+            ModuleCapabilityRegistry.Unregister("zenririx.objectives", directory);
+            ModuleCapabilityRegistry.Unregister("zenririx.escalations", directory);
+        }
+
+        [Fact]
+        public void HudSuppression_HidesAGroupWhileAnyHolderHoldsIt_AndHandsBackItsAlpha()
+        {
+            var group = new GameObject("SuppressedHud").AddComponent<CanvasGroup>();
+            group.alpha = 0.8f;
+
+            TelviVia.Experience.UITheme.HudSuppressionRegistry.Suppress(group, "theme");
+            TelviVia.Experience.UITheme.HudSuppressionRegistry.Suppress(group, "station");
+            Assert.Equal((0f, 2), (group.alpha, TelviVia.Experience.UITheme.HudSuppressionRegistry.HolderCount(group)));
+            Assert.False(TelviVia.Experience.UITheme.HudSuppressionRegistry.Release(group, "theme"));
+            Assert.Equal(0f, group.alpha);
+            Assert.True(TelviVia.Experience.UITheme.HudSuppressionRegistry.Release(group, "station"));
+            Assert.Equal(0.8f, group.alpha);
+            Assert.False(TelviVia.Experience.UITheme.HudSuppressionRegistry.IsSuppressed(group));
+        }
+
+        private sealed class FinalePolicy : IFinaleRoutePolicy
+        {
+            public int ForcedRoute;
+            public bool Throws;
+            public bool IsFinaleActive => Throws ? throw new InvalidOperationException("finale") : true;
+            public void EnsureCatalogueFilterInstalled() { }
+            public bool TryGetForcedRoute(out int routeIndex, out string constellationName)
+            {
+                (routeIndex, constellationName) = (ForcedRoute, "Rend");
+                return true;
+            }
+            public bool IsRouteVisibleInCatalogue(int routeIndex, object level) => Throws ? throw new InvalidOperationException("catalogue") : false;
+            public bool IsHiddenConstellationName(string displayName) => false;
+            public bool IsHiddenMoonName(string moonName) => false;
+            public bool ShouldBlockRouteAttempt(int requestedLevelIndex) => requestedLevelIndex != ForcedRoute;
+            public string GetRouteDenialText(int requestedLevelIndex) => null;
+        }
+
+        private sealed class Objectives : IObjectiveDirectory, IEscalationDirectory
+        {
+            public bool Throws;
+            public IReadOnlyList<ObjectiveDescriptor> GetActiveObjectives() =>
+                Throws ? throw new InvalidOperationException("objectives") : new[] { new ObjectiveDescriptor(" samples ", "Collect samples", 1, 3) };
+            public int ObjectiveRevision => 4;
+            public EscalationDescriptor GetActiveEscalation() => Throws ? throw new InvalidOperationException("escalation") : new EscalationDescriptor("alarm", "Alarm", true);
+            public bool HasSignal(string signalId) => signalId == "alarm_on";
         }
 
         private sealed class NoiseListener : IEnvironmentalNoiseService
