@@ -517,5 +517,18 @@ namespace TelleTec.Tests
             Assert.False(line.Settle());
             Assert.Equal(version, line.Version);
         }
+
+        [Fact]
+        public void ScanNodeMotion_ScramblesUntilTheBoxIsIn_ThenDecodesAndSwaps_ThenSettlesOnItsOwnBarcode()
+        {
+            var motion = new HudScanNodeMotion();
+            motion.Appear(0f);
+
+            HudScanNodeDraw early = motion.Evaluate(0.02f), decoding = motion.Evaluate(0.11f), settled = motion.Evaluate(0.36f);
+
+            Assert.Equal((HudScanTextPhase.Scramble, HudScanBarcodePhase.None, 0f), (early.TextPhase, early.BarcodePhase, early.TagAlpha));
+            Assert.Equal((HudScanTextPhase.Decode, 1, HudScanBarcodePhase.Swap), (decoding.TextPhase, decoding.TextStep, decoding.BarcodePhase));
+            Assert.Equal((HudScanTextPhase.Settled, HudScanBarcodePhase.Own), (settled.TextPhase, settled.BarcodePhase));
+        }
     }
 }

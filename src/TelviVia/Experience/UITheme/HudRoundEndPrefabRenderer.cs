@@ -2,7 +2,7 @@
  * Mounts one shared round-end card per card root and lets several round-end surfaces join it. Each
  * HudRoundEndPrefabRenderer resolves the card root and page from the screen root through its
  * callbacks, reuses a card already found there or has its HudRoundEndCardRenderer mount a new one,
- * installs the report page for the ScoreCardProgression surface, then joins the card.
+ * installs the report page for the Report surface, then joins the card.
  * HudRoundEndCardRenderer hands the card root to its base renderer through a Mount object that
  * holds it only during AttachCard, so the mount parent and the stock chosen in CreateAttachment
  * both belong to that root. HudRoundEndStock holds one surface's copied, filtered path lists.
@@ -44,8 +44,8 @@ namespace TelviVia.Experience.UITheme
             Func<string, Sprite> stateSprite = null)
         {
             // Casting to uint turns negative values into large ones, so this single comparison
-            // rejects values below zero and above Paper.
-            if ((uint)panel > (uint)HudRoundEndPanel.Paper)
+            // rejects values below zero and above Fired.
+            if ((uint)panel > (uint)HudRoundEndPanel.Fired)
                 throw new ArgumentOutOfRangeException(nameof(panel), panel, "Not a defined round-end panel.");
             // Only cardRootOf is required; a null pageOf makes every attach use the screen root as
             // the page.
@@ -54,6 +54,7 @@ namespace TelviVia.Experience.UITheme
             // the stock callback and the mount side.
             _card = new HudRoundEndCardRenderer(source, stockOf, mountBesideCardRoot);
             _pageOf = pageOf;
+            _stateSprite = stateSprite;
             Panel = panel;
         }
 
@@ -89,13 +90,13 @@ namespace TelviVia.Experience.UITheme
                 card = HudRoundEndCard.Open(cardRoot, shared, Panel);
             }
 
-            // This runs on every attach of the progression surface, whether the card was just
-            // opened or found, and only when a factory is set.
-            if (Panel == HudRoundEndPanel.ScoreCardProgression && ReportPageFactory != null)
+            // This runs on every attach of the report surface, whether the card was just opened or
+            // found, and only when a factory is set.
+            if (Panel == HudRoundEndPanel.Report && ReportPageFactory != null)
                 card.View.InstallReport(ReportPageFactory);
-            // RankTierColor and RevealDim are read here at join time, so set them before
+            // The state sprites and RankTierColor are read here at join time, so set them before
             // attaching.
-            return card.Join(Panel, page, RankTierColor, RevealDim);
+            return card.Join(Panel, page, _stateSprite, RankTierColor);
         }
 
         /// <summary>Opacity of the reveal stage's dim veil (1 = veil off, the default).</summary>
@@ -107,6 +108,7 @@ namespace TelviVia.Experience.UITheme
         private readonly HudRoundEndCardRenderer _card;
         private readonly Func<Transform, Transform> _cardRootOf;
         private readonly Func<Transform, Transform> _pageOf;
+        private readonly Func<string, Sprite> _stateSprite;
     }
 
     /// <summary>
@@ -240,6 +242,9 @@ namespace TelviVia.Experience.UITheme
             // HudRoundEndStock.None.
             return new HudRoundEndPrefabAttachment(binding, stock ?? HudRoundEndStock.None);
         }
+
+        private readonly Mount _mount;
+        private readonly Func<Transform, HudRoundEndStock> _stockOf;
 
         /// <summary>
         /// Shared mutable holder: the base renderer keeps a reference to its Parent method and

@@ -149,17 +149,17 @@ namespace TelviVia.Experience.UITheme
             // is fully visible. A negative step means they have not started.
             int step = HudMotionStep.Index(_growStart + FadeInSeconds, now);
             bool text = step >= 0;
-            // Steps 0 to 4 decode and step 5 onward degrades; before step 0 the text scrambles and
+            // Steps 0 to 4 decode and step 5 onward settles; before step 0 the text scrambles and
             // the tag stays hidden.
             var textPhase = text
-                ? (step <= LastDecodeStep ? HudScanTextPhase.Decode : HudScanTextPhase.Degrade)
+                ? (step <= LastDecodeStep ? HudScanTextPhase.Decode : HudScanTextPhase.Settled)
                 : HudScanTextPhase.Scramble;
 
             bool barcode = step >= 0;
-            // Steps 0 to 2 swap and step 3 onward splices.
+            // Steps 0 to 2 swap and step 3 onward shows the tag's own pattern.
             var barcodePhase = barcode
-                ? (step <= LastSwapStep ? HudScanBarcodePhase.Swap : HudScanBarcodePhase.Splice)
-                : HudScanBarcodePhase.Idle;
+                ? (step <= LastSwapStep ? HudScanBarcodePhase.Swap : HudScanBarcodePhase.Own)
+                : HudScanBarcodePhase.None;
 
             return new HudScanNodeDraw(
                 active: true,

@@ -1051,10 +1051,10 @@ namespace TelviVia.Experience.UITheme
         private void DrawBarcode(int t, in HudScanNodeDraw draw, int pattern, Vector2 topLeft)
         {
             // The barcode shows only for a pattern within the eight sprites and a phase other than
-            // Absent. The Own phase shows the tag's own pattern; any other phase swaps through
+            // None. The Own phase shows the tag's own pattern; any other phase swaps through
             // patterns chosen from the step and the tag seed.
             int shown = -1;
-            if ((uint)pattern < (uint)_barcodeSprites.Length && draw.BarcodePhase != HudScanBarcodePhase.Absent)
+            if ((uint)pattern < (uint)_barcodeSprites.Length && draw.BarcodePhase != HudScanBarcodePhase.None)
             {
                 shown = draw.BarcodePhase == HudScanBarcodePhase.Own
                     ? pattern
