@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx.Logging;
 using TelleTec.Modules;
@@ -9,6 +10,7 @@ using TelleTec.Modules.Layout;
 using TelleTec.Modules.Monitor;
 using TelleTec.Modules.Objectives;
 using TelleTec.Modules.Possession;
+using TelleTec.Modules.Presentation;
 using TelleTec.Modules.Routes;
 using TelleTec.Modules.Security;
 using TelleTec.Modules.ShipSystems;
@@ -251,6 +253,58 @@ namespace TelleTec.Tests
             Assert.True(TelviVia.Experience.UITheme.HudSuppressionRegistry.Release(group, "station"));
             Assert.Equal(0.8f, group.alpha);
             Assert.False(TelviVia.Experience.UITheme.HudSuppressionRegistry.IsSuppressed(group));
+        }
+
+        [Fact]
+        public void Presentation_RejectsEmptyRequests_AnswersNoSurfaceWithoutAProvider_AndForwardsNormalisedIds()
+        {
+            var request = new PresentationRequest("alert-1", " HUD.Center_Alert ", "example", "Power restored");
+            Assert.Equal(PresentationOutcome.Rejected, PresentationBroker.Present(new PresentationRequest("alert-1", "hud.center_alert", "example", "")));
+            Assert.Equal(PresentationOutcome.NoSurface, PresentationBroker.Present(request));
+
+            var provider = new Presenter();
+            ModuleCapabilityRegistry.Register("zenririx.presentation", provider);
+            Assert.Equal(PresentationOutcome.Presented, PresentationBroker.Present(request));
+            Assert.True(PresentationBroker.IsPresenting(" HUD.Center_Alert "));
+            PresentationBroker.Dismiss("alert-1");
+            Assert.False(PresentationBroker.IsPresenting(PresentationSurfaces.CenterAlert));
+            ModuleCapabilityRegistry.Unregister("zenririx.presentation", provider);
+        }
+
+        [Fact]
+        public void SplitConfigImport_CopiesMappedLegacyValuesOnce_AndLetsDestinationValuesWin()
+        {
+            Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+            string legacy = Path.Combine(BepInEx.Paths.ConfigPath, "Legacy.Import.cfg");
+            string destination = Path.Combine(BepInEx.Paths.ConfigPath, "Split.Import.cfg");
+            File.WriteAllText(legacy, "[Quota]\nRolloverDays = 4\nBonusCredits = 50\n[Other]\nUnrelated = 1\n");
+            File.WriteAllText(destination, "[Quota]\nBonusCredits = 80\n");
+            var source = new TelleTec.Configuration.SplitConfigImportSource("Legacy.Import.cfg",
+                (section, key) => section == "Quota" ? new TelleTec.Configuration.SplitConfigTarget("Quota", key) : null,
+                section => section == "Quota");
+
+            TelleTec.Configuration.SplitConfigImporter.ImportOnceSafely(null, null, "test", "Split.Import.cfg", source);
+            string imported = File.ReadAllText(destination);
+            File.WriteAllText(legacy, "[Quota]\nRolloverDays = 9\n");
+            TelleTec.Configuration.SplitConfigImporter.ImportOnceSafely(null, null, "test", "Split.Import.cfg", source);
+
+            Assert.Contains("RolloverDays = 4", imported);
+            Assert.Contains("BonusCredits = 80", imported);
+            Assert.DoesNotContain("BonusCredits = 50", imported);
+            Assert.DoesNotContain("Unrelated", imported);
+            Assert.Equal(imported, File.ReadAllText(destination));
+        }
+
+        private sealed class Presenter : IPresentationProvider
+        {
+            private readonly Dictionary<string, string> _shown = new Dictionary<string, string>();
+            public PresentationOutcome Present(PresentationRequest request)
+            {
+                _shown[request.RequestId] = request.SurfaceId;
+                return PresentationOutcome.Presented;
+            }
+            public void Dismiss(string requestId) => _shown.Remove(requestId);
+            public bool IsPresenting(string surfaceId) => _shown.ContainsValue(surfaceId);
         }
 
         private sealed class FinalePolicy : IFinaleRoutePolicy
