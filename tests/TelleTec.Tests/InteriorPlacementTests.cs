@@ -109,6 +109,38 @@ namespace TelleTec.Tests
         }
 
         [Fact]
+        public void AuthoredPlacement_RecordedInATile_ResolvesThere_AndForcesThatTileIntoItsFlow()
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(AuthoredInteriorPlacementStore.LocalProfilePath));
+            System.IO.File.Delete(AuthoredInteriorPlacementStore.LocalProfilePath);
+            var flow = ScriptableObject.CreateInstance<DunGen.Graph.DungeonFlow>();
+            flow.name = "TestFlow";
+            Tile storage = _scene.Dungeon.AllTiles[2];
+            var tileSet = ScriptableObject.CreateInstance<TileSet>();
+            tileSet.TileWeights.Weights.Add(new GameObjectChance(storage.gameObject, 1f, 1f, tileSet));
+            flow.Nodes.Add(new DunGen.Graph.GraphNode { TileSets = { tileSet } });
+            RoundManager.Instance.dungeonFlowTypes = new[] { new DungeonFlowType { dungeonFlow = flow } };
+            _scene.Use(_scene.Dungeon);
+            RoundManager.Instance.dungeonGenerator.Generator.DungeonFlow = flow;
+            var container = new GameObject("Container");
+            container.transform.position = new Vector3(17f, -200f, 2f);
+
+            Assert.True(AuthoredInteriorPlacementStore.RecordPlacement(container.transform, "blacksite-container", "c1", "", out string message), message);
+            Assert.True(AuthoredInteriorPlacementStore.TryResolvePoses("blacksite-container", out var poses));
+            AuthoredInteriorPlacementPose pose = Assert.Single(poses);
+            Assert.Equal(storage, pose.Tile);
+            Assert.True((pose.WorldPosition - container.transform.position).magnitude < 0.01f);
+
+            AuthoredInteriorTileInjectionService.ApplyForApprovedFlows(RoundManager.Instance, new[] { new IntWithRarity { id = 0, rarity = 100 } }, "blacksite-container");
+            TileInjectionRule rule = Assert.Single(flow.TileInjectionRules);
+            Assert.True(rule.IsRequired);
+            Assert.StartsWith("StorageRoom", rule.TileSet.TileWeights.Weights[0].Value.name);
+            AuthoredInteriorTileInjectionService.RestoreInjectedRules("test");
+            Assert.Empty(flow.TileInjectionRules);
+            RoundManager.Instance.dungeonGenerator.Generator.DungeonFlow = null;
+        }
+
+        [Fact]
         public void TileKind_ComesFromTheNameFirst_ThenTheTileSet_ThenTheShape()
         {
             var bounds = new Bounds(Vector3.zero, new Vector3(8f, 3f, 8f));
