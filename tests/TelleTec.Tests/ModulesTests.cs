@@ -307,6 +307,29 @@ namespace TelleTec.Tests
             public bool IsPresenting(string surfaceId) => _shown.ContainsValue(surfaceId);
         }
 
+        [Fact]
+        public void ShipPower_IsOnlineWithoutAPowerRuntime_FollowsOneThatIsInstalled_AndStaysOnlineWhenItFaults()
+        {
+            Assert.Equal((true, false), (ShipSystemsServices.IsShipPowerOnline, ShipSystemsServices.IsBatteryBroken));
+            var power = new ShipPower();
+            ModuleCapabilityRegistry.Register("zenririx.shipsystems.power", power);
+            Assert.Equal((false, true), (ShipSystemsServices.IsShipPowerOnline, ShipSystemsServices.IsBatteryBroken));
+            power.Throws = true;
+            Assert.Equal((true, false), (ShipSystemsServices.IsShipPowerOnline, ShipSystemsServices.IsBatteryBroken));
+            ModuleCapabilityRegistry.Unregister("zenririx.shipsystems.power", power);
+        }
+
+        private sealed class ShipPower : IShipPowerStatusProvider
+        {
+            public bool Throws;
+            public bool IsRestoreObjectiveActive => true;
+            public bool IsBatteryBroken => Throws ? throw new InvalidOperationException("battery") : true;
+            public bool IsShipPowerOnline => Throws ? throw new InvalidOperationException("power") : false;
+            public bool IsRestoreRecoveryActionableInOrbit => false;
+            public string RestoreRecoveryObjectiveText => "";
+            public bool IsAnyPlayerHoldingRestoreItem => false;
+        }
+
         private sealed class FinalePolicy : IFinaleRoutePolicy
         {
             public int ForcedRoute;
