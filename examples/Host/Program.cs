@@ -88,8 +88,8 @@ Console.WriteLine($"host: scan shows {string.Join(", ", hud.nodesOnScreen.Conver
 round.ShipLeave();
 round.EndOfGame(0, 1, 0);
 
-// The game fills its end-of-round screen: two crew rows with their state icons and notes, and the
-// quota counters. A theme reads that screen through the core's round-end source, as a theme
+// The game fills its end-of-round screen: two crew rows with their state icons and notes, the
+// quota counters and the level-up it plays (25 XP into the next rank). A theme reads that screen through the core's round-end source, as a theme
 // plug-in does, and gets the report rows its card lays out.
 var stats = hud.statsUIElements = new EndOfGameStatUIElements { aliveIcon = new Sprite(), deceasedIcon = new Sprite() };
 TMPro.TextMeshProUGUI Label(string text)
@@ -109,6 +109,15 @@ for (int i = 0; i < 3; i++)
 stats.quotaNumerator = Label("150");
 stats.quotaDenominator = Label("130");
 stats.gradeLetter = Label("B");
+hud.playerLevels = new[]
+{
+    new PlayerLevel { levelName = "Intern", XPMin = 0, XPMax = 50 },
+    new PlayerLevel { levelName = "Part-timer", XPMin = 50, XPMax = 100 },
+    new PlayerLevel { levelName = "Employee", XPMin = 100, XPMax = 200 },
+};
+hud.localPlayerXP = 40;
+hud.SetPlayerLevelSmoothly(25);
+hud.playerLevelText = Label("Part-timer");
 hud.FillEndGameStats();
 var report = new TelviVia.Experience.UITheme.HudRoundEndVanillaSource();
 report.ReadReport(hud);
@@ -117,6 +126,7 @@ foreach (var row in report.Current.Rows.Take(report.Current.RowCount))
     Console.WriteLine($"host: report row {row.Name} ({row.StateName}): {string.Join(" | ", row.NoteLines.Select(line => line.Text))}");
 }
 Console.WriteLine($"host: report grade {report.Current.EffectiveGrade}, {string.Join(", ", report.Current.FooterCells.Select(cell => cell.Label + " " + cell.Value))}");
+Console.WriteLine($"host: report rank {report.Current.RankLabel} +{report.Current.RankGain} XP, next {report.Current.RankNext} in {report.Current.RankRemaining}");
 round.SetShipReadyToLand();
 round.shipHasLanded = true;
 round.inShipPhase = false;
