@@ -109,12 +109,8 @@ for (int i = 0; i < 3; i++)
 stats.quotaNumerator = Label("150");
 stats.quotaDenominator = Label("130");
 stats.gradeLetter = Label("B");
-hud.playerLevels = new[]
-{
-    new PlayerLevel { levelName = "Intern", XPMin = 0, XPMax = 50 },
-    new PlayerLevel { levelName = "Part-timer", XPMin = 50, XPMax = 100 },
-    new PlayerLevel { levelName = "Employee", XPMin = 100, XPMax = 200 },
-};
+PlayerLevel Rank(string name, int from, int to) => new PlayerLevel { levelName = name, XPMin = from, XPMax = to };
+hud.playerLevels = new[] { Rank("Intern", 0, 50), Rank("Part-timer", 50, 100), Rank("Employee", 100, 200) };
 hud.localPlayerXP = 40;
 hud.SetPlayerLevelSmoothly(25);
 hud.playerLevelText = Label("Part-timer");
