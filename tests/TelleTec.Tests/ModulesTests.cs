@@ -596,6 +596,27 @@ namespace TelleTec.Tests
         }
 
         [Fact]
+        public void DeathLog_NamesTheCauseOrItsNumber_CountsTheLootValue_AndFoldsItemsPastFourIntoOneRow()
+        {
+            var log = new HudDeathLog();
+            log.Begin("Crewmate", 3, "41 Experimentation", HudDeathLog.FormatClock(0.5f, 18f), 4, null);
+            var lost = new[]
+            {
+                HudDeathItem.From("Large axle", true, 40, false, null), HudDeathItem.From("Flashlight", false, 0, false, null),
+                HudDeathItem.From("Gold bar", true, 115, false, null), HudDeathItem.From("Brass bell", true, 12, false, null),
+                HudDeathItem.From("Toy robot", true, 30, false, null), HudDeathItem.From(null, false, 0, true, "Host"),
+            };
+            log.SettleItems(lost, lost.Length);
+
+            Assert.Equal(("41-EXPERIMENTATION", "3:00 PM", "[CAUSE 4]"), (log.Value(4), log.Value(5), log.Value(6)));
+            Assert.Equal("6 · $197", log.Value(7));
+            Assert.Equal(HudDeathLog.FixedLines + HudDeathLog.MaxItemRows, log.LineCount);
+            Assert.EndsWith("#0040", log.Value(8));
+            Assert.EndsWith("#----", log.Value(9));
+            Assert.Equal("[+3 MORE]", log.Value(11));
+        }
+
+        [Fact]
         public void ScanNodeMotion_ScramblesUntilTheBoxIsIn_ThenDecodesAndSwaps_ThenSettlesOnItsOwnBarcode()
         {
             var motion = new HudScanNodeMotion();
