@@ -330,6 +330,26 @@ namespace TelleTec.Tests
             public bool IsAnyPlayerHoldingRestoreItem => false;
         }
 
+        [Fact]
+        public void HudVisibility_FollowsTheLiveProbe_FallsBackToThePublishedReading_AndResetsToVisible()
+        {
+            TelleTec.Modules.Hud.GameplayUiVisibilitySignal.ResetForTests();
+            var heard = new List<bool>();
+            TelleTec.Modules.Hud.GameplayUiVisibilitySignal.Changed += heard.Add;
+
+            TelleTec.Modules.Hud.GameplayUiVisibilitySignal.Set(false);
+            TelleTec.Modules.Hud.GameplayUiVisibilitySignal.Set(false);
+            TelleTec.Modules.Hud.GameplayUiVisibilitySignal.InstallLiveProbe(() => true);
+            Assert.True(TelleTec.Modules.Hud.GameplayUiVisibilitySignal.IsVisible);
+            TelleTec.Modules.Hud.GameplayUiVisibilitySignal.InstallLiveProbe(() => throw new InvalidOperationException("probe"));
+            Assert.False(TelleTec.Modules.Hud.GameplayUiVisibilitySignal.IsVisible);
+            TelleTec.Modules.Hud.GameplayUiVisibilitySignal.Reset();
+
+            Assert.True(TelleTec.Modules.Hud.GameplayUiVisibilitySignal.IsVisible);
+            Assert.Equal(new[] { false, true }, heard);
+            TelleTec.Modules.Hud.GameplayUiVisibilitySignal.ResetForTests();
+        }
+
         private sealed class FinalePolicy : IFinaleRoutePolicy
         {
             public int ForcedRoute;
