@@ -509,6 +509,44 @@ namespace TelleTec.Tests
     using TelviVia.Facility.Lockdown;
 
     [Collection(CoreScene.Collection)]
+    public class SecurityPulseTests
+    {
+        [Fact]
+        public void Pulse_AimsInteriorMonstersAtTheNearestPlayerInside_OncePerCooldown_UnlessAimedAtASpot()
+        {
+            if (!(Unity.Netcode.NetworkManager.Singleton?.IsServer ?? false))
+                new GameObject("PulseHost").AddComponent<Unity.Netcode.NetworkManager>().StartHost();
+            StartOfRound round = StartOfRound.Instance ?? new GameObject("PulseRound").AddComponent<StartOfRound>();
+            PlayerControllerB[] before = round.allPlayerScripts;
+            PlayerControllerB Player(float x, bool inside)
+            {
+                var player = new GameObject("PulsePlayer").AddComponent<PlayerControllerB>();
+                player.transform.position = new Vector3(x, -300f, 0f);
+                (player.isPlayerControlled, player.isInsideFactory) = (true, inside);
+                return player;
+            }
+            round.allPlayerScripts = new[] { Player(50f, true), Player(5f, false), Player(20f, true) };
+            var monster = new GameObject("Monster").AddComponent<EnemyAI>();
+            var outside = new GameObject("OutsideMonster").AddComponent<EnemyAI>();
+            outside.isOutside = true;
+            TelviVia.Facility.Security.EnemyLocationPulseService.ResetRunState();
+
+            TelviVia.Facility.Security.EnemyLocationPulseService.PulseEnemies(new[] { monster, outside }, 100f);
+            Assert.Equal(new Vector3(20f, -300f, 0f), monster.destination);
+            Assert.False(outside.moveTowardsDestination);
+            round.allPlayerScripts[2].isInsideFactory = false;
+            TelviVia.Facility.Security.EnemyLocationPulseService.PulseEnemies(new[] { monster }, 110f);
+            Assert.Equal(new Vector3(20f, -300f, 0f), monster.destination);
+            TelviVia.Facility.Security.EnemyLocationPulseService.PulseEnemies(new[] { monster }, 120f);
+            Assert.Equal(new Vector3(50f, -300f, 0f), monster.destination);
+
+            Assert.Equal(1, TelviVia.Facility.Security.EnemyLocationPulseService.PulseEnemiesToward(new[] { monster, outside }, Vector3.zero, 121f, 60f));
+            TelviVia.Facility.Security.EnemyLocationPulseService.PulseEnemies(new[] { monster }, 150f);
+            Assert.Equal(Vector3.zero, monster.destination);
+            round.allPlayerScripts = before;
+        }
+    }
+
     public class ContainmentTests
     {
         [Fact]
