@@ -136,10 +136,19 @@ terminal.SetItemSales();
 Console.WriteLine($"host: terminal sale slots {terminal.itemSalesPercentages.Length}");
 entrance.isEntranceToBuilding = true;
 entrance.entrancePoint = new GameObject("FacilityInside").transform;
+entrance.entrancePoint.position = new Vector3(2f, -100f, -3f);
 GameNetworkManager.Instance.localPlayerController = player;
 entrance.StartOpeningEntrance();
 entrance.TeleportPlayer();
 Console.WriteLine($"host: player inside the facility {player.isInsideFactory}");
+
+// A monster inside the facility; the security pulse, as a suite member drives it, aims it at the
+// nearest player inside.
+round.allPlayerScripts = new[] { player };
+player.isPlayerControlled = true;
+var monster = new GameObject("Monster").AddComponent<EnemyAI>();
+TelviVia.Facility.Security.EnemyLocationPulseService.PulseEnemies(new[] { monster }, Time.realtimeSinceStartup);
+Console.WriteLine($"host: monster heads for {monster.destination} (player at {player.transform.position})");
 
 // The module handshake: a suite member publishes its module on the host; a client whose copy of it
 // is an older revision connects and announces its manifest; the host's verdict comes back.

@@ -554,7 +554,7 @@ namespace TelleTec.Tests
         {
             new GameObject("TelleTec").AddComponent<CorePlugin>();
             var player = new GameObject("Walker").AddComponent<PlayerControllerB>();
-            GameNetworkManager.Instance.localPlayerController = player;
+            (GameNetworkManager.Instance ?? new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>()).localPlayerController = player;
             var entrance = new GameObject("MainEntrance").AddComponent<EntranceTeleport>();
             entrance.isEntranceToBuilding = true;
             entrance.entrancePoint = new GameObject("Inside").transform;
