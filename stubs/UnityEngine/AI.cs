@@ -51,13 +51,18 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default;
-            if (!Physics.Raycast(sourcePosition + Vector3.up * maxDistance, Vector3.down, out RaycastHit floor, maxDistance * 2f, Physics.AllLayers, QueryTriggerInteraction.Ignore)
-                || (floor.point - sourcePosition).magnitude > maxDistance)
+            if (!Physics.Raycast(sourcePosition + Vector3.up * maxDistance, Vector3.down, out RaycastHit floor, maxDistance * 2f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
             {
                 return false;
             }
 
-            hit = new NavMeshHit { position = floor.point, distance = (floor.point - sourcePosition).magnitude, hit = true };
+            float distance = (floor.point - sourcePosition).magnitude;
+            if (distance > maxDistance)
+            {
+                return false;
+            }
+
+            hit = new NavMeshHit { position = floor.point, distance = distance, hit = true };
             return true;
         }
 
