@@ -7,9 +7,22 @@ using System;
 using System.Linq;
 using TelleTec;
 using TelleTec.Diagnostics;
+using TelleTec.Bindings;
 using TelleTec.Lifecycle;
+using TelleTec.Modules;
+using TelleTec.Modules.Bundy;
+using TelleTec.Modules.Environment;
+using TelleTec.Modules.Hud;
+using TelleTec.Modules.Layout;
+using TelleTec.Modules.Monitor;
 using TelleTec.Modules.Net;
+using TelleTec.Modules.Objectives;
+using TelleTec.Modules.Possession;
+using TelleTec.Modules.Presentation;
 using TelleTec.Modules.Quota;
+using TelleTec.Modules.Routes;
+using TelleTec.Modules.Security;
+using TelleTec.Modules.ShipSystems;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -170,6 +183,56 @@ announce.WriteValueSafe(manifest.Length);
 announce.WriteBytesSafe(manifest);
 client.CustomMessagingManager.SendNamedMessage(ModuleHandshakeMessages.AnnounceMessage, Unity.Netcode.NetworkManager.ServerClientId, announce);
 Console.WriteLine($"host: client still connected {client.IsConnectedClient}");
+
+// Another plug-in of the suite loads beside the core and offers its capabilities; the core answers
+// whoever asks for them, as the other plug-ins and the theme do.
+var suite = new GameObject("ExampleSuite").AddComponent<ExampleSuite>();
+foreach (string capability in new[] { ModuleCapabilities.FinaleRoutePolicy, "zenririx.objectives", "zenririx.escalations",
+    "zenririx.presentation", ModuleCapabilities.ShipPowerStatus, ModuleCapabilities.EnvironmentalNoise, ModuleCapabilities.FacilitySecurity })
+{
+    ModuleCapabilityRegistry.Register(capability, suite);
+}
+BundySummonRegistry.Register(suite);
+FinaleRoutes.TryGetForcedRoute(out int route, out string constellation);
+Console.WriteLine($"host: finale route {route} to {constellation}; route 3 blocked {FinaleRoutes.ShouldBlockRouteAttempt(3)}: {FinaleRoutes.GetRouteDenialText(3)}");
+ObjectiveDescriptor objective = ObjectiveDirectory.GetActiveObjectives()[0];
+Console.WriteLine($"host: objective {objective.Text} {objective.Complete}/{objective.Total}, escalation {ObjectiveDirectory.GetActiveEscalation().Title}, signal Alarm_On {ObjectiveDirectory.HasEscalationSignal(" Alarm_On ")}");
+PresentationBroker.Present(new PresentationRequest("alert-1", " HUD.Center_Alert ", "zenririx.example", "Battery low"));
+Console.WriteLine($"host: center alert up {PresentationBroker.IsPresenting(PresentationSurfaces.CenterAlert)}; ship power online {ShipSystemsServices.IsShipPowerOnline}: {ShipSystemsServices.RestoreRecoveryObjectiveText}");
+ShipPresentationScopes.QuotaPresentationChanged += active => Console.WriteLine($"host: quota presentation {(active ? "on" : "off")} for {ShipPresentationScopes.QuotaPresentationQuota}");
+ShipSystemsServices.SetQuotaPresentationActive(true, 130);
+EnvironmentalNoise.Report(" Ship_Horn ", 1f, 2f, 3f);
+if (BundySummonRegistry.IsBundyActiveOnMoon() && BundySummonRegistry.TryResolvePortalSpotNear(player.transform.position, player, out BundyPortalSpot spot))
+{
+    BundySummonRegistry.TrySummonBundyAtPortal(spot, player);
+}
+Console.WriteLine($"host: weather screen {FacilitySecurityText.WithStatus("Moon: Rend\nWeather: Snow", FacilitySecurityText.Current).Replace("\n", " | ")}");
+MonitorArbiter.RegisterSurface("example.monitor", suite);
+MonitorArbiter.Acquire(new MonitorLeaseRequest("zenririx.example", "example.monitor", MonitorPriority.Ambient, "the weather"));
+MonitorArbiter.Acquire(new MonitorLeaseRequest("zenririx.quota", "example.monitor", MonitorPriority.QuotaAnnouncement, "quota met"));
+ShipLayoutNotifications.Publish(new ShipLayoutChange("monitor wall rebuilt", ShipLayoutChangeScope.MonitorWall));
+ExternalPossessionRegistry.Register(new ExternalPossessionDriverDescriptor("Spider", "Bunker Spider",
+    (enemy, id, client, x, y, yaw, pitch, flags, aux, lethal, now, dt) => Console.WriteLine($"suite: {enemy} steered by client {client} to ({x}, {y})")));
+ExternalPossessionRegistry.InvokePossessionTick("Spider", monster.name, 1, 2, 0.5f, 1f, 0f, 0f, 0, 0, false, Time.time, Time.deltaTime);
+GameplayUiVisibilitySignal.Changed += visible => Console.WriteLine($"host: gameplay HUD visible {visible}");
+GameplayUiVisibilitySignal.Set(false);
+var use = new UnityEngine.InputSystem.InputAction("Use");
+use.bindings.Add(new UnityEngine.InputSystem.InputBinding { path = "<Keyboard>/e", groups = "KeyboardAndMouse" });
+UnityEngine.InputSystem.InputSystem.actions = ScriptableObject.CreateInstance<UnityEngine.InputSystem.InputActionAsset>();
+UnityEngine.InputSystem.InputSystem.actions.Actions.Add(use);
+Console.WriteLine($"host: use is bound to {BindingLabel.Of(BindingLabel.Vanilla("Use"))}, jump to {BindingLabel.Of(BindingLabel.Vanilla("Jump"))}");
+
+// The suite's stash keypad with one button, a tick whose owner faults, then one frame: the button
+// starts and the faulty tick is reported under the suite's log source; the player presses the button.
+var keypad = new GameObject("StashKeypad").AddComponent<TelviVia.Facility.Stash.CompanyStashKeypadInteractor>();
+keypad.Client = suite;
+var key = new GameObject("StashKey7");
+key.AddComponent<BoxCollider>();
+var keyButton = key.AddComponent<TelviVia.Facility.Stash.CompanyStashKeypadButton>();
+(keyButton.Owner, keyButton.Button) = (keypad, 7);
+ModuleTickRegistry.RegisterTick("zenririx.example", 0, "weather sweep", () => throw new InvalidOperationException("no weather yet"));
+Time.Advance(1f / 60f);
+key.GetComponent<InteractTrigger>().Interact(player.transform);
 
 GameNetworkManager.Instance.ResetSavedGameValues();
 GameNetworkManager.Instance.Disconnect();

@@ -402,6 +402,8 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
+        internal bool started;
+
         internal void Invoke(string message)
         {
             for (Type t = GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)

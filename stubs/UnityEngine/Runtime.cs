@@ -32,7 +32,17 @@ namespace UnityEngine
             deltaTime = seconds * timeScale;
             unscaledDeltaTime = seconds;
             frameCount++;
-            // The engine's frame: Update, then LateUpdate, on every active and enabled behaviour.
+            // The engine's frame: Start once before a behaviour's first frame, then Update, then
+            // LateUpdate, on every active and enabled behaviour.
+            foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
+            {
+                if (behaviour.isActiveAndEnabled && !behaviour.started)
+                {
+                    behaviour.started = true;
+                    behaviour.Invoke("Start");
+                }
+            }
+
             foreach (string message in new[] { "Update", "LateUpdate" })
             {
                 foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())

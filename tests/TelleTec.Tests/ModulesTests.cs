@@ -416,7 +416,7 @@ namespace TelleTec.Tests
             var button = buttonObject.AddComponent<CompanyStashKeypadButton>();
             button.Owner = keypad;
             button.Button = 7;
-            button.ConfigureTrigger();
+            Time.Advance(1f / 60f);
             var trigger = buttonObject.GetComponent<InteractTrigger>();
             var player = new GameObject("Presser").AddComponent<PlayerControllerB>();
 

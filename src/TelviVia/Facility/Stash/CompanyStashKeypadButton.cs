@@ -22,6 +22,12 @@ public sealed class CompanyStashKeypadButton : MonoBehaviour
 
     private Collider _collider;
 
+    // Start runs once whoever built the keypad has set Owner and Button.
+    private void Start()
+    {
+        ConfigureTrigger();
+    }
+
     internal void ConfigureTrigger()
     {
         _collider = GetComponent<Collider>();
