@@ -1,5 +1,5 @@
 // Another plug-in of the suite, as the host loads it beside the core: it offers its capabilities to
-// the core's module registry (finale routes, objectives, presentation, ship power, noise, the
+// the core's module registry (finale routes, quota unlocks, objectives, presentation, ship power, noise, the
 // bundy summon, facility security, a monitor surface) and drives the stash keypad, printing what
 // the core hands it.
 using System;
@@ -10,6 +10,7 @@ using TelleTec.Modules.Environment;
 using TelleTec.Modules.Monitor;
 using TelleTec.Modules.Objectives;
 using TelleTec.Modules.Presentation;
+using TelleTec.Modules.Quota;
 using TelleTec.Modules.Routes;
 using TelleTec.Modules.Security;
 using TelleTec.Modules.ShipSystems;
@@ -19,7 +20,7 @@ using UnityEngine;
 [BepInEx.BepInPlugin("zenririx.example", "Example Suite", "2.0.0")]
 public sealed class ExampleSuite : BepInEx.BaseUnityPlugin, IFinaleRoutePolicy, IObjectiveDirectory, IEscalationDirectory,
     IPresentationProvider, IShipPowerStatusProvider, IEnvironmentalNoiseService, IBundySummonProvider, IFacilitySecurityStatus,
-    IMonitorSurfaceBinding, ICompanyStashKeypadClient
+    IMonitorSurfaceBinding, ICompanyStashKeypadClient, IQuotaUnlockGate
 {
     private readonly Dictionary<string, string> _presented = new Dictionary<string, string>();
 
@@ -44,6 +45,15 @@ public sealed class ExampleSuite : BepInEx.BaseUnityPlugin, IFinaleRoutePolicy, 
     public int ObjectiveRevision => 1;
     public EscalationDescriptor GetActiveEscalation() => new EscalationDescriptor("alarm", "Alarm", true);
     public bool HasSignal(string signalId) => signalId == "alarm_on";
+
+    // Quota unlocks: the teleporter comes with the second quota met.
+    public bool IsFeatureUnlocked(string category, string stableId, int completedQuotas) =>
+        TryGetUnlockQuota(category, stableId, out int quota) && completedQuotas >= quota;
+    public bool TryGetUnlockQuota(string category, string stableId, out int quota)
+    {
+        quota = category == QuotaUnlockCategories.ShipUpgrade && stableId == "teleporter" ? 2 : 0;
+        return quota > 0;
+    }
 
     // Presentation surfaces: what is up, by request.
     public PresentationOutcome Present(PresentationRequest request)

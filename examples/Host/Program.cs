@@ -195,6 +195,14 @@ foreach (string capability in new[] { ModuleCapabilities.FinaleRoutePolicy, "zen
 BundySummonRegistry.Register(suite);
 FinaleRoutes.TryGetForcedRoute(out int route, out string constellation);
 Console.WriteLine($"host: finale route {route} to {constellation}; route 3 blocked {FinaleRoutes.ShouldBlockRouteAttempt(3)}: {FinaleRoutes.GetRouteDenialText(3)}");
+ModuleCapabilityRegistry.Register("zenririx.quota.unlocks", suite);
+QuotaRolloverNotifications.QuotaRolloverFinalized += rollover => Console.WriteLine(
+    $"host: quota {rollover.CompletedQuotaCount} met, next {rollover.ProfitQuotaAfter}; teleporter unlocked {QuotaUnlockGates.IsFeatureUnlocked(QuotaUnlockCategories.ShipUpgrade, " teleporter ", rollover.CompletedQuotaCount)}");
+for (int completed = 1; completed <= 2; completed++)
+{
+    QuotaRolloverNotifications.PublishQuotaRolloverFinalized(new QuotaRolloverFinalized(completed, 130, 150, 130 + 106 * completed, 3, 0, false));
+}
+Console.WriteLine($"host: quota 2 published again {QuotaRolloverNotifications.PublishQuotaRolloverFinalized(new QuotaRolloverFinalized(2, 130, 150, 236, 3, 0, false))}");
 ObjectiveDescriptor objective = ObjectiveDirectory.GetActiveObjectives()[0];
 Console.WriteLine($"host: objective {objective.Text} {objective.Complete}/{objective.Total}, escalation {ObjectiveDirectory.GetActiveEscalation().Title}, signal Alarm_On {ObjectiveDirectory.HasEscalationSignal(" Alarm_On ")}");
 PresentationBroker.Present(new PresentationRequest("alert-1", " HUD.Center_Alert ", "zenririx.example", "Battery low"));

@@ -176,6 +176,47 @@ namespace TelleTec.Tests
         }
 
         [Fact]
+        public void QuotaRollover_PublishesEachNewCompletedCountOnce_AndUnlockGatesStayOpenWithoutAGateOrWhenItFaults()
+        {
+            TelleTec.Modules.Quota.QuotaRolloverNotifications.ResetForTests();
+            var heard = new List<int>();
+            TelleTec.Modules.Quota.QuotaRolloverNotifications.QuotaRolloverFinalized += _ => throw new InvalidOperationException("subscriber fault");
+            TelleTec.Modules.Quota.QuotaRolloverNotifications.QuotaRolloverFinalized += rollover => heard.Add(rollover.CompletedQuotaCount);
+            foreach (int completed in new[] { 2, 2, 1, 3 })
+                TelleTec.Modules.Quota.QuotaRolloverNotifications.PublishQuotaRolloverFinalized(new TelleTec.Modules.Quota.QuotaRolloverFinalized(completed, 0, 0, 0, 0, 0, false));
+            Assert.Equal(new[] { 2, 3 }, heard);
+            TelleTec.Modules.Quota.QuotaRolloverNotifications.ResetForTests();
+
+            Assert.True(TelleTec.Modules.Quota.QuotaUnlockGates.IsFeatureUnlocked("Ship_Upgrade", "teleporter", 0));
+            var gate = new UnlockGate();
+            ModuleCapabilityRegistry.Register("zenririx.quota.unlocks", gate);
+            Assert.False(TelleTec.Modules.Quota.QuotaUnlockGates.IsFeatureUnlocked(" Ship_Upgrade ", " teleporter ", 1));
+            Assert.Equal(("ship_upgrade", "teleporter"), gate.Asked);
+            Assert.True(TelleTec.Modules.Quota.QuotaUnlockGates.IsFeatureUnlocked("ship_upgrade", "  ", 1));
+            gate.Throws = true;
+            Assert.True(TelleTec.Modules.Quota.QuotaUnlockGates.IsFeatureUnlocked("ship_upgrade", "teleporter", 1));
+            Assert.False(TelleTec.Modules.Quota.QuotaUnlockGates.TryGetUnlockQuota("ship_upgrade", "teleporter", out int quota));
+            Assert.Equal(0, quota);
+            ModuleCapabilityRegistry.Unregister("zenririx.quota.unlocks", gate);
+        }
+
+        private sealed class UnlockGate : TelleTec.Modules.Quota.IQuotaUnlockGate
+        {
+            public bool Throws;
+            public (string, string) Asked;
+            public bool IsFeatureUnlocked(string category, string stableId, int completedQuotas)
+            {
+                Asked = (category, stableId);
+                return Throws ? throw new InvalidOperationException("gate") : completedQuotas >= 2;
+            }
+            public bool TryGetUnlockQuota(string category, string stableId, out int quota)
+            {
+                quota = 2;
+                return Throws ? throw new InvalidOperationException("gate") : true;
+            }
+        }
+
+        [Fact]
         public void BindingLabel_NamesTheBoundKey_AndSaysUnboundForNoAction()
         {
             var use = new UnityEngine.InputSystem.InputAction("Use");
