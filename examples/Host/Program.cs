@@ -222,6 +222,15 @@ ShipLayoutNotifications.Publish(new ShipLayoutChange("monitor wall rebuilt", Shi
 ExternalPossessionRegistry.Register(new ExternalPossessionDriverDescriptor("Spider", "Bunker Spider",
     (enemy, id, client, x, y, yaw, pitch, flags, aux, lethal, now, dt) => Console.WriteLine($"suite: {enemy} steered by client {client} to ({x}, {y})")));
 ExternalPossessionRegistry.InvokePossessionTick("Spider", monster.name, 1, 2, 0.5f, 1f, 0f, 0f, 0, 0, false, Time.time, Time.deltaTime);
+var canvas = new GameObject("Canvas").AddComponent<Canvas>();
+hud.HUDContainer = new GameObject("HUDContainer");
+hud.HUDContainer.transform.SetParent(canvas.transform, false);
+player.quickMenuManager = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
+player.quickMenuManager.menuContainer = new GameObject("PauseMenu");
+player.quickMenuManager.menuContainer.transform.SetParent(canvas.transform, false);
+Transform pauseMenu = null;
+VanillaHudCanvasHost.CreateHost("ExampleSuiteHud", VanillaHudCanvasHost.ResolveCanvas(), ref pauseMenu);
+Console.WriteLine($"host: HUD canvas draws {string.Join(", ", Enumerable.Range(0, canvas.transform.childCount).Select(i => canvas.transform.GetChild(i).name))}");
 GameplayUiVisibilitySignal.Changed += visible => Console.WriteLine($"host: gameplay HUD visible {visible}");
 GameplayUiVisibilitySignal.Set(false);
 var use = new UnityEngine.InputSystem.InputAction("Use");

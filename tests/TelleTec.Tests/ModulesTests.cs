@@ -217,6 +217,36 @@ namespace TelleTec.Tests
         }
 
         [Fact]
+        public void HudCanvasHost_SitsBeneathThePauseMenu_OrJustAboveTheHudWithoutOne()
+        {
+            var canvas = new GameObject("HostCanvas").AddComponent<Canvas>();
+            GameObject Child(string name)
+            {
+                var child = new GameObject(name);
+                child.transform.SetParent(canvas.transform, false);
+                return child;
+            }
+            var hud = new GameObject("HostHud").AddComponent<HUDManager>();
+            hud.HUDContainer = new GameObject("HudInner");
+            hud.HUDContainer.transform.SetParent(Child("HudRoot").transform, false);
+            Child("Scoreboard");
+            var player = new GameObject("HostPlayer").AddComponent<GameNetcodeStuff.PlayerControllerB>();
+            GameNetworkManager.Instance.localPlayerController = player;
+            string Order() => string.Join(",", Enumerable.Range(0, canvas.transform.childCount).Select(i => canvas.transform.GetChild(i).name));
+
+            Transform anchor = null;
+            TelleTec.Modules.Hud.VanillaHudCanvasHost.CreateHost("NoMenuHost", canvas, ref anchor);
+            Assert.Equal("HudRoot,NoMenuHost,Scoreboard", Order());
+
+            player.quickMenuManager = new GameObject("HostQuickMenu").AddComponent<QuickMenuManager>();
+            player.quickMenuManager.menuContainer = Child("PauseMenu");
+            Child("Overlay");
+            TelleTec.Modules.Hud.VanillaHudCanvasHost.CreateHost("MenuHost", canvas, ref anchor);
+            Assert.Equal("HudRoot,NoMenuHost,Scoreboard,MenuHost,PauseMenu,Overlay", Order());
+            Assert.Equal("PauseMenu", anchor.name);
+        }
+
+        [Fact]
         public void BindingLabel_NamesTheBoundKey_AndSaysUnboundForNoAction()
         {
             var use = new UnityEngine.InputSystem.InputAction("Use");
