@@ -154,6 +154,7 @@ GameNetworkManager.Instance.localPlayerController = player;
 entrance.StartOpeningEntrance();
 entrance.TeleportPlayer();
 Console.WriteLine($"host: player inside the facility {player.isInsideFactory}");
+Console.WriteLine($"host: entrances this round {string.Join(", ", TelleTec.Moons.RoundEntranceCache.GetOrScan().Select(e => e.name))}");
 
 // A monster inside the facility; the security pulse, as a suite member drives it, aims it at the
 // nearest player inside.

@@ -81,6 +81,23 @@ namespace TelleTec.Tests
         }
 
         [Fact]
+        public void RoundEntrances_StayCachedUntilTheShipGetsReadyToLand_OrOneIsDestroyed()
+        {
+            RoundEntranceCache.Clear();
+            var first = new GameObject("CachedEntrance").AddComponent<EntranceTeleport>();
+            int scanned = RoundEntranceCache.GetOrScan().Length;
+            new GameObject("LaterEntrance").AddComponent<EntranceTeleport>();
+            Assert.Equal(scanned, RoundEntranceCache.GetOrScan().Length);
+
+            StartOfRound.Instance.SetShipReadyToLand();
+            Assert.Equal(scanned + 1, RoundEntranceCache.GetOrScan().Length);
+            new GameObject("ThirdEntrance").AddComponent<EntranceTeleport>();
+            UnityEngine.Object.Destroy(first.gameObject);
+            Assert.Equal(scanned + 1, RoundEntranceCache.GetOrScan().Length);
+            Assert.DoesNotContain(first, RoundEntranceCache.GetOrScan());
+        }
+
+        [Fact]
         public void SaveFiles_RoundTripInTheCurrentSave_AndFallBackToTheDefault()
         {
             GameNetworkManager.Instance.currentSaveFileName = "LCSaveFile2";
