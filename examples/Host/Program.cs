@@ -216,6 +216,8 @@ if (BundySummonRegistry.IsBundyActiveOnMoon() && BundySummonRegistry.TryResolveP
     BundySummonRegistry.TrySummonBundyAtPortal(spot, player);
 }
 Console.WriteLine($"host: weather screen {FacilitySecurityText.WithStatus("Moon: Rend\nWeather: Snow", FacilitySecurityText.Current).Replace("\n", " | ")}");
+// The suite's ship monitor: an ambient lease, then the quota's announcement outranks it; a rebuilt
+// monitor wall repaints the winner.
 MonitorArbiter.RegisterSurface("example.monitor", suite);
 MonitorArbiter.Acquire(new MonitorLeaseRequest("zenririx.example", "example.monitor", MonitorPriority.Ambient, "the weather"));
 MonitorArbiter.Acquire(new MonitorLeaseRequest("zenririx.quota", "example.monitor", MonitorPriority.QuotaAnnouncement, "quota met"));
@@ -223,6 +225,7 @@ ShipLayoutNotifications.Publish(new ShipLayoutChange("monitor wall rebuilt", Shi
 ExternalPossessionRegistry.Register(new ExternalPossessionDriverDescriptor("Spider", "Bunker Spider",
     (enemy, id, client, x, y, yaw, pitch, flags, aux, lethal, now, dt) => Console.WriteLine($"suite: {enemy} steered by client {client} to ({x}, {y})")));
 ExternalPossessionRegistry.InvokePossessionTick("Spider", monster.name, 1, 2, 0.5f, 1f, 0f, 0f, 0, 0, false, Time.time, Time.deltaTime);
+// The game's HUD canvas holds the HUD, then the pause menu; the suite hosts its own HUD on it.
 var canvas = new GameObject("Canvas").AddComponent<Canvas>();
 hud.HUDContainer = new GameObject("HUDContainer");
 hud.HUDContainer.transform.SetParent(canvas.transform, false);
@@ -234,6 +237,7 @@ VanillaHudCanvasHost.CreateHost("ExampleSuiteHud", VanillaHudCanvasHost.ResolveC
 Console.WriteLine($"host: HUD canvas draws {string.Join(", ", Enumerable.Range(0, canvas.transform.childCount).Select(i => canvas.transform.GetChild(i).name))}");
 GameplayUiVisibilitySignal.Changed += visible => Console.WriteLine($"host: gameplay HUD visible {visible}");
 GameplayUiVisibilitySignal.Set(false);
+// The game's input actions: Use is bound to E; a plug-in names the key in its prompts.
 var use = new UnityEngine.InputSystem.InputAction("Use");
 use.bindings.Add(new UnityEngine.InputSystem.InputBinding { path = "<Keyboard>/e", groups = "KeyboardAndMouse" });
 UnityEngine.InputSystem.InputSystem.actions = ScriptableObject.CreateInstance<UnityEngine.InputSystem.InputActionAsset>();
