@@ -24,8 +24,6 @@ public sealed class ExampleSuite : BepInEx.BaseUnityPlugin, IFinaleRoutePolicy, 
 {
     private readonly Dictionary<string, string> _presented = new Dictionary<string, string>();
 
-    public bool BatteryBroken = true;
-
     // Routes: the finale forces route 7 and blocks every other one.
     public bool IsFinaleActive => true;
     public void EnsureCatalogueFilterInstalled() { }
@@ -65,12 +63,12 @@ public sealed class ExampleSuite : BepInEx.BaseUnityPlugin, IFinaleRoutePolicy, 
     public void Dismiss(string requestId) => _presented.Remove(requestId);
     public bool IsPresenting(string surfaceId) => _presented.ContainsValue(surfaceId);
 
-    // Ship power: the battery is broken until it is restored.
-    public bool IsRestoreObjectiveActive => BatteryBroken;
-    public bool IsBatteryBroken => BatteryBroken;
-    public bool IsShipPowerOnline => !BatteryBroken;
+    // Ship power: the battery is broken, and restoring it is the objective.
+    public bool IsRestoreObjectiveActive => true;
+    public bool IsBatteryBroken => true;
+    public bool IsShipPowerOnline => false;
     public bool IsRestoreRecoveryActionableInOrbit => false;
-    public string RestoreRecoveryObjectiveText => BatteryBroken ? "Restore the ship's battery" : "";
+    public string RestoreRecoveryObjectiveText => "Restore the ship's battery";
     public bool IsAnyPlayerHoldingRestoreItem => false;
 
     public bool Report(EnvironmentalNoiseEvent noise)
