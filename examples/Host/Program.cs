@@ -244,6 +244,29 @@ UnityEngine.InputSystem.InputSystem.actions = ScriptableObject.CreateInstance<Un
 UnityEngine.InputSystem.InputSystem.actions.Actions.Add(use);
 Console.WriteLine($"host: use is bound to {BindingLabel.Of(BindingLabel.Vanilla("Use"))}, jump to {BindingLabel.Of(BindingLabel.Vanilla("Jump"))}");
 
+// A theme plug-in themes the clock: it registers its package and picks its theme, the clock slot binds
+// over the stock clock, and the theme feeds the clock view. A package whose prefab lacks Container/Time
+// is declined, and the stock clock stays.
+hud.Clock = new HUDElement { canvasGroup = new GameObject("ClockUI").AddComponent<CanvasGroup>() };
+hud.Clock.canvasGroup.transform.SetParent(hud.HUDContainer.transform, false);
+var clockTheme = new ExampleClockTheme(true, () => hud.HUDContainer.transform);
+TelviVia.Experience.UITheme.HudThemePackages.Register(clockTheme);
+TelviVia.Experience.UITheme.UiThemeState.PublishHudTheme(TelviVia.Experience.UITheme.HudTheme.Hairline);
+var clockSlot = new TelviVia.Experience.UITheme.HudSurfaceSlot(TelviVia.Experience.UITheme.HudSurface.Clock);
+clockSlot.Bind(hud.Clock.canvasGroup.transform);
+var clockView = (TelviVia.Experience.UITheme.IHudClockView)clockSlot.Attachment;
+foreach (var (time, heading) in new[] { ("8:00 AM", 0.25f), ("11:30 AM", 0.5f) })
+{
+    clockView.SetTime(time);
+    clockView.SetHeading(heading);
+    Transform themed = hud.HUDContainer.transform.Find("ExampleClock(Clone)/Container");
+    Console.WriteLine($"host: themed clock shows {themed.Find("Time").GetComponent<TMPro.TextMeshProUGUI>().text}, tape at {themed.Find("Compass/Tape").GetComponent<UnityEngine.UI.RawImage>().uvRect.x}");
+}
+TelviVia.Experience.UITheme.HudThemePackages.Unregister(clockTheme);
+TelviVia.Experience.UITheme.HudThemePackages.Register(new ExampleClockTheme(false, () => hud.HUDContainer.transform));
+clockSlot.Sync();
+Console.WriteLine($"host: clock themed without Container/Time {clockSlot.IsThemed}");
+
 // The suite's stash keypad with one button, a tick whose owner faults, then one frame: the button
 // starts and the faulty tick is reported under the suite's log source; the player presses the button.
 var keypad = new GameObject("StashKeypad").AddComponent<TelviVia.Facility.Stash.CompanyStashKeypadInteractor>();

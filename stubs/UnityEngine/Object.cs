@@ -130,28 +130,43 @@ namespace UnityEngine
         {
             if (original is GameObject go)
             {
-                var copy = new GameObject(go.name + "(Clone)");
-                foreach (Component c in go.Components)
-                {
-                    if (!(c is Transform))
-                    {
-                        Component added = copy.AddComponent(c.GetType());
-                        // The component's own fields are copied, as Unity copies serialized fields.
-                        for (Type t = c.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
-                        {
-                            foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                            {
-                                field.SetValue(added, field.GetValue(c));
-                            }
-                        }
-                    }
-                }
-
-                return copy as T;
+                return Clone(go, go.name + "(Clone)") as T;
             }
 
             var clone = (T)original.MemberwiseClone();
             return clone;
+        }
+
+        // Copies the whole hierarchy: every component but the object's own transform, then each child
+        // under the copy with its own name, local pose and active state.
+        private static GameObject Clone(GameObject go, string name)
+        {
+            var copy = new GameObject(name);
+            foreach (Component c in go.Components)
+            {
+                if (c != go.transform)
+                {
+                    Component added = copy.AddComponent(c.GetType());
+                    // The component's own fields are copied, as Unity copies serialized fields.
+                    for (Type t = c.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
+                    {
+                        foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        {
+                            field.SetValue(added, field.GetValue(c));
+                        }
+                    }
+                }
+            }
+
+            foreach (Transform child in go.transform.Children)
+            {
+                GameObject childCopy = Clone(child.gameObject, child.gameObject.name);
+                childCopy.transform.SetParent(copy.transform, false);
+                (childCopy.transform.localPosition, childCopy.transform.localRotation, childCopy.transform.localScale) = (child.localPosition, child.localRotation, child.localScale);
+                childCopy.SetActive(child.gameObject.activeSelf);
+            }
+
+            return copy;
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object

@@ -774,5 +774,56 @@ namespace TelleTec.Tests
             Assert.Equal((HudScanTextPhase.Decode, 1, HudScanBarcodePhase.Swap), (decoding.TextPhase, decoding.TextStep, decoding.BarcodePhase));
             Assert.Equal((HudScanTextPhase.Settled, HudScanBarcodePhase.Own), (settled.TextPhase, settled.BarcodePhase));
         }
+
+        [Fact]
+        public void ClockTheme_BindsTheWholePrefabOverTheStockClock_AndDeclinesAPrefabWithoutItsTimeText()
+        {
+            var hud = new GameObject("ThemedHud").transform;
+            var stock = new GameObject("StockClock").transform;
+            stock.SetParent(hud, false);
+            var full = new ClockPackage(true, hud);
+            HudThemePackages.Register(full);
+            UiThemeState.PublishHudTheme(HudTheme.Hairline);
+            var slot = new HudSurfaceSlot(HudSurface.Clock);
+            slot.Bind(stock);
+            var view = (IHudClockView)slot.Attachment;
+            view.SetTime("9:15 AM");
+            view.SetHeading(0.75f);
+
+            Transform container = hud.Find("Clock(Clone)/Container");
+            Assert.Equal("9:15 AM", container.Find("Time").GetComponent<TMPro.TextMeshProUGUI>().text);
+            Assert.Equal(0.75f, container.Find("Compass/Tape").GetComponent<UnityEngine.UI.RawImage>().uvRect.x);
+
+            HudThemePackages.Unregister(full);
+            HudThemePackages.Register(new ClockPackage(false, hud));
+            slot.Sync();
+            Assert.False(slot.IsThemed);
+            UiThemeState.PublishHudTheme(HudTheme.Vanilla);
+            HudThemePackages.ResetForTests();
+        }
+
+        private sealed class ClockPackage : HudThemePackage, IHudPrefabSource, IHudPrefabLease
+        {
+            private readonly HudSurfaceRenderer _renderer;
+
+            public ClockPackage(bool withTime, Transform parent) : base(HudTheme.Hairline, "Test clock")
+            {
+                _renderer = new HudClockPrefabRenderer(this, () => parent);
+                Prefab = new GameObject("Clock", typeof(RectTransform), typeof(Animator), typeof(CanvasGroup));
+                var container = new GameObject("Container", typeof(RectTransform), typeof(CanvasGroup));
+                var compass = new GameObject("Compass", typeof(RectTransform), typeof(UnityEngine.UI.RectMask2D));
+                container.transform.SetParent(Prefab.transform, false);
+                compass.transform.SetParent(container.transform, false);
+                new GameObject("Tape", typeof(UnityEngine.UI.RawImage)).transform.SetParent(compass.transform, false);
+                new GameObject("ShipLeaving", typeof(UnityEngine.UI.Image), typeof(CanvasGroup)).transform.SetParent(container.transform, false);
+                if (withTime) new GameObject("Time", typeof(TMPro.TextMeshProUGUI)).transform.SetParent(container.transform, false);
+            }
+
+            public override bool IsAvailable => true;
+            public GameObject Prefab { get; }
+            public override HudSurfaceRenderer GetRenderer(HudSurface surface) => surface == HudSurface.Clock ? _renderer : null;
+            public IHudPrefabLease Rent() => this;
+            public void Dispose() { }
+        }
     }
 }
