@@ -8,32 +8,22 @@ using UnityEngine.UI;
 public sealed class ExampleClockTheme : HudThemePackage, IHudPrefabSource, IHudPrefabLease
 {
     private readonly HudClockPrefabRenderer _clock;
-    private readonly bool _withTime;
 
     public ExampleClockTheme(bool withTime, Func<Transform> parent) : base(HudTheme.Hairline, "Example Hairline")
     {
-        _withTime = withTime;
         _clock = new HudClockPrefabRenderer(this, parent);
+        Prefab = new GameObject("ExampleClock", typeof(RectTransform), typeof(Animator), typeof(CanvasGroup));
+        Prefab.GetComponent<Animator>().parameters = new[] { new AnimatorControllerParameter { name = "visible", type = AnimatorControllerParameterType.Bool } };
+        Transform container = Node("Container", Prefab.transform, typeof(RectTransform), typeof(CanvasGroup));
+        Node("Tape", Node("Compass", container, typeof(RectTransform), typeof(RectMask2D)), typeof(RawImage));
+        if (withTime) Node("Time", container, typeof(TMPro.TextMeshProUGUI));
+        Node("ShipLeaving", container, typeof(Image), typeof(CanvasGroup));
     }
 
     public override bool IsAvailable => true;
     public override HudSurfaceRenderer GetRenderer(HudSurface surface) => surface == HudSurface.Clock ? _clock : null;
-    public GameObject Prefab { get; private set; }
-
-    public IHudPrefabLease Rent()
-    {
-        if (Prefab == null)
-        {
-            Prefab = new GameObject("ExampleClock", typeof(RectTransform), typeof(Animator), typeof(CanvasGroup));
-            Prefab.GetComponent<Animator>().parameters = new[] { new AnimatorControllerParameter { name = "visible", type = AnimatorControllerParameterType.Bool } };
-            Transform container = Node("Container", Prefab.transform, typeof(RectTransform), typeof(CanvasGroup));
-            Node("Tape", Node("Compass", container, typeof(RectTransform), typeof(RectMask2D)), typeof(RawImage));
-            if (_withTime) Node("Time", container, typeof(TMPro.TextMeshProUGUI));
-            Node("ShipLeaving", container, typeof(Image), typeof(CanvasGroup));
-        }
-        return this;
-    }
-
+    public GameObject Prefab { get; }
+    public IHudPrefabLease Rent() => this;
     public void Dispose() { }
 
     private static Transform Node(string name, Transform parent, params Type[] components)

@@ -255,11 +255,11 @@ TelviVia.Experience.UITheme.UiThemeState.PublishHudTheme(TelviVia.Experience.UIT
 var clockSlot = new TelviVia.Experience.UITheme.HudSurfaceSlot(TelviVia.Experience.UITheme.HudSurface.Clock);
 clockSlot.Bind(hud.Clock.canvasGroup.transform);
 var clockView = (TelviVia.Experience.UITheme.IHudClockView)clockSlot.Attachment;
+Transform themed = hud.HUDContainer.transform.Find("ExampleClock(Clone)/Container");
 foreach (var (time, heading) in new[] { ("8:00 AM", 0.25f), ("11:30 AM", 0.5f) })
 {
     clockView.SetTime(time);
     clockView.SetHeading(heading);
-    Transform themed = hud.HUDContainer.transform.Find("ExampleClock(Clone)/Container");
     Console.WriteLine($"host: themed clock shows {themed.Find("Time").GetComponent<TMPro.TextMeshProUGUI>().text}, tape at {themed.Find("Compass/Tape").GetComponent<UnityEngine.UI.RawImage>().uvRect.x}");
 }
 TelviVia.Experience.UITheme.HudThemePackages.Unregister(clockTheme);
