@@ -336,7 +336,8 @@ namespace TelleTec.Lifecycle
             // HashSet.Add returns false for an owner already marked, so this one pass marks new
             // owners as torn down and drops the ones already torn down. Named owners that never
             // registered are still marked, and their later registrations are refused.
-            scope.RemoveWhere(owner => !_tornDownOwners.Add(owner));
+            // The "<unowned>" placeholder is never marked, so its later registrations still tear down.
+            scope.RemoveWhere(owner => owner != "<unowned>" && !_tornDownOwners.Add(owner));
             if (scope.Count == 0) return 0;
 
             int invoked = 0;
