@@ -262,6 +262,8 @@ namespace TelleTec.Lifecycle
             {
                 for (int i = 0; i < _teardowns.Count; i++)
                     scope.Add(_teardowns[i].Owner);
+                for (int i = 0; i < _ticks.Count; i++)
+                    scope.Add(_ticks[i].Owner);
             }
             else
             {
