@@ -66,6 +66,11 @@ namespace TelleTec.Modules
                 return true;
             }
 
+            if (WarningSink == null)
+            {
+                return false;
+            }
+
             lock (Gate)
             {
                 if (!SeenKeys.Add(key))
