@@ -169,10 +169,14 @@ public static class QuotaTakeoverHandoff
     {
         Action listeners = Changed;
         if (listeners == null) return;
-        try { listeners(); }
-        catch
+        foreach (Delegate handler in listeners.GetInvocationList())
         {
-            // Observer failure must never make quota cleanup or terminal UI unable to clear.
+            try { ((Action)handler)(); }
+            catch (Exception ex)
+            {
+                // Observer failure must never make quota cleanup or terminal UI unable to clear.
+                ModuleDiagnostics.Warn($"[QuotaTakeover] Listener failed: {ex.GetType().Name}: {ex.Message}");
+            }
         }
     }
 
