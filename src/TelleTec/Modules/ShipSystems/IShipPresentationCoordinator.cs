@@ -111,7 +111,7 @@ namespace TelleTec.Modules.ShipSystems
         {
             lock (Gate)
             {
-                if (_quotaPresentationActive == active) return;
+                if (_quotaPresentationActive == active && (!active || _quotaPresentationQuota == quota)) return;
                 _quotaPresentationActive = active;
                 _quotaPresentationQuota = active ? quota : 0;
             }
