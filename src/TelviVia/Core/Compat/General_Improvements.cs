@@ -144,7 +144,6 @@ internal sealed class GeneralImprovementsMonitorLease
         for (int targetIndex = 0; targetIndex < targets.Count; targetIndex++)
         {
             var target = targets[targetIndex];
-            if (target.renderer == null) continue;
             _bindings.Add(new GeneralImprovementsMonitorPropertyBlock(target.renderer, target.materialIndex, _ownerToken));
         }
     }
