@@ -61,8 +61,8 @@ internal sealed class HudContractCardPrefabAttachment : HudPrefabAttachment, IHu
     /// </summary>
     private readonly float[] _measuredInsets = new float[7];
     /// <summary>
-    /// Plate width as authored in the prefab, read once before any resize; FitWidth sizes the
-    /// header dock from it.
+    /// Plate width as authored in the prefab, read once before any resize; the plate inset is
+    /// taken from it.
     /// </summary>
     private readonly float _authoredPlate;
     /// <summary>
@@ -500,9 +500,8 @@ internal sealed class HudContractCardPrefabAttachment : HudPrefabAttachment, IHu
         SetWidth(_frame, panel);
         SetWidth(_beltDock, panel);
         SetWidth(_rows, panel - _plateInset);
-        // The header dock gets twice the difference between the authored plate and the panel; for
-        // example, 2 × (560 − 426.7) ≈ 266.7.
-        SetWidth(_headerDock, 2.0f * (_authoredPlate - panel));
+        // The header dock spans the same width as the panel, so it widens along with the card.
+        SetWidth(_headerDock, panel);
     }
 
     private void Measure(int slot, GameObject row, TextMeshProUGUI text)
