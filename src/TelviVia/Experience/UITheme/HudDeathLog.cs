@@ -259,7 +259,7 @@ internal sealed class HudDeathLog
         var hour = raw / 60;
         if (hour >= 24)
         {
-            return "12:00   AM";
+            return "12:00 AM";
         }
         var half = hour < 12 ? " AM" : " PM";
         if (hour > 12)
