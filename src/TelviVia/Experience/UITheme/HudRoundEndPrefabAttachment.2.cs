@@ -886,8 +886,14 @@ internal sealed class HudRoundEndPrefabAttachment : HudPrefabAttachment, IHudRou
             return;
         }
 
-        // The instance takes the card's current sibling index.
-        instance.transform.SetSiblingIndex(cardRoot.GetSiblingIndex());
+        // The instance takes the card's sibling index, one lower when it already sits before the card.
+        int index = cardRoot.GetSiblingIndex();
+        if (instance.transform.GetSiblingIndex() < index)
+        {
+            index--;
+        }
+
+        instance.transform.SetSiblingIndex(index);
     }
 
     /// <summary>
