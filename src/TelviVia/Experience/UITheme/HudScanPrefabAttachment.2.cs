@@ -299,6 +299,11 @@ namespace TelviVia.Experience.UITheme
             _placeFrom = NodeCount;
 
             Rect box = _root.rect;
+            if (box.x != _box.x || box.y != _box.y
+                || box.width != _box.width || box.height != _box.height)
+            {
+                from = 0;
+            }
             _box = box;
             float left = box.xMin + TagEdgeMargin;
             float right = box.xMax - TagEdgeMargin;
