@@ -341,6 +341,16 @@ namespace TelleTec.Tests
             Assert.True(TelviVia.Experience.UITheme.HudSuppressionRegistry.Release(group, "station"));
             Assert.Equal(0.8f, group.alpha);
             Assert.False(TelviVia.Experience.UITheme.HudSuppressionRegistry.IsSuppressed(group));
+
+            // An emergency restore keeps a theme's claim, and its fade runs on to the held alpha.
+            var themed = new GameObject("ThemedHud").AddComponent<CanvasGroup>();
+            themed.alpha = 1f;
+            TelviVia.Experience.UITheme.HudSuppressionRegistry.Suppress(themed, "prefab-theme", null, 1f);
+            TelviVia.Experience.UITheme.HudSuppressionRegistry.AdvanceFades(0.5f);
+            TelviVia.Experience.UITheme.HudSuppressionRegistry.ForceRestoreAll("test");
+            TelviVia.Experience.UITheme.HudSuppressionRegistry.AdvanceFades(1f);
+            Assert.Equal(0f, themed.alpha);
+            TelviVia.Experience.UITheme.HudSuppressionRegistry.Release(themed, "prefab-theme");
         }
 
         [Fact]

@@ -551,9 +551,10 @@ namespace TelviVia.Experience.UITheme
                 }
             }
 
-            // Suppressing fades are dropped without a restore here; their groups are still in the
-            // registry, so ForceRestoreAllExcept restores them unless they are kept.
-            Fades.Clear();
+            // Suppressing fades stay listed here; their groups are still in the registry, so
+            // ForceRestoreAllExcept restores them (dropping the fade) unless they are kept, and a
+            // kept group's fade runs on to its held value.
+            Fades.RemoveAll(f => f.Restoring);
 
             // Claims owned by `prefab-theme` are exempt from the emergency
             // restore.
