@@ -122,7 +122,7 @@ public static class HudSurfaceOwnership
         foreach (Action handler in changedEvent.GetInvocationList())
         {
             try { handler(); }
-            catch (Exception) { }
+            catch (Exception exception) { Debug.LogWarning($"[TelleTec] HUD surface ownership handler failed: {exception.Message}"); }
         }
     }
 
