@@ -716,6 +716,10 @@ namespace TelviVia.Facility.Interior
 
             bool reachable = TryEstimateNearestPathDistance(
                 entrances, probe, out float nearest, out float nearestComplete);
+            if (reachable)
+            {
+                nearest = nearestComplete;
+            }
 
             // A single centroid probe must not condemn the whole tile: room interiors routinely
             // sample off-mesh while the rest of the tile is walkable, so the verdict only stands
@@ -741,7 +745,7 @@ namespace TelviVia.Facility.Interior
                     if (TryEstimateNearestPathDistance(entrances, cornerProbe, out float cornerNearest, out float cornerNearestComplete))
                     {
                         reachable = true;
-                        nearest = cornerNearest;
+                        nearest = cornerNearestComplete;
                     }
                     else
                     {
