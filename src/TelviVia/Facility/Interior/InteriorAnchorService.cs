@@ -1193,7 +1193,8 @@ namespace TelviVia.Facility.Interior
                 return;
             }
             Vector3 bestProbe = ResolveTileProbe(tileBounds.center, tileBounds);
-            bool estimated = TryEstimateNearestPathDistance(origins, bestProbe, out float pathDistance, out float _, out PathQueryResult bestResult);
+            bool estimated = TryEstimateNearestPathDistance(origins, bestProbe, out float pathDistance, out float completeDistance, out PathQueryResult bestResult);
+            pathDistance = estimated ? completeDistance : pathDistance;
             int probes = 1;
             if (!estimated)
             {
@@ -1207,10 +1208,10 @@ namespace TelviVia.Facility.Interior
                     probes++;
                     // bestProbe holds the last probe tried, for the log, not the nearest one.
                     bestProbe = probe;
-                    if (TryEstimateNearestPathDistance(origins, probe, out float probeDistance, out float _, out PathQueryResult probeResult))
+                    if (TryEstimateNearestPathDistance(origins, probe, out float probeDistance, out float probeCompleteDistance, out PathQueryResult probeResult))
                     {
                         estimated = true;
-                        pathDistance = probeDistance;
+                        pathDistance = probeCompleteDistance;
                     }
                     else
                     {
