@@ -112,6 +112,11 @@ namespace TelleTec.Tests
         public void AuthoredPlacement_RecordedInATile_ResolvesThere_AndForcesThatTileIntoItsFlow()
         {
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(AuthoredInteriorPlacementStore.LocalProfilePath));
+            // A local profile that does not parse is kept aside before anything can overwrite it.
+            System.IO.File.Delete(AuthoredInteriorPlacementStore.LocalProfilePath + ".unreadable.bak");
+            System.IO.File.WriteAllText(AuthoredInteriorPlacementStore.LocalProfilePath, "{\"placements\": [");
+            AuthoredInteriorPlacementStore.Load();
+            Assert.Equal("{\"placements\": [", System.IO.File.ReadAllText(AuthoredInteriorPlacementStore.LocalProfilePath + ".unreadable.bak"));
             System.IO.File.Delete(AuthoredInteriorPlacementStore.LocalProfilePath);
             var flow = ScriptableObject.CreateInstance<DunGen.Graph.DungeonFlow>();
             flow.name = "TestFlow";

@@ -687,6 +687,15 @@ namespace TelviVia.Facility.Interior.Placement.Authored
 
             if (!TryReadProfile(LocalProfilePath, "local", out AuthoredInteriorPlacementProfile localProfile))
             {
+                try
+                {
+                    File.Copy(LocalProfilePath, LocalProfilePath + ".unreadable.bak", true);
+                }
+                catch (Exception ex)
+                {
+                    CoreDiagnostics.Log?.LogWarning($"[ZENRIRIX.AuthoredPlacement] Failed copying unreadable local profile '{LocalProfilePath}': {ex.Message}");
+                }
+
                 return;
             }
 
@@ -992,7 +1001,8 @@ namespace TelviVia.Facility.Interior.Placement.Authored
             try
             {
                 string json = File.ReadAllText(path);
-                profile = ReadProfile(json) ?? new AuthoredInteriorPlacementProfile();
+                // Text that does not parse is a failure, not an empty profile.
+                profile = ReadProfile(json) ?? (string.IsNullOrWhiteSpace(json) ? new AuthoredInteriorPlacementProfile() : throw new FormatException("not a JSON object"));
                 EnsureProfileCollections(profile);
                 return true;
             }
@@ -1491,6 +1501,7 @@ namespace TelviVia.Facility.Interior.Placement.Authored
                 markerMatches.Sort(CompareTileMatches);
                 tile = markerMatches[0].Tile;
                 matchOutcome = "matched-marker";
+                record.tileSourceIndex = markerMatches[0].Index;
                 candidateCount = markerMatches.Count;
                 RefreshFingerprintAfterFallback(record, currentFingerprint);
                 WarnIfBoundsMismatch(record, tile, matchOutcome);
@@ -1512,6 +1523,7 @@ namespace TelviVia.Facility.Interior.Placement.Authored
 
             tile = nameMatches[0].Tile;
             matchOutcome = "matched-name";
+            record.tileSourceIndex = nameMatches[0].Index;
             candidateCount = nameMatches.Count;
             RefreshFingerprintAfterFallback(record, currentFingerprint);
             WarnIfBoundsMismatch(record, tile, matchOutcome);
