@@ -393,7 +393,7 @@ namespace TelviVia.Facility.Interior.Placement.Authored
 
                 report.Append("  - kind=").Append(NormalizeDetail(entry.Record.objectKind));
                 report.Append(" id='").Append(NormalizeDetail(entry.Record.objectId)).Append('\'');
-                report.Append(" source=").Append(NormalizeDetail(entry.Source));
+                report.Append(" source=").Append(NormalizeDetail(NormalizeLabel(entry.Source, "unknown")));
                 report.Append(" tile='").Append(NormalizeDetail(entry.Record.tileName)).Append('\'');
                 if (!string.IsNullOrEmpty(entry.MatchOutcome))
                 {
@@ -482,7 +482,7 @@ namespace TelviVia.Facility.Interior.Placement.Authored
             ReportEntry created = new ReportEntry
             {
                 Record = record,
-                Source = NormalizeLabel(source, "unknown")
+                Source = NormalizeLabel(source, string.Empty)
             };
             Entries.Add(created);
             return created;
