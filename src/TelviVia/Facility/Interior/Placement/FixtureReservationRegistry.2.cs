@@ -292,6 +292,17 @@ namespace TelviVia.Facility.Interior.Placement
                     if (TryFindConflict(obb, label, source, out var existing, out conflict))
                         return false;
 
+                    for (int j = 0; j < i; j++)
+                    {
+                        // Two requests that match one stored entry share it, not a conflict.
+                        if (!Overlaps(obb, candidates[j].Obb)
+                            || (existing != null && ReferenceEquals(existing, candidates[j].Existing)))
+                            continue;
+
+                        conflict = new FixtureReservationConflict(candidates[j].Label, candidates[j].Source);
+                        return false;
+                    }
+
                     candidates[i] = new GroupCandidate(label, source, obb, existing);
                 }
 
