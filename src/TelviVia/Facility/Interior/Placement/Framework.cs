@@ -955,7 +955,7 @@ namespace TelviVia.Facility.Interior.Placement
         internal string Token { get; }
 
         internal bool IsRoom => Kind == TileRoomKind.Room;
-        internal bool IsTransit => Kind != TileRoomKind.Unknown && Kind != TileRoomKind.Entrance;
+        internal bool IsTransit => Kind != TileRoomKind.Unknown && Kind != TileRoomKind.Entrance && Kind != TileRoomKind.Room;
 
         public override string ToString() => $"{Kind}/{Source}:{Token}";
     }
