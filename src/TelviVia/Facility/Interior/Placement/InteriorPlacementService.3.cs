@@ -1582,7 +1582,7 @@ private static void RecordMainframeReject(
             case InteriorPlacementRole.BreachRoomProp:
                 return strict ? 44f : 24f;
             case InteriorPlacementRole.FreeStandingFloorProp:
-                return DoorwayScorePenalty;
+                return 30f;
             default:
                 return strict ? 20f : 12f;
         }
