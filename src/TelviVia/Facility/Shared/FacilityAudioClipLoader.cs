@@ -43,6 +43,7 @@ namespace TelviVia.Facility.Shared
         private static readonly Dictionary<string, AudioClip> Clips = new Dictionary<string, AudioClip>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, List<Action<AudioClip>>> Pending = new Dictionary<string, List<Action<AudioClip>>>(StringComparer.OrdinalIgnoreCase);
         private static readonly HashSet<string> Failed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, MonoBehaviour> PendingOwners = new Dictionary<string, MonoBehaviour>(StringComparer.OrdinalIgnoreCase);
 
         public static void Request(MonoBehaviour owner, string fileName, Action<AudioClip> completed)
         {
@@ -70,14 +71,18 @@ namespace TelviVia.Facility.Shared
 
             List<Action<AudioClip>> callbacks;
             // This request joins a load already in flight. A null callback is not stored, but the
-            // load is still not started twice.
+            // load is not started twice while its owner can still run it.
             if (Pending.TryGetValue(fileName, out callbacks))
             {
-                if (completed != null)
+                MonoBehaviour loader;
+                if (PendingOwners.TryGetValue(fileName, out loader) && loader != null && loader.gameObject.activeInHierarchy)
                 {
-                    callbacks.Add(completed);
+                    if (completed != null)
+                    {
+                        callbacks.Add(completed);
+                    }
+                    return;
                 }
-                return;
             }
 
             // The requester's assembly is passed to the root search and named in the log messages.
@@ -99,7 +104,10 @@ namespace TelviVia.Facility.Shared
                 return;
             }
 
-            callbacks = new List<Action<AudioClip>>();
+            if (callbacks == null)
+            {
+                callbacks = new List<Action<AudioClip>>();
+            }
             if (completed != null)
             {
                 callbacks.Add(completed);
@@ -107,6 +115,7 @@ namespace TelviVia.Facility.Shared
             // Pending is filled before the coroutine starts, so requests made while it runs join
             // this list.
             Pending[fileName] = callbacks;
+            PendingOwners[fileName] = owner;
             owner.StartCoroutine(Load(fileName, path, type, requesterName));
         }
 
