@@ -91,6 +91,7 @@ namespace TelviVia.Facility.Shared
 
                 Mesh working = new Mesh { name = mesh.name + "_JambClipped" };
                 working.MarkDynamic();
+                working.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
 
                 meshes.Add(new LeafMesh
                 {
