@@ -119,7 +119,11 @@ internal sealed class SlidingLeafJambClipper
                 subMeshes[sub] = source.GetTriangles(sub);
             }
 
-            var working = new Mesh { name = source.name + "_JambClipped" };
+            var working = new Mesh
+            {
+                name = source.name + "_JambClipped",
+                indexFormat = UnityEngine.Rendering.IndexFormat.UInt32,
+            };
             working.MarkDynamic();
             // SizedOrNull stores as null any attribute whose array length differs from the vertex
             // count, such as the empty array Unity returns for a missing channel. That attribute
