@@ -286,13 +286,16 @@ namespace TelleTec.Lifecycle
         {
             EnsureSorted(_teardowns, ref _teardownsSorted);
             var scope = new HashSet<string>(StringComparer.Ordinal);
-            // With no owners given, the scope is every owner that has a teardown; owners that have
-            // only ticks are left alone and keep ticking.
+            // With no owners given, the scope is every owner that has a tick or a teardown.
             if (owners == null || owners.Length == 0)
             {
                 for (int index = 0; index < _teardowns.Count; index++)
                 {
                     scope.Add(_teardowns[index].Owner);
+                }
+                for (int index = 0; index < _ticks.Count; index++)
+                {
+                    scope.Add(_ticks[index].Owner);
                 }
             }
             else
@@ -305,8 +308,9 @@ namespace TelleTec.Lifecycle
 
             // HashSet.Add returns false for an owner already recorded, so this records new owners
             // and drops repeats in one pass. A named owner with no teardowns is still recorded and
-            // loses its ticks.
-            scope.RemoveWhere(owner => !_tornDownOwners.Add(owner));
+            // loses its ticks. The "<unowned>" placeholder is never recorded, so its later
+            // registrations still tear down.
+            scope.RemoveWhere(owner => owner != "<unowned>" && !_tornDownOwners.Add(owner));
             if (scope.Count == 0) return 0;
 
             int succeeded = 0;
