@@ -323,10 +323,13 @@ namespace TelleTec.Modules
                 return true;
             }
 
+            if (WarningSink == null)
+            {
+                return false;
+            }
+
             lock (Gate)
             {
-                // The key is recorded before the sink runs. If the sink is unset or throws, the
-                // warning is still consumed and never retried.
                 if (!SeenKeys.Add(key))
                 {
                     return false;
