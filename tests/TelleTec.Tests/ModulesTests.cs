@@ -184,9 +184,11 @@ namespace TelleTec.Tests
 
             ShipPresentationScopes.SetQuotaPresentation(true, 3);
             ShipPresentationScopes.SetQuotaPresentation(true, 4);
+            Assert.Equal(4, ShipPresentationScopes.QuotaPresentationQuota);
+            ShipPresentationScopes.SetQuotaPresentation(true, 4);
             ShipPresentationScopes.SetQuotaPresentation(false, 0);
 
-            Assert.Equal(new[] { true, false }, seen);
+            Assert.Equal(new[] { true, true, false }, seen);
             Assert.Equal(0, ShipPresentationScopes.QuotaPresentationQuota);
             ShipPresentationScopes.QuotaPresentationChanged -= throws;
             ShipPresentationScopes.QuotaPresentationChanged -= records;

@@ -443,17 +443,17 @@ namespace TelleTec.Modules.ShipSystems
 
         /// <summary>
         /// Records whether the quota-presentation scope is active and fires
-        /// <see cref="QuotaPresentationChanged"/> on a transition.
+        /// <see cref="QuotaPresentationChanged"/> on a change.
         /// </summary>
         public static void SetQuotaPresentation(bool active, int quota)
         {
             lock (Gate)
             {
-                // Only a change of the active flag is stored and announced; the quota is taken
-                // when the scope opens and zeroed when it closes. Example: (true, 5) stores 5 and
-                // fires true; a later (false, 9) stores 0 and fires false. The event carries only
+                // A change of the active flag, or of the quota while active, is stored and
+                // announced; the quota is zeroed when the scope closes. Example: (true, 5) stores 5
+                // and fires true; a later (false, 9) stores 0 and fires false. The event carries only
                 // the flag, so listeners read QuotaPresentationQuota for the number.
-                if (_quotaPresentationActive == active)
+                if (_quotaPresentationActive == active && (!active || _quotaPresentationQuota == quota))
                 {
                     return;
                 }
