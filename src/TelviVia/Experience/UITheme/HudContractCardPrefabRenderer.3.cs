@@ -387,7 +387,7 @@ namespace TelviVia.Experience.UITheme
             SetWidth(_frame, full);
             SetWidth(_beltDock, full);
             SetWidth(_rows, full - _plateInset);
-            SetWidth(_headerDock, 2f * (_authoredPlate - full));
+            SetWidth(_headerDock, full);
         }
 
         private void Measure(int slot, GameObject row, TextMeshProUGUI text)
