@@ -542,7 +542,12 @@ internal sealed class HudRoundEndPrefabAttachment : HudPrefabAttachment, IHudRou
         {
             return;
         }
-        instance.transform.SetSiblingIndex(cardRoot.GetSiblingIndex());
+        int index = cardRoot.GetSiblingIndex();
+        if (instance.transform.GetSiblingIndex() < index)
+        {
+            index--;
+        }
+        instance.transform.SetSiblingIndex(index);
     }
 
     internal void StartHidden()

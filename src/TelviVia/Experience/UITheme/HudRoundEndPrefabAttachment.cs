@@ -1160,11 +1160,14 @@ internal sealed class HudRoundEndPrefabAttachment : HudPrefabAttachment, IHudRou
     internal void PlaceBefore(Transform cardRoot)
     {
         GameObject node = Instance;
-        // Acts only when both share a parent; taking the card's index moves the card and the
-        // siblings after it one place later.
+        // Acts only when both share a parent; the copy takes the card's index, one lower when it
+        // already sits before the card.
         if (node == null || cardRoot == null || cardRoot.parent != node.transform.parent)
             return;
-        node.transform.SetSiblingIndex(cardRoot.GetSiblingIndex());
+        int index = cardRoot.GetSiblingIndex();
+        if (node.transform.GetSiblingIndex() < index)
+            index--;
+        node.transform.SetSiblingIndex(index);
     }
 
     /// <summary>
