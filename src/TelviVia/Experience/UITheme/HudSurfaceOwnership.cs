@@ -279,10 +279,11 @@ namespace TelviVia.Experience.UITheme
                 {
                     ((Action)subscriber)();
                 }
-                catch (Exception)
+                catch (Exception exception)
                 {
                     // One failing subscriber must not keep the remaining
                     // subscribers from being notified.
+                    Debug.LogWarning($"[TelleTec] HUD surface ownership handler failed: {exception.Message}");
                 }
             }
         }
