@@ -195,8 +195,8 @@ namespace TelviVia.Facility.Interior.Placement
 
         /// <summary>
         /// All or nothing: every request is checked before any is stored, so a single conflict
-        /// leaves the registry unchanged and group default. Requests are checked only against
-        /// stored entries, not against one another. Entries made here are never obstacles. Null or
+        /// leaves the registry unchanged and group default. Requests are checked against stored
+        /// entries and against one another. Entries made here are never obstacles. Null or
         /// empty input returns false with an empty conflict.
         /// </summary>
         public static bool TryReserveGroup(IReadOnlyList<FixtureReservationRequest> requests, out FixtureReservationGroup group, out FixtureReservationConflict conflict)
@@ -220,6 +220,15 @@ namespace TelviVia.Facility.Interior.Placement
                     if (TryFindConflict(obb, label, source, out ReservationEntry idempotent, out conflict))
                     {
                         return false;
+                    }
+                    for (int earlier = 0; earlier < index; earlier++)
+                    {
+                        if (Overlaps(obb, candidates[earlier].Obb)
+                            && (idempotent == null || !ReferenceEquals(idempotent, candidates[earlier].Existing)))
+                        {
+                            conflict = new FixtureReservationConflict(candidates[earlier].Label, candidates[earlier].Source);
+                            return false;
+                        }
                     }
                     // Existing is non-null for an idempotent match; the second pass reuses it, so
                     // two requests that match one entry both receive its handle.
