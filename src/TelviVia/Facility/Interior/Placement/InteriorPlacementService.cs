@@ -2381,17 +2381,17 @@ namespace TelviVia.Facility.Interior.Placement
             switch (role)
             {
                 case InteriorPlacementRole.MainframeStandingBackToWall:
-                    return strict ? 50f : DoorwayScorePenalty;
+                    return strict ? 50f : 30f;
                 case InteriorPlacementRole.LargeFloorFixtureBackToWall:
                     return strict ? 58f : 36f;
                 case InteriorPlacementRole.AlarmWallMounted:
-                    return strict ? DoorwayScorePenalty : 18f;
+                    return strict ? 30f : 18f;
                 case InteriorPlacementRole.VaultWallOrFloorSafe:
                     return strict ? 34f : 18f;
                 case InteriorPlacementRole.BreachRoomProp:
                     return strict ? 44f : 24f;
                 case InteriorPlacementRole.FreeStandingFloorProp:
-                    return DoorwayScorePenalty;
+                    return 30f;
                 default:
                     return strict ? 20f : 12f;
             }
