@@ -33,6 +33,7 @@ public static class FacilityAudioClipLoader
     private static readonly Dictionary<string, AudioClip> Clips = new(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, List<Action<AudioClip>>> Pending = new(StringComparer.OrdinalIgnoreCase);
     private static readonly HashSet<string> Failed = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, MonoBehaviour> PendingOwners = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Requests one facility audio clip and invokes the callback once loaded.
@@ -55,7 +56,9 @@ public static class FacilityAudioClipLoader
             return;
         }
 
-        if (Pending.TryGetValue(fileName, out List<Action<AudioClip>> callbacks))
+        // A load joins the one in flight while its owner can still run it.
+        if (Pending.TryGetValue(fileName, out List<Action<AudioClip>> callbacks)
+            && PendingOwners.TryGetValue(fileName, out MonoBehaviour loader) && loader != null && loader.gameObject.activeInHierarchy)
         {
             if (completed != null)
             {
@@ -81,13 +84,14 @@ public static class FacilityAudioClipLoader
             return;
         }
 
-        callbacks = new List<Action<AudioClip>>();
+        callbacks ??= new List<Action<AudioClip>>();
         if (completed != null)
         {
             callbacks.Add(completed);
         }
 
         Pending[fileName] = callbacks;
+        PendingOwners[fileName] = owner;
         owner.StartCoroutine(Load(fileName, path, audioType));
     }
 
